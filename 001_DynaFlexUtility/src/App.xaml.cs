@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DynaFlexUtility
+{
+    public partial class App : Application
+    {
+    }
+}
