@@ -40,7 +40,7 @@ namespace Excel2TLVAPI
                 destinationFolder = new FileInfo(SourceFile).Directory.FullName;
             }
 
-            OutFile = destinationFolder + "\\" + OutputFileName;
+            OutFile = Path.Combine(destinationFolder, OutputFileName);
 
             WriteLog(LogType.INFO, string.Format("AMEX DRL Cstor called. Version = {0}, OutFile = {1}", _Version.ToString("X2"), OutFile));
         }  //cstor

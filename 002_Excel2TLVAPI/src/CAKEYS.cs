@@ -42,7 +42,7 @@ namespace Excel2TLVAPI
                 destinationFolder = new FileInfo(SourceFile).Directory.FullName;
             }
 
-            OutFile = destinationFolder + "\\" + OutputFileName;
+            OutFile = Path.Combine(destinationFolder, OutputFileName);
 
             WriteLog(LogType.INFO, string.Format("CAKEYS Cstor called. OutFile = {0}", OutFile));
         } //cstor

@@ -67,8 +67,8 @@ namespace Excel2TLVAPI
                 }
                 else
                 {
-                    path = folder + @"\MagTek_EMV_data.xml";
-                    path2 = folder + @"\MagTek_EMV_data.json";
+                    path = Path.Combine(folder, "MagTek_EMV_data.xml");
+                    path2 = Path.Combine(folder, "MagTek_EMV_data.json");
                 }
             }
             else
@@ -76,8 +76,8 @@ namespace Excel2TLVAPI
                 if (destinationFolder == null)
                 {
                     string executableLocation = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.FullName;
-                    path = executableLocation + @"\MagTek_EMV_data.xml";
-                    path2 = executableLocation + @"\MagTek_EMV_data.json";
+                    path = Path.Combine(executableLocation, "MagTek_EMV_data.xml");
+                    path2 = Path.Combine(executableLocation, "MagTek_EMV_data.json");
                 } else
                 {
                     // When the argument names an .xml or .json file, the other summary takes the
@@ -86,19 +86,19 @@ namespace Excel2TLVAPI
                     if (Path.GetExtension(destinationFolder).ToUpper().Contains("XML"))
                     {
                         path = destinationFolder;
-                        path2 = Path.GetDirectoryName(destinationFolder) + @"\" + Path.GetFileNameWithoutExtension(destinationFolder) + ".json";
+                        path2 = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".json");
                         destinationFolder = null;
                     }
                     else if (Path.GetExtension(destinationFolder).ToUpper().Contains("JSON"))
                     {
                         path2 = destinationFolder;
-                        path = Path.GetDirectoryName(destinationFolder) + @"\" + Path.GetFileNameWithoutExtension(destinationFolder) + ".xml";
+                        path = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".xml");
                         destinationFolder = null;
                     }
                     else
                     {
-                        path = destinationFolder + @"\MagTek_EMV_data.xml";
-                        path2 = destinationFolder + @"\MagTek_EMV_data.json";
+                        path = Path.Combine(destinationFolder, "MagTek_EMV_data.xml");
+                        path2 = Path.Combine(destinationFolder, "MagTek_EMV_data.json");
                     }
                 }
             }
@@ -455,7 +455,7 @@ namespace Excel2TLVAPI
                     bGenerateOutputFile = false;
                 destinationFolder = new FileInfo(SourceFile).Directory.FullName;
             }
-            OutFile = destinationFolder + @"\" + filename;
+            OutFile = Path.Combine(destinationFolder, filename);
             WriteLog(LogType.Info, string.Format("PROCESSSING Cstor called. Version = {0}, OutFile = {1}", _Version.ToString("X2"), OutFile));
         }
         public PROCESSING(string s) : base(s)

@@ -33,9 +33,7 @@ namespace Excel2TLVAPI
                 destinationFolder = new FileInfo(SourceFile).Directory.FullName;
             }
 
-            // The folder and name are joined with a literal backslash, so the path is only built
-            // the Windows way.
-            OutFile = destinationFolder + "\\" + OutFileName;
+            OutFile = Path.Combine(destinationFolder, OutFileName);
 
             WriteLog(LogType.Normal, string.Format("TERMINAL Cstor called. Version = {0}, OutFile = {1}", _Version.ToString("X2"), OutFile));
         }
@@ -86,7 +84,7 @@ namespace Excel2TLVAPI
         /// Retrieve the TLV File contents with header as hex string.
         /// </summary>
         /// <returns></returns>
-        public string GetDataWithMagTekHeader()
+        public string GetDataWithTelsaLioHeader()
         {
             // The body is Version + SHA1 + TLV body, and the header below wraps it as 8 header
             // bytes, a C1 TLV holding the file ID, then a CE TLV holding that body.
@@ -107,9 +105,9 @@ namespace Excel2TLVAPI
         /// Retrieve the TLV File contents with header as byte[].
         /// </summary>
         /// <returns></returns>
-        public byte[] GetDataWithMagTekHeaderBytes()
+        public byte[] GetDataWithTelsaLioHeaderBytes()
         {
-            string aa = GetDataWithMagTekHeader();
+            string aa = GetDataWithTelsaLioHeader();
             byte[] d = utils.HexStringToByteArray(aa);
 
             return d;

@@ -28,7 +28,7 @@ namespace Excel2TLVAPI
                 // Throws if SourceFile is null or empty, since FileInfo needs a path.
                 destinationFolder = new System.IO.FileInfo(SourceFile).Directory.FullName;  
             }
-            OutFile = destinationFolder + "\\" + fileName;
+            OutFile = System.IO.Path.Combine(destinationFolder, fileName);
             WriteLog(LogType.INFO, $"VISA DRL Cstor called. Version = {_Version:X2}, OutFile = {OutFile}");
         }
 
