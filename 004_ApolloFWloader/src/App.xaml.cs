@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ApolloFWloader
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,200 @@
+// Stand-in for the device SDK: data holders, parsers and the builders that read the event text
+// the simulated device sends.
+using System;
+using System.Text;
+
+namespace MTUSDKNET
+{
+    public class BaseData : IData
+    {
+        private readonly byte[] mBytes;
+        private readonly string mText;
+
+        /// <summary>Hex text; ByteArray holds its bytes (empty when the text is not hex).</summary>
+        public BaseData(string value)
+        {
+            mText = value ?? "";
+            mBytes = MTParser.getByteArrayFromHexString(mText);
+        }
+
+        public BaseData(byte[] value)
+        {
+            mBytes = value ?? new byte[0];
+            mText = MTParser.getHexString(mBytes);
+        }
+
+        public string StringValue => mText;
+        public byte[] ByteArray => mBytes;
+    }
+
+    public class Result : IResult
+    {
+        public Result(StatusCode status) : this(status, null) { }
+
+        public Result(StatusCode status, IData data)
+        {
+            Status = status;
+            Data = data;
+        }
+
+        public StatusCode Status { get; }
+        public IData Data { get; }
+    }
+
+    public class ConnectionInfo
+    {
+        private readonly DeviceType mDeviceType;
+        private readonly ConnectionType mConnectionType;
+        private readonly string mAddress;
+
+        public ConnectionInfo(DeviceType deviceType, ConnectionType connectionType, string address)
+        {
+            mDeviceType = deviceType;
+            mConnectionType = connectionType;
+            mAddress = address;
+        }
+
+        public DeviceType getDeviceType() => mDeviceType;
+        public ConnectionType getConnectionType() => mConnectionType;
+        public string getAddress() => mAddress;
+    }
+
+    public class DeviceInfo
+    {
+        private readonly string mName, mModel, mSerial;
+
+        public DeviceInfo(string name, string model, string serial)
+        {
+            mName = name;
+            mModel = model;
+            mSerial = serial;
+        }
+
+        public string getName() => mName;
+        public string getModel() => mModel;
+        public string getSerial() => mSerial;
+    }
+
+    public static class MTParser
+    {
+        public static string getHexString(byte[] data)
+        {
+            return data == null ? "" : Convert.ToHexString(data);
+        }
+
+        /// <summary>Spaces are ignored; text that is not hex gives an empty array.</summary>
+        public static byte[] getByteArrayFromHexString(string hex)
+        {
+            string s = (hex ?? "").Replace(" ", "");
+            if (s.Length % 2 != 0)
+                return new byte[0];
+            try
+            {
+                return Convert.FromHexString(s);
+            }
+            catch (FormatException)
+            {
+                return new byte[0];
+            }
+        }
+    }
+
+    /// <summary>The simulated device sends the state's name in the state event.</summary>
+    public static class ConnectionStateBuilder
+    {
+        public static ConnectionState GetValue(string value)
+        {
+            return Enum.Parse<ConnectionState>(value, true);
+        }
+
+        internal static string GetString(ConnectionState state) => state.ToString();
+    }
+
+    /// <summary>Event text: status,operation,status detail,device detail.</summary>
+    public static class OperationStatusBuilder
+    {
+        internal static string GetString(OperationStatus status, string operation, string statusDetail, string deviceDetail)
+        {
+            return string.Join(",", status, operation, statusDetail, deviceDetail);
+        }
+
+        private static string Field(string value, int index)
+        {
+            string[] fields = (value ?? "").Split(',');
+            return index < fields.Length ? fields[index] : "";
+        }
+
+        public static OperationStatus GetStatusCode(string value) => Enum.Parse<OperationStatus>(Field(value, 0), true);
+        public static string GetOperationDetail(string value) => Field(value, 1);
+        public static string GetStatusDetail(string value) => Field(value, 2);
+        public static string GetDeviceDetail(string value) => Field(value, 3);
+    }
+
+    /// <summary>Event text: event,detail.</summary>
+    public static class DeviceEventBuilder
+    {
+        internal static string GetString(DeviceEvent deviceEvent, string detail) => deviceEvent + "," + detail;
+
+        public static DeviceEvent GetEventValue(string value) => Enum.Parse<DeviceEvent>(value.Split(',')[0], true);
+
+        public static string GetDetail(string value)
+        {
+            int comma = value.IndexOf(',');
+            return comma < 0 ? "" : value.Substring(comma + 1);
+        }
+    }
+
+    /// <summary>Event text: feature,status.</summary>
+    public static class FeatureStatusBuilder
+    {
+        internal static string GetString(DeviceFeature feature, FeatureStatus status) => feature + "," + status;
+
+        public static DeviceFeature GetDeviceFeature(string value) => Enum.Parse<DeviceFeature>(value.Split(',')[0], true);
+        public static FeatureStatus GetFeatureStatus(string value) => Enum.Parse<FeatureStatus>(value.Split(',')[1], true);
+    }
+
+    public class BarCodeData
+    {
+        public byte[] Data { get; set; }
+        public bool Encrypted { get; set; }
+        public byte[] KSN { get; set; }
+        public byte EncryptionType { get; set; }
+    }
+
+    /// <summary>
+    /// Event bytes: 00 + data for a plain scan; 01 + encryption type + 10-byte KSN + data for an
+    /// encrypted one.
+    /// </summary>
+    public static class BarCodeDataBuilder
+    {
+        public static BarCodeData GetBarCodeData(DeviceType deviceType, byte[] data)
+        {
+            if (data == null || data.Length < 1)
+                return null;
+            if (data[0] == 0)
+                return new BarCodeData { Data = data[1..], Encrypted = false, KSN = new byte[0] };
+            if (data.Length < 12)
+                return null;
+            return new BarCodeData { Encrypted = true, EncryptionType = data[1], KSN = data[2..12], Data = data[12..] };
+        }
+
+        internal static byte[] GetBytes(byte[] data) => Concat(new byte[] { 0 }, data);
+
+        internal static byte[] GetBytes(byte encryptionType, byte[] ksn, byte[] encrypted) =>
+            Concat(new byte[] { 1, encryptionType }, ksn, encrypted);
+
+        private static byte[] Concat(params byte[][] parts)
+        {
+            int length = 0;
+            foreach (byte[] p in parts) length += p.Length;
+            byte[] all = new byte[length];
+            int pos = 0;
+            foreach (byte[] p in parts)
+            {
+                p.CopyTo(all, pos);
+                pos += p.Length;
+            }
+            return all;
+        }
+    }
+}

@@ -1,0 +1,240 @@
+// Stand-in for the device SDK: CoreAPI and the simulated device behind it. The device keeps its
+// state in memory and raises its events to subscribers on a worker thread, one after another, as
+// a real device link would.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace MTUSDKNET
+{
+    public static class CoreAPI
+    {
+        private static readonly List<IDevice> mDevices = new List<IDevice>
+        {
+            new SimulatedDevice(DeviceType.MTSCRA, ConnectionType.ConnectionTypeUSB, "USB", "Simulated Reader", "Simulated Reader SIM00001", "SIM00001")
+        };
+
+        /// <summary>The one simulated USB device; the same object on every scan.</summary>
+        public static List<IDevice> getDeviceList(DeviceType deviceType)
+        {
+            return new List<IDevice>(mDevices);
+        }
+    }
+
+    internal class SimulatedDevice : IDevice, IDeviceControl, IDeviceConfiguration
+    {
+        /// <summary>The text the simulated scanner sees; unset, a scan reads nothing.</summary>
+        internal const string BARCODE_SETTING = "DEVICE_SIM_BARCODE";
+
+        private readonly object mLock = new object();
+        private readonly List<IEventSubscriber> mSubscribers = new List<IEventSubscriber>();
+        private readonly Dictionary<InfoType, string> mInfo = new Dictionary<InfoType, string>();
+        private readonly ConnectionInfo mConnectionInfo;
+        private readonly DeviceInfo mDeviceInfo;
+        private ConnectionState mState = ConnectionState.DISCONNECTED;
+        private Task mEvents = Task.CompletedTask;
+        private CancellationTokenSource mScan;
+        private int mKsnCounter;
+
+        public SimulatedDevice(DeviceType deviceType, ConnectionType connectionType, string address, string model, string name, string serial)
+        {
+            Name = name;
+            mConnectionInfo = new ConnectionInfo(deviceType, connectionType, address);
+            mDeviceInfo = new DeviceInfo(name, model, serial);
+            mInfo[InfoType.BASIC] = model + " " + serial;
+            mInfo[InfoType.FIRMWARE_VERSION] = "SIM-FW 1.00";
+            mInfo[InfoType.FIRMWARE_HASH] = Convert.ToHexString(SHA256.HashData(new byte[0]));
+            mInfo[InfoType.SERIAL_NUMBER] = serial;
+            mInfo[InfoType.BOOT2_VERSION] = "SIM-BOOT 1.00";
+            mInfo[InfoType.CAPABILITY_STRING] = "MSR,CHIP,CONTACTLESS,BARCODE,NFC";
+            mInfo[InfoType.TAMPER_STATUS] = "No tamper";
+            mInfo[InfoType.OPERATION_STATUS] = "Operational";
+            mInfo[InfoType.OFFLINE_DETAIL] = "None";
+        }
+
+        public string Name { get; }
+
+        public override string ToString() => Name;
+
+        public ConnectionState getConnectionState() => mState;
+        public ConnectionInfo getConnectionInfo() => mConnectionInfo;
+        public DeviceInfo getDeviceInfo() => mDeviceInfo;
+        public IDeviceControl getDeviceControl() => this;
+        public IDeviceConfiguration getDeviceConfiguration() => this;
+
+        public bool subscribeAll(IEventSubscriber subscriber)
+        {
+            lock (mLock)
+            {
+                if (!mSubscribers.Contains(subscriber))
+                    mSubscribers.Add(subscriber);
+            }
+            return true;
+        }
+
+        public bool unsubscribeAll(IEventSubscriber subscriber)
+        {
+            lock (mLock)
+                return mSubscribers.Remove(subscriber);
+        }
+
+        /// <summary>Queues an event; events reach the subscribers in the order raised.</summary>
+        protected void raise(EventType eventType, IData data, int delayMs = 0)
+        {
+            lock (mLock)
+            {
+                mEvents = mEvents.ContinueWith(async _ =>
+                {
+                    if (delayMs > 0)
+                        await Task.Delay(delayMs);
+                    IEventSubscriber[] subscribers;
+                    lock (mLock)
+                        subscribers = mSubscribers.ToArray();
+                    foreach (IEventSubscriber s in subscribers)
+                        s.OnEvent(eventType, data);
+                }).Unwrap();
+            }
+        }
+
+        private class TextData : IData
+        {
+            public TextData(string text) { StringValue = text; ByteArray = Encoding.UTF8.GetBytes(text); }
+            public string StringValue { get; }
+            public byte[] ByteArray { get; }
+        }
+
+        protected static IData Text(string text) => new TextData(text);
+
+        public bool open()
+        {
+            if (mState == ConnectionState.CONNECTED)
+                return true;
+            mState = ConnectionState.CONNECTING;
+            raise(EventType.DEVICE_REPORT, Text(ConnectionState.CONNECTING.ToString()));
+            setStateWhenDelivered(ConnectionState.CONNECTED);
+            return true;
+        }
+
+        public bool close()
+        {
+            if (mState == ConnectionState.DISCONNECTED)
+                return true;
+            stopBarCodeReader();
+            mState = ConnectionState.DISCONNECTING;
+            raise(EventType.DEVICE_REPORT, Text(ConnectionState.DISCONNECTING.ToString()));
+            setStateWhenDelivered(ConnectionState.DISCONNECTED);
+            return true;
+        }
+
+        /// <summary>The state changes just before its event is delivered.</summary>
+        private void setStateWhenDelivered(ConnectionState state)
+        {
+            lock (mLock)
+                mEvents = mEvents.ContinueWith(async _ => { await Task.Delay(50); mState = state; }).Unwrap();
+            raise(EventType.DEVICE_REPORT, Text(state.ToString()));
+        }
+
+        /// <summary>
+        /// A command is answered with status 00 followed by the command it answers.
+        /// </summary>
+        public IResult sendSync(IData data)
+        {
+            if (mState != ConnectionState.CONNECTED)
+                return new Result(StatusCode.SC_NOT_AVAILABLE);
+            byte[] command = data?.ByteArray ?? new byte[0];
+            if (command.Length == 0)
+                return new Result(StatusCode.SC_TIMEOUT);
+            byte[] reply = new byte[command.Length + 1];
+            command.CopyTo(reply, 1);
+            return new Result(StatusCode.SC_OK, new BaseData(reply));
+        }
+
+        public string getDeviceInfo(InfoType infoType)
+        {
+            lock (mLock)
+                return mInfo.TryGetValue(infoType, out string value) ? value : "";
+        }
+
+        /// <summary>
+        /// Loads the image in steps of ten percent, then reports the result; the image's SHA-256
+        /// becomes the firmware hash.
+        /// </summary>
+        public int updateFirmware(ushort firmwareType, byte[] data, IConfigurationCallback callback)
+        {
+            Task.Run(async () =>
+            {
+                if (mState != ConnectionState.CONNECTED || data == null || data.Length == 0)
+                {
+                    callback?.OnResult(StatusCode.SC_NOT_AVAILABLE, null);
+                    return;
+                }
+                for (int progress = 0; progress <= 100; progress += 10)
+                {
+                    callback?.OnProgress(progress);
+                    await Task.Delay(100);
+                }
+                lock (mLock)
+                    mInfo[InfoType.FIRMWARE_HASH] = Convert.ToHexString(SHA256.HashData(data));
+                callback?.OnResult(StatusCode.SC_OK, null);
+            });
+            return 0;
+        }
+
+        /// <summary>
+        /// Arms the scanner. The scanner sees the text in the DEVICE_SIM_BARCODE setting; with
+        /// nothing to read the scan ends Idle after the timeout (0: when stopped).
+        /// </summary>
+        public bool startBarCodeReader(byte timeout, byte encryptionMode)
+        {
+            if (mState != ConnectionState.CONNECTED)
+                return false;
+            var scan = new CancellationTokenSource();
+            Interlocked.Exchange(ref mScan, scan)?.Cancel();
+            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eScanBarCode, FeatureStatus.Active)));
+            string seen = Environment.GetEnvironmentVariable(BARCODE_SETTING);
+            Task.Run(async () =>
+            {
+                try
+                {
+                    if (string.IsNullOrEmpty(seen))
+                        await Task.Delay(timeout == 0 ? Timeout.Infinite : timeout * 1000, scan.Token);
+                    else
+                        raise(EventType.BAR_CODE_DATA, new BaseData(buildBarCode(Encoding.UTF8.GetBytes(seen), encryptionMode)), 300);
+                }
+                catch (TaskCanceledException)
+                {
+                }
+                raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eScanBarCode, FeatureStatus.Idle)));
+            });
+            return true;
+        }
+
+        public bool stopBarCodeReader()
+        {
+            Interlocked.Exchange(ref mScan, null)?.Cancel();
+            return true;
+        }
+
+        /// <summary>
+        /// Encrypted scans carry a KSN (serial and counter) and the data under AES with a key
+        /// derived from that KSN.
+        /// </summary>
+        private byte[] buildBarCode(byte[] data, byte encryptionMode)
+        {
+            if (encryptionMode == 0)
+                return BarCodeDataBuilder.GetBytes(data);
+            byte[] ksn = new byte[10];
+            Encoding.ASCII.GetBytes(mDeviceInfo.getSerial().PadLeft(7, '0').Substring(0, 7)).CopyTo(ksn, 0);
+            int counter = Interlocked.Increment(ref mKsnCounter);
+            ksn[7] = (byte)(counter >> 16);
+            ksn[8] = (byte)(counter >> 8);
+            ksn[9] = (byte)counter;
+            using Aes aes = Aes.Create();
+            aes.Key = SHA256.HashData(ksn)[..16];
+            return BarCodeDataBuilder.GetBytes(encryptionMode, ksn, aes.EncryptCbc(data, new byte[16]));
+        }
+    }
+}
