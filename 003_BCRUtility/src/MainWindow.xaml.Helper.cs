@@ -26,6 +26,7 @@ namespace BCRUtility
             // The short pause lets the stop request reach the reader before the connection closes.
             await Task.Delay(200);
             disconnectDevice(getDevice());
+            updateDeviceStatusUI(mIsConnected = false);
             // Rescanning also clears mDevice and refreshes the list, so the next Open picks from
             // fresh entries.
             scanDevices();

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BCRUtility
+{
+    public partial class App : Application
+    {
+    }
+}
