@@ -8,14 +8,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Media;
 using System.Runtime.Serialization.Json;
-using System.Runtime.Remoting;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 
 using System.Windows.Media;
 
 using Microsoft.Win32;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Bitmap = System.Drawing.Bitmap;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -25,7 +23,7 @@ using System.Drawing.Printing;
 using System.Reflection.Emit;
 using Newtonsoft.Json;
 using System.Numerics;
-using Excel2TLV;
+using Excel2TLVAPI.Common;
 using Label = System.Windows.Controls.Label;
 using CheckBox = System.Windows.Controls.CheckBox;
 using Xceed.Wpf.Toolkit;
@@ -33,7 +31,6 @@ using System.Windows.Controls.Primitives;
 using static System.Net.WebRequestMethods;
 
 using File = System.IO.File;
-using DeviceManagement;
 using Excel2TLVAPI.Interface;
 using FontFamily = System.Windows.Media.FontFamily;
 using Rectangle = System.Windows.Shapes.Rectangle;

@@ -1,12 +1,8 @@
 using MTUSDKDemo;
-using MTUSDKJSON;
-using MTUSDKJSON.AppShared.Shared;
 using MTUSDKNET;
-using MTUSDKNET.Device;
 using Excel2TLVAPI;
 using Excel2TLVAPI.Interface;
 using Excel2TLVAPI.Common;
-using Excel2TLVAPI.ICC;
 using DynaFlexUtility.Properties;
 using Newtonsoft.Json.Linq;
 using System;
@@ -16,13 +12,8 @@ using System.Numerics;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml.Schema;
-using static MTUSDKJSON.AppShared.Shared.SharedData;
-using MTUSDKDemo.CAPK;
 using System.Text;
 using System.Windows.Media.Effects;
-using Microsoft.WindowsAPICodePack.Dialogs;
-using MLog;
-using DynaFlexUtility.Themes;
 
 
 namespace DynaFlexUtility
@@ -67,6 +58,7 @@ namespace DynaFlexUtility
         Success = 0,
         Fail = 1,
         Manual = 2,
+        None = 3,
     }
 
     public enum BROWSE_FILE_FILTER
@@ -256,6 +248,7 @@ namespace DynaFlexUtility
             // This runs outside the try, so an exception from getFirmwareType is not logged by the
             // catch below.
             int iFWType = getFirmwareType();
+            if (iFWType < 0) return;
 
             try
             {

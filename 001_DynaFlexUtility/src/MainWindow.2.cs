@@ -1,5 +1,4 @@
 using Excel2TLVAPI.Interface;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.IO.Ports;
 using System.Linq;
@@ -14,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using System.Windows.Media.TextFormatting;
+using MTUSDKNET;
 
 namespace DynaFlexUtility
 {

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;                                                                       // for Exceptions
 using System.Drawing;
 using System.Management;
@@ -23,7 +22,8 @@ using System.Configuration;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using Newtonsoft.Json;
-using Excel2TLV;
+using Excel2TLVAPI;
+using Excel2TLVAPI.Common;
 using Excel2TLVAPI.Interface;
 using System.IO.Ports;
 using System.IO;

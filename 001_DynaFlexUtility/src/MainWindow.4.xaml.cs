@@ -18,24 +18,6 @@ namespace DynaFlexUtility
     /// </summary>
     public partial class MainWindow : Window, IEventSubscriber, IConfigurationCallback, IFallbackAdapter
     {        
-        /// <summary>
-        /// Records which transfer is in flight so transfer callbacks can tell operations apart.
-        /// run_sendImage sets SEND_IMAGE before calling sendImage.
-        /// </summary>
-        protected enum FileTransferMode
-        {
-            GET_FILE,
-            SEND_FILE,
-            GET_FILELIST,
-            GET_IMAGE_CRC,
-            SEND_IMAGE,
-            PRESENTCARDBEGIN,
-            POLLCARD,
-            PRESENTCARDWITHDISPLAYBEGIN,
-            GET_FILE_FAST,
-            SEND_FILE_FAST
-        }
-
         private async void BtnSendFile_Click(object sender, RoutedEventArgs e)
         {
             string sFilepath = "";

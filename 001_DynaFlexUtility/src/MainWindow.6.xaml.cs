@@ -10,6 +10,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using Microsoft.Win32;
 using MTUSDKNET;
+using Excel2TLVAPI.Common;
 using System.Windows.Media.Imaging;
 using System.Collections.Specialized;
 using System.Net;
@@ -17,16 +18,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Windows.Documents;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Ink;
 using System.Text.RegularExpressions;
 
-using clTransactionUtility;
 using System.Net.NetworkInformation;
-using Xceed.Wpf.Toolkit.PropertyGrid;
 using Xceed.Wpf.Toolkit;
 using System.Web;
-using Xceed.Wpf.Toolkit.Core;
 using System.Data;
 using System.Windows.Input;
 using System.Collections.Concurrent;
@@ -729,20 +726,20 @@ namespace DynaFlexUtility
             displayMessage(iMessageID, iDisplayMessageTimeout);
         }
 
-        private void btnUpdateFW_Click(object sender, RoutedEventArgs e)
+        private int getFirmwareType()
         {
             int iNewFW = cbFirmwareType.SelectedIndex;
             // Combo index 0 selects main firmware (type 1) and index 1 app firmware (type 2). No
-            // selection (-1), or any other index, stops here.
+            // selection (-1), or any other index, gives -1 and stops the update.
             if (iNewFW == 0) iNewFW = 1;
             else if (iNewFW == 1) iNewFW = 2;
             else
             {
                 msgBox("Please select Firmware Type.", MSG_BOX_TYPE.INFO);
-                return;
+                return -1;
             }
 
-            updateFirmware(iFWType: iNewFW);
+            return iNewFW;
         }
 
         #region FW UDPATES

@@ -6,15 +6,12 @@ using System.IO;
 using System.Management;
 using System.Windows.Media;
 using System.Drawing;
-using MTUSDKNET.Parsers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using static Global;
-using MTProtocolXNET;
 using Excel2TLVAPI.Interface;
-using Excel2TLV;
-using TLVExcelFileParser;
+using Excel2TLVAPI.Common;
 using Newtonsoft.Json;
 
 namespace DynaFlexUtility
@@ -379,9 +376,8 @@ namespace DynaFlexUtility
             if (cpShowQRCode_fg.SelectedColor.HasValue == true)
             {
                 System.Windows.Media.Color color = cpShowQRCode_fg.SelectedColor.Value;
-                // Stores the picked color as 3 RGB bytes. Substring(3) strips '#' and alpha, so
-                // "#FF102030" becomes {0x10, 0x20, 0x30}.
-                mShowQRCode_ColorFg = utils.HexStringToByteArray(color.ToString().Substring(3));
+                // showBarCode sends the picked color as 3 RGB bytes; alpha is not carried.
+                mShowQRCode_Frg = color;
             }
         }
 
@@ -390,8 +386,8 @@ namespace DynaFlexUtility
             if (cpShowQRCode_bg.SelectedColor.HasValue == true)
             {
                 System.Windows.Media.Color color = cpShowQRCode_bg.SelectedColor.Value;
-                // Same RGB extraction as the foreground picker. Alpha is not carried.
-                mShowQRCode_ColorBg = utils.HexStringToByteArray(color.ToString().Substring(3));
+                // Sent the same way as the foreground color. Alpha is not carried.
+                mShowQRCode_Bkg = color;
             }
         }
 

@@ -9,14 +9,13 @@ using System.Windows.Input;
 using System.Windows.Media;
 using MTUSDKNET;
 using System.IO;
-using Excel2TLV;
+using Excel2TLVAPI.Common;
 using System.Xml.Serialization;
 using System.Threading;
 using Microsoft.Win32;
 using MagTek;
 using System.Diagnostics;
 using System.Reflection;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Drawing;
 using Xceed.Wpf.Toolkit;
 using System.Management;
@@ -894,7 +893,7 @@ namespace DynaFlexUtility
             byte[] TrustCertData_value = new byte[TrustCertData.Length - 8];
             Array.Copy(TrustCertData, 8, TrustCertData_value, 0, TrustCertData_value.Length);
 
-            string TrustProtocol = Excel2TLV.TLV.getTagValue(Excel2TLV.TLV.parseTLVData(TrustCertData_value), "83");
+            string TrustProtocol = TLV.getTagValue(TLV.parseTLVData(TrustCertData_value), "83");
             return TrustProtocol;
 
         }

@@ -7,7 +7,6 @@ using System.IO;
 using System.Windows;
 
 using MTUSDKNET;
-using MTParser = TLVParser.TLVParser;
 using MTUSDKDemo;
 
 namespace DynaFlexUtility
@@ -223,13 +222,14 @@ namespace DynaFlexUtility
                 }
             }
             else if (mNFCState == NFCState.CLASSIC_1K_WRITE) {
-                // One reply ends a single-sector write and returns the state to READY.
+                // One reply ends a single-sector write and returns the state to CLASSIC_1K_READY,
+                // where the next sector write is accepted.
                 logMsg("[NFC CLASSIC_1K_WRITE Sector (" + mWriteSector + ") done]");
-                mNFCState = NFCState.READY;
+                mNFCState = NFCState.CLASSIC_1K_READY;
             }
             else if (mNFCState == NFCState.CLASSIC_4K_WRITE) {
                 logMsg("[NFC CLASSIC_4K_WRITE Sector (" + mWriteSector + ") done]");
-                mNFCState = NFCState.READY;
+                mNFCState = NFCState.CLASSIC_4K_READY;
             }
         }
 

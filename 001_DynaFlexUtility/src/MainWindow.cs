@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MTUSDKNET;
-using Excel2TLV_API;
+using Excel2TLVAPI.Common;
 
 namespace DynaFlexUtility
 {
@@ -318,7 +318,7 @@ namespace DynaFlexUtility
 
                         setItemStatus(chkHw_Buzzer, (hwConfig.Buzzer == (int)(Buzzer.BUZZER_USED)), "");
 
-                        setItemStatus(chkHw_Button, (hwConfig.Button == (int)(Button.BUTTON_USED)), "");
+                        setItemStatus(chkHw_Button, (hwConfig.Button == (int)(Hardware.Button.BUTTON_USED)), "");
 
                         chkSignature.IsEnabled = (hwConfig.LCD == (int)(LCD.LCD_USED));
                     }

@@ -1,7 +1,6 @@
-using Excel2TLV;
+using Excel2TLVAPI.Common;
 using Excel2TLVAPI.Interface;
 using Microsoft.Win32;
-using MLog;
 using MTUSDKDemo;
 using MTUSDKNET;
 using Newtonsoft.Json;
@@ -28,8 +27,6 @@ namespace DynaFlexUtility
         protected bool mIsCompletedWithSignature;
         public bool mIsLCD;
         protected FallbackManager mFallbackManager;
-        protected ITransaction mTransaction;
-        private bool mNonDisplayDevice;
         private IDevice mDevice;
         private List<IDevice> mDeviceList;
         protected bool mIsShowResponse;
@@ -51,9 +48,9 @@ namespace DynaFlexUtility
         private StatusCode mOnResultStatus;
         protected PANRequest mPANRequest;
         /// <summary>
-        /// Starts as FAIL, so PIN approval reads as failed until something assigns another value.
+        /// Starts as Fail, so PIN approval reads as failed until something assigns another value.
         /// </summary>
-        public PIN_APPROVAL mPIN_Approval = PIN_APPROVAL.FAIL;
+        public PIN_APPROVAL mPIN_Approval = PIN_APPROVAL.Fail;
         /// <summary>
         /// Entry option and block format are kept as raw bytes cast from their enums, with masked
         /// digits and ECB as the defaults.
@@ -69,8 +66,8 @@ namespace DynaFlexUtility
         /// <summary>
         /// The NFC state and the card type both start at None.
         /// </summary>
-        private NFCState mNFCState = NFCState.None;
-        private NFCState mNFCCardType = NFCState.None;
+        private NFCState mNFCState = NFCState.NONE;
+        private NFCState mNFCCardType = NFCState.NONE;
 
         private List<MTNdefRecord> mNDEFRecords;
         private byte[] mNDEFBytes;

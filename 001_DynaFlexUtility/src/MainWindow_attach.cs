@@ -8,10 +8,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using Microsoft.WindowsAPICodePack.Taskbar;
 using MTUSDKNET;
+using Excel2TLVAPI.Common;
 using Newtonsoft.Json.Linq;
-using MLog;
 using System.Security.Cryptography.X509Certificates;
 using Image = System.Windows.Controls.Image;
 

@@ -118,6 +118,44 @@ namespace Excel2TLVAPI.Common
             return list;
         }
 
+        public static List<TLV> parseTLVData(byte[] data)
+        {
+            return parseTLVData(utils.ByteArrayToHexString(data));
+        }
+
+        /// <summary>
+        /// The value of the first item with the tag, looking inside constructed items too; null
+        /// when there is none.
+        /// </summary>
+        public static string getTagValue(List<TLV> list, string tag)
+        {
+            foreach (TLV tlv in list)
+            {
+                if (string.Equals(tlv.Tag, tag, StringComparison.OrdinalIgnoreCase))
+                    return tlv.Value;
+                if (tlv.IsConstructed)
+                {
+                    string value = getTagValue(parseTLVData(tlv.Value), tag);
+                    if (value != null)
+                        return value;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The hex text of a value under a tag, or under a tag path such as "E1.E2.C3", each tag
+        /// wrapping the next: "E1.C3" with "01" gives "E103C30101".
+        /// </summary>
+        public static string buildTagString(string tag, string value)
+        {
+            string[] path = tag.Split('.');
+            string s = value ?? "";
+            for (int i = path.Length - 1; i >= 0; i--)
+                s = new TLV(path[i].Trim().ToUpper(), s).ToString();
+            return s;
+        }
+
         public static string tlvListToStringFlat(List<TLV> list)
         {
             StringBuilder sb = new StringBuilder();

@@ -5,6 +5,12 @@ namespace Excel2TLVAPI
 {
     public class OID
     {
+        public enum ACCESS_LEVEL
+        {
+            READ_ONLY,
+            READ_WRITE
+        }
+
         public string Function { get; }
         private string E1, E2, E3, E4, E5;
         public string OID_Formated { get; }

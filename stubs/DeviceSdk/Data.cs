@@ -1,6 +1,7 @@
 // Stand-in for the device SDK: data holders, parsers and the builders that read the event text
 // the simulated device sends.
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace MTUSDKNET
@@ -82,6 +83,36 @@ namespace MTUSDKNET
             return data == null ? "" : Convert.ToHexString(data);
         }
 
+        /// <summary>
+        /// Every item of the TLV data, constructed ones followed by their children, as a dictionary
+        /// with "tag", "len" and "value" (hex).
+        /// </summary>
+        public static List<Dictionary<string, string>> parseTLV(byte[] data)
+        {
+            var list = new List<Dictionary<string, string>>();
+            void add(List<TLVObject> items)
+            {
+                foreach (TLVObject item in items)
+                {
+                    string value = item.getValueHexString();
+                    list.Add(new Dictionary<string, string> { ["tag"] = item.getTagHexString(), ["len"] = (value.Length / 2).ToString("X2"), ["value"] = value });
+                    if (!item.isPrimitiveObject())
+                        add(item.getValueTLVObjectList());
+                }
+            }
+            add(TLVObject.parse(data));
+            return list;
+        }
+
+        /// <summary>The value of the first item with the tag, or null.</summary>
+        public static byte[] getTagByteArrayValue(List<Dictionary<string, string>> parsedTLV, string tag)
+        {
+            foreach (var item in parsedTLV)
+                if (string.Equals(item["tag"], tag, StringComparison.OrdinalIgnoreCase))
+                    return getByteArrayFromHexString(item["value"]);
+            return null;
+        }
+
         /// <summary>Spaces are ignored; text that is not hex gives an empty array.</summary>
         public static byte[] getByteArrayFromHexString(string hex)
         {
@@ -128,6 +159,18 @@ namespace MTUSDKNET
         public static string GetOperationDetail(string value) => Field(value, 1);
         public static string GetStatusDetail(string value) => Field(value, 2);
         public static string GetDeviceDetail(string value) => Field(value, 3);
+    }
+
+    /// <summary>Event text: the status name.</summary>
+    public static class TransactionStatusBuilder
+    {
+        public static TransactionStatus GetStatusCode(string value) => Enum.Parse<TransactionStatus>(value, true);
+    }
+
+    /// <summary>Event text: the user event name.</summary>
+    public static class UserEventBuilder
+    {
+        public static UserEvent GetValue(string value) => Enum.Parse<UserEvent>(value, true);
     }
 
     /// <summary>Event text: event,detail.</summary>

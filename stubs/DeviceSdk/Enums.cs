@@ -7,17 +7,25 @@ namespace MTUSDKNET
         CONNECTING,
         CONNECTED,
         DISCONNECTING,
-        DISCONNECTED
+        DISCONNECTED,
+        Connected = CONNECTED,
+        CONNECT_CONFIGURED = CONNECTED,
+        CONNECTION_STATE_AWAIT = CONNECTING,
+        CONNECTION_STATE_NONE = DISCONNECTED
     }
 
     public enum ConnectionType
     {
-        ConnectionTypeUSB
+        ConnectionTypeUSB,
+        WEBSOCKET,
+        WEBSOCKET_SECURE
     }
 
     public enum DeviceType
     {
         MTSCRA,
+        MMS,
+        MTUSDKDEVICE_TYPE_MTPP,
         DEVICE_TYPE_MTSCRA = MTSCRA
     }
 
@@ -34,6 +42,15 @@ namespace MTUSDKNET
         OPERATION_STATUS,
         DEVICE_EVENT,
         FEATURE_STATUS,
+        TRANSACTION_STATUS,
+        AUTHORIZATION_REQUEST,
+        TRANSACTION_RESULT,
+        SIGNATURE,
+        USER_EVENT,
+        PIN_DATA,
+        PAN_DATA,
+        NFC_DATA,
+        NFC_APDU_DATA,
         EVENT_STATE = DEVICE_REPORT,
         EVENT_RECEIVED = DEVICE_RESPONSE,
         EVENT_EXTENDED = DEVICE_EXTENDED_RESPONSE,
@@ -44,7 +61,15 @@ namespace MTUSDKNET
     {
         SC_OK,
         SC_TIMEOUT,
-        SC_NOT_AVAILABLE
+        SC_NOT_AVAILABLE,
+        ERROR,
+        FAILURE,
+        EXCEPTION,
+        Abort,
+        NOT_SUPPORTED,
+        CONNECTION_ERROR,
+        COMMAND_FAILED,
+        SUCCESS = SC_OK
     }
 
     public enum InfoType
@@ -57,7 +82,29 @@ namespace MTUSDKNET
         CAPABILITY_STRING,
         TAMPER_STATUS,
         OPERATION_STATUS,
-        OFFLINE_DETAIL
+        OFFLINE_DETAIL,
+        BOOT0,
+        FW_VERSION = FIRMWARE_VERSION,
+        SERIAL = SERIAL_NUMBER,
+        INFO_SERIAL_NUMBER = SERIAL_NUMBER,
+        BOOT1 = BOOT2_VERSION,
+        CAPABILITIES = CAPABILITY_STRING
+    }
+
+    public enum TransactionStatus
+    {
+        Started,
+        CardPresented,
+        AuthorizationRequested,
+        Approved,
+        Declined,
+        Cancelled,
+        TimedOut,
+        UseChipReader,
+        UseMSR,
+        TryAgain,
+        SignatureRequested,
+        Ended
     }
 
     public enum OperationStatus
@@ -76,13 +123,92 @@ namespace MTUSDKNET
 
     public enum DeviceFeature
     {
-        eScanBarCode
+        eScanBarCode,
+        eShowBarCode,
+        ePINEntry,
+        ePANEntry,
+        eSignatureCapture
     }
 
     public enum FeatureStatus
     {
         Idle,
         Active
+    }
+
+    public enum PaymentMethod
+    {
+        MSR,
+        EMV_CONTACT,
+        EMV_CONTACTLESS,
+        ManualEntry,
+        Nfc,
+        GoogleWallet,
+        AppleVas,
+        EmvBCR,
+        MAGNETIC_STRIPE_CREDIT = MSR,
+        PAYMENT_METHOD_NFC = Nfc
+    }
+
+    public enum UserEvent
+    {
+        eContactlessPresented,
+        eContactlessRemoved,
+        eInsertionSeated,
+        eInsertionUnseated,
+        eSwipeOccurred,
+        eTouchPresented,
+        eTouchRemoved,
+        eBarCodeRead,
+        eNFCMifareUltraLightPresented,
+        eNFCMifareUltraLightRemoved,
+        eNFCMifareClassic1KPresented,
+        eNFCMifareClassic1KRemoved,
+        eNFCMifareClassic4KPresented,
+        eNFCMifareClassic4KRemoved
+    }
+
+    public enum VASMode
+    {
+        VASAndPayment,
+        VASOnly,
+        PaymentOnly,
+        VASOrPayment
+    }
+
+    public enum VASProtocol
+    {
+        ProcesseVASOnlyOnTap
+    }
+
+    public enum BarCodeType
+    {
+        QR
+    }
+
+    public enum BarCodeFormat
+    {
+        NONE
+    }
+
+    public enum ImageType
+    {
+        BMP_1BIT
+    }
+
+    public enum PIN_ENTRY_OPTIONS
+    {
+        DIGITS_MASKED = 0x00,
+        DIGITS_CLEAR = 0x01
+    }
+
+    public enum PIN_BLOCK_FORMAT
+    {
+        ISO0 = 0x00,
+        ISO1 = 0x01,
+        ISO3 = 0x03,
+        ISO4 = 0x04,
+        ECB = 0x05
     }
 }
 

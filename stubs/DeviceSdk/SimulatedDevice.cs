@@ -14,8 +14,18 @@ namespace MTUSDKNET
     {
         private static readonly List<IDevice> mDevices = new List<IDevice>
         {
-            new SimulatedDevice(DeviceType.MTSCRA, ConnectionType.ConnectionTypeUSB, "USB", "Simulated Reader", "Simulated Reader SIM00001", "SIM00001")
+            new SimulatedDevice(DeviceType.MMS, ConnectionType.ConnectionTypeUSB, "USB", "Simulated Reader", "Simulated Reader SIM00001", "SIM00001")
         };
+
+        /// <summary>A simulated device at the address given; nothing is dialled.</summary>
+        public static IDevice createDevice(DeviceType deviceType, ConnectionType connectionType, string address, string model, string name, string serial, CertificateInfo certificateInfo)
+        {
+            if (string.IsNullOrEmpty(serial))
+                serial = "SIM00002";
+            if (string.IsNullOrEmpty(name))
+                name = model + " " + connectionType + " " + address;
+            return new SimulatedDevice(deviceType, connectionType, address, model, name, serial);
+        }
 
         /// <summary>The one simulated USB device; the same object on every scan.</summary>
         public static List<IDevice> getDeviceList(DeviceType deviceType)
@@ -24,7 +34,7 @@ namespace MTUSDKNET
         }
     }
 
-    internal class SimulatedDevice : IDevice, IDeviceControl, IDeviceConfiguration
+    internal partial class SimulatedDevice : IDevice, IDeviceControl, IDeviceConfiguration
     {
         /// <summary>The text the simulated scanner sees; unset, a scan reads nothing.</summary>
         internal const string BARCODE_SETTING = "DEVICE_SIM_BARCODE";
@@ -53,6 +63,11 @@ namespace MTUSDKNET
             mInfo[InfoType.TAMPER_STATUS] = "No tamper";
             mInfo[InfoType.OPERATION_STATUS] = "Operational";
             mInfo[InfoType.OFFLINE_DETAIL] = "None";
+            mInfo[InfoType.BOOT0] = "SIM-BOOT0 1.00";
+            // The hardware configuration: version, then one byte each for external flash, RAM,
+            // EEPROM, processor, MSR, chip, bar code, contactless, battery, PMIC, USB, RS232,
+            // Ethernet, Wi-Fi, BLE, LCD, touch, LED, buzzer and button.
+            mConfig["E2.E1.E1.E1.C4"] = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 0, 1, 1, 0, 0, 1, 0, 1, 1, 1, 1, 1 };
         }
 
         public string Name { get; }
