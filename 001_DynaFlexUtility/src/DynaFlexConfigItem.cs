@@ -7,11 +7,12 @@ namespace DynaFlexUtility
 {
     /// <summary>
     /// One device setting, read and written by its OID through the device configuration. The OID
-    /// becomes a tag path ("E1.E2.C3"); the value is the hex of the innermost tag.
+    /// (12 digits, or a tag path such as "E1.E2.C3") becomes the tag path; the value is the hex
+    /// of the innermost tag.
     /// </summary>
     public class DynaFlexConfigItem
     {
-        private const byte CONFIG_TYPE = 0x01;
+        private readonly byte mConfigType;
 
         public string mName;
         public string mOIDTagString;
@@ -29,6 +30,8 @@ namespace DynaFlexUtility
             mDevice = device;
             mName = name;
             mOIDTagString = utils.getOIDFormattedString(oid);
+            // The function field of a 12-digit OID is the configuration type.
+            mConfigType = System.Text.RegularExpressions.Regex.IsMatch(oid ?? "", @"^[0-9A-Fa-f]{12}$") ? byte.Parse(oid.Substring(0, 2)) : (byte)1;
             mAccess = access;
             mWindow = window;
         }
@@ -45,7 +48,7 @@ namespace DynaFlexUtility
         public string Get()
         {
             byte[] request = utils.HexStringToByteArray(TLV.buildTagString(mOIDTagString, ""));
-            byte[] response = configuration().getConfigInfo(CONFIG_TYPE, request);
+            byte[] response = configuration().getConfigInfo(mConfigType, request);
             if (response == null)
                 return "";
             string value = utils.ByteArrayToHexString(response);
@@ -64,7 +67,7 @@ namespace DynaFlexUtility
             if (mAccess == (int)OID.ACCESS_LEVEL.READ_ONLY)
                 throw new InvalidOperationException(mName + " is read-only.");
             byte[] data = utils.HexStringToByteArray(TLV.buildTagString(mOIDTagString, utils.removeSpaces(hex)));
-            return configuration().setConfigInfo(CONFIG_TYPE, data, mWindow);
+            return configuration().setConfigInfo(mConfigType, data, mWindow);
         }
 
         /// <summary>Writes the value as a field of maxLen bytes, zero-filled after the value.</summary>

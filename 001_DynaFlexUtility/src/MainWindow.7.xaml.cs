@@ -919,8 +919,12 @@ namespace DynaFlexUtility
         #region BROWSE_CERT
         private void btnBrowseCertFile_Click(object sender, RoutedEventArgs e)
         {
-            // Limited to PKCS#12 certificate files.
+            // Limited to PKCS#12 certificate files. The file's password is asked for next; it is
+            // what getDevice needs for the secure connection.
             textboxCertFilepath.Text = utils.browseFile(BROWSE_FILE_FILTER.PKCS12);
+            CertificateInfoWindow dialog = new CertificateInfoWindow { Owner = this };
+            if (!string.IsNullOrEmpty(textboxCertFilepath.Text) && dialog.ShowDialog() == true)
+                passwordBoxCert.Password = dialog.getCertPassword();
 
         }
         #endregion //BROWSE_CERT

@@ -116,25 +116,25 @@ namespace DynaFlexUtility
         public string WifiGatewayAddr { get; set; }
 
         /// <summary>
-        /// Fills the info tables the Get Info buttons read, by the text of their lists. Nothing
-        /// in the repository gives these OIDs or key info codes but the hardware configuration's
-        /// (E2.E1.E1.E1.C4); the others are this program's.
+        /// Fills the info tables the Get Info buttons read, by the text of their lists; an OID is
+        /// the function and five fields. Nothing in the repository gives these OIDs or key info
+        /// codes but the hardware configuration's (E2.E1.E1.E1.C4); the others are this program's.
         /// </summary>
         private static void fillDeviceInfoTables()
         {
-            mDeviceInfoDict["Firmware Version"] = "E2.E1.E1.E1.C1";
-            mDeviceInfoDict["Serial Number"] = "E2.E1.E1.E1.C2";
-            mDeviceInfoDict["Boot Version"] = "E2.E1.E1.E1.C3";
-            mDeviceInfoDict["Hardware Configuration"] = "E2.E1.E1.E1.C4";
-            mDeviceInfoDict["Device Name"] = "E2.E1.E1.E1.C5";
+            mDeviceInfoDict["Firmware Version"] = "010201010101";
+            mDeviceInfoDict["Serial Number"] = "010201010102";
+            mDeviceInfoDict["Boot Version"] = "010201010103";
+            mDeviceInfoDict["Hardware Configuration"] = "010201010104";
+            mDeviceInfoDict["Device Name"] = "010201010105";
             mDeviceInfoDict_Key2["PIN Key"] = "01";
             mDeviceInfoDict_Key2["MSR Key"] = "02";
             mDeviceInfoDict_Key2["Data Key"] = "03";
             mDeviceInfoDict_Key2["MAC Key"] = "04";
-            mDeviceInfoDict_EMV["EMV Kernel Version"] = "E2.E1.E2.E1.C1";
-            mDeviceInfoDict_EMV["EMV Contact L2 Version"] = "E2.E1.E2.E1.C2";
-            mDeviceInfoDict_EMV["EMV Contactless L2 Version"] = "E2.E1.E2.E1.C3";
-            mDeviceInfoDict_EMV["EMV Configuration Version"] = "E2.E1.E2.E1.C4";
+            mDeviceInfoDict_EMV["EMV Kernel Version"] = "010201020101";
+            mDeviceInfoDict_EMV["EMV Contact L2 Version"] = "010201020102";
+            mDeviceInfoDict_EMV["EMV Contactless L2 Version"] = "010201020103";
+            mDeviceInfoDict_EMV["EMV Configuration Version"] = "010201020104";
         }
 
         /// <summary>One setting item per device setting, for the connected device.</summary>

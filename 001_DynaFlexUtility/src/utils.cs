@@ -52,7 +52,7 @@ namespace DynaFlexUtility
         public static string getOIDFormattedString(string oid)
         {
             string s = removeSpaces(oid).ToUpper();
-            if (Regex.IsMatch(s, @"^\d{12}$"))
+            if (Regex.IsMatch(s, @"^[0-9A-Fa-f]{12}$"))
                 return new OID(s).OID_Formated;
             string[] parts = s.Split('.');
             if (parts.All(p => Regex.IsMatch(p, @"^\d{1,2}$")))
