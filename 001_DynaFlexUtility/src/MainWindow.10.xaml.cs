@@ -1068,7 +1068,9 @@ namespace DynaFlexUtility
             txtARPCRetryAttemps = new TextBox();
             txtARPCRetryAttemps.ToolTipOpening += btnHelp_Click;
             btnGet_ARPCRetryAttemps = new Button();
+            btnGet_ARPCRetryAttemps.Click += btnGet_ARPCRetryAttemps_Click;
             btnSet_ARPCRetryAttemps = new Button();
+            btnSet_ARPCRetryAttemps.Click += btnSet_ARPCRetryAttemps_Click;
             cbAAMVAAllowed = new ComboBox();
             cbAAMVAAllowed.ToolTipOpening += btnHelp_Click;
             btnGet_AAMVAAllowed = new Button();

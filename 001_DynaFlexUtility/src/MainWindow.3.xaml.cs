@@ -231,7 +231,7 @@ namespace DynaFlexUtility
 
                 // Apple VAS
                 mTransaction.AppleVASMode = mVASMode;
-                mTransaction.FunctionalButtonRightOption = mCustomizedSettings.PresentCardFunctionalButtonRightOption;
+                if (mCustomizedSettings != null) mTransaction.FunctionalButtonRightOption = mCustomizedSettings.PresentCardFunctionalButtonRightOption;
                 if (Reader_AppleVAS)
                 {
                     mTransaction.AppleVASProtocol = VASProtocol.ProcesseVASOnlyOnTap;
@@ -276,12 +276,6 @@ namespace DynaFlexUtility
                     if (cbManualEntryFormat.SelectedIndex != -1)
                     {
                         mTransaction.ManualEntryFormat = (byte)(cbManualEntryFormat.SelectedIndex);
-                    }
-
-                    mTransaction.ManualEntryFormat = 0x00;
-                    if (cbUISequence.SelectedIndex != -1)
-                    {
-                        mTransaction.ManualEntryFormat = (byte)(cbUISequence.SelectedIndex);
                     }
 
                     mTransaction.ManualEntrySound = 0x01;                           // default: BEEP one time
@@ -893,7 +887,7 @@ namespace DynaFlexUtility
 
                 if (item.Type == "URI")
                 {
-                    utils.launchWebPage(item.Value);
+                    utils.launchWebPage(item.URI());
                 }
                 else
                 {

@@ -192,13 +192,13 @@ namespace DynaFlexUtility
             });
 
             await Task.Delay(1000);
-            isConverted = true;
 
             // convert excel config file.
             try
             {
                 List<object> listConfigData;
                 excel2TLV_API.RunAndGenerateOutput(sFilepath, "CFG000001", "X01", null, out listConfigData);
+                isConverted = true;
                 // PROPERTIES entries are expanded into one item per property, and only properties
                 // with Size > 0 are kept. Any other entry is kept only when hasData is true.
                 foreach (object item in listConfigData)
@@ -225,6 +225,7 @@ namespace DynaFlexUtility
             }
             catch (Exception ex)
             {
+                isConverted = true;
                 logMsg("convertExcelConfigFile Error: " + ex.Message);
             }
 
@@ -512,9 +513,6 @@ namespace DynaFlexUtility
                             if (amadisItem.Size > 0)
                             {
                                 sFileContent = sFileContent + amadisItem.getExport_XML() + "\n";
-                            }else
-                            {
-                                sFileContent = "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<doc>\n";
                             }
                             logMsg(string.Format("Desc: {0}; Size: {1}", amadisItem.Description, amadisItem.Size));                            
 
@@ -1294,7 +1292,7 @@ namespace DynaFlexUtility
                     // transaction already allowed it. mTransaction is changed in place before the
                     // restart.
                     bool isMSR_Contained = mTransaction.PaymentMethods.Contains(PaymentMethod.MAGNETIC_STRIPE_CREDIT);
-                    mTransaction.PaymentMethods = TransactionBuilder.GetPaymentMethods(false, true, isMSR_Contained, false); // exclude contactless from the payment methods
+                    mTransaction.PaymentMethods = TransactionBuilder.GetPaymentMethods(isMSR_Contained, true, false, false); // exclude contactless from the payment methods
                     IDevice device = getDevice();
                     if (device != null)
                     {

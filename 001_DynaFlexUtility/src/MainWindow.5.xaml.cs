@@ -145,9 +145,27 @@ namespace DynaFlexUtility
             }
         }
 
+        /// <summary>
+        /// Shows the device's selection request and sends the choice back; the dialog closes by
+        /// itself after the timeout (seconds), which goes back as timed out, and Cancel as cancelled.
+        /// </summary>
         protected void displayUserSelections(string title, int selectionType, List<string> selectionList, long timeout)
         {
-
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new UISelectionsDisptacher(displayUserSelections), title, selectionType, selectionList, timeout);
+                return;
+            }
+            logMsg("[User Selection] " + title + ": " + string.Join(", ", selectionList));
+            UserSelectionWindow window = new UserSelectionWindow(title, selectionList, timeout) { Owner = this };
+            bool chosen = window.ShowDialog() == true;
+            byte status = chosen ? (byte)0 : window.TimedOut ? (byte)2 : (byte)1;
+            logMsg("[User Selection] " + (chosen ? selectionList[window.SelectedIndex] : window.TimedOut ? "TIMED OUT" : "CANCELLED"));
+            IDevice device = getDevice("");
+            if (device != null)
+            {
+                device.sendSelection(new BaseData(new byte[] { status, (byte)Math.Max(window.SelectedIndex, 0) }));
+            }
         }
 
         protected void processInputRequest(byte[] data)

@@ -625,8 +625,11 @@ namespace DynaFlexUtility
                 if (msgBox("- Please remove card from device.\n- Put it back and press OK to continue.", MSG_BOX_TYPE.OKCANCEL, "DynaFlex Utility") == MessageBoxResult.Cancel)
                 {
                     NFC_Append = false;
-                    // Restore Beep when cancel flag
+                    // Restore Beep when cancel flag, and free the reader for the next read.
                     NFC_BeepEndReading = NFC_BeepEndReading_last;
+                    _NFC_WAIT_USER_SELECTION = false;
+                    chkNFCEventDriven.IsEnabled = true;
+                    EnableReadNFCButton();
                     return;
                 }
 
@@ -880,12 +883,16 @@ namespace DynaFlexUtility
 
             mWaitForNFCReadComplete = new TaskCompletionSource<bool>();
 
-            // On cancel, the write flag and beep setting are restored before returning.
+            // On cancel, the write flag and beep setting are restored and the reader is freed for
+            // the next read before returning.
             if (msgBox("Write NFC Tag will overwrite all records in the card.\nPlease remove card from device.\n-Put it back and press OK to continue.", MSG_BOX_TYPE.OKCANCEL, "DynaFlex Utility") == MessageBoxResult.Cancel)
             {
                 NFC_Write = false;
                 // Restore Beep when reader is idle
                 NFC_BeepEndReading = NFC_BeepEndReading_last;
+                _NFC_WAIT_USER_SELECTION = false;
+                chkNFCEventDriven.IsEnabled = true;
+                EnableReadNFCButton();
                 return;
             }
             

@@ -248,10 +248,62 @@ namespace DynaFlexUtility
 
         private void btnGet_ARPCRecieveTimeout_Click(object sender, RoutedEventArgs e)
         {
+            getARPCSetting(((Button)sender).Uid, txtARPCRecieveTimeout);
         }
 
-        private void btnSet_ARPCRecieveTimeout_Click(object sender, RoutedEventArgs e)
+        private async void btnSet_ARPCRecieveTimeout_Click(object sender, RoutedEventArgs e)
         {
+            await setARPCSetting(((Button)sender).Uid, txtARPCRecieveTimeout);
+        }
+
+        private void btnGet_ARPCRetryAttemps_Click(object sender, RoutedEventArgs e)
+        {
+            getARPCSetting(((Button)sender).Uid, txtARPCRetryAttemps);
+        }
+
+        private async void btnSet_ARPCRetryAttemps_Click(object sender, RoutedEventArgs e)
+        {
+            await setARPCSetting(((Button)sender).Uid, txtARPCRetryAttemps);
+        }
+
+        /// <summary>The setting's first byte, shown in decimal in the text box.</summary>
+        private void getARPCSetting(string sName, TextBox textBox)
+        {
+            try
+            {
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                string sValue = configItem.Get();
+                logMsg("Get [" + sName + "] return value: [" + sValue + "]... " + mOperationStatusValue[mOperationStatus]);
+                if (!string.IsNullOrEmpty(sValue))
+                {
+                    textBox.Text = string.Format("{0}", utils.HexStringToByteArray(sValue)[0]);
+                }
+            }
+            catch (Exception ex)
+            {
+                logMsg("Get [" + sName + "] Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>The text box's value (0-255) written as one byte.</summary>
+        private async Task setARPCSetting(string sName, TextBox textBox)
+        {
+            try
+            {
+                if (!byte.TryParse(textBox.Text, out byte value))
+                {
+                    msgBox("Please enter a value (0-255) for " + sName + ".", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
+                    textBox.Focus();
+                    return;
+                }
+                getConfigItem(sName).Set(String.Format("{0:X2}", value));
+                await Task.Delay(300);
+                logMsg("Set [" + sName + "] value: [" + value + "]... " + mOperationStatusValue[mOperationStatus]);
+            }
+            catch (Exception ex)
+            {
+                logMsg("Set [" + sName + "] value: [" + textBox.Text + "]... FAILED\nError: [" + ex.Message + "]");
+            }
         }
         #endregion
 
@@ -319,6 +371,7 @@ namespace DynaFlexUtility
                     msgBox($"Please enter Client Password for Client Certificate.", MSG_BOX_TYPE.ERROR);
                     return;
                 }
+                iResult = certMgr.ImportClientCertificate(CertFilepath, CertPassword_Client, out sResultDesc);
                 logMsg($"ImportClientCertificate:\n" +
                        $"file: [{CertFilepath}]\n" +
                        $"returncode: [{iResult}]; status: [{sResultDesc}]"
@@ -656,8 +709,9 @@ namespace DynaFlexUtility
             CN = escapeCmdValue(CN);
             Org = escapeCmdValue(Org);
             State = escapeCmdValue(State);
-            string text = "set ROOTCA_SUBJ=/C=US/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
-            text += "set SUBCA_SUBJ=/C=US/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
+            Country = escapeCmdValue(Country);
+            string text = "set ROOTCA_SUBJ=/C=" + Country + "/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
+            text += "set SUBCA_SUBJ=/C=" + Country + "/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
             // The trust subject has only O and CN, with no C or ST part.
             text += "set TRUST_SUBJ=/O=" + Org + "/CN=" + CN;
             string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

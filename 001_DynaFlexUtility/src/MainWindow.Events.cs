@@ -62,6 +62,8 @@ namespace DynaFlexUtility
                         break;
                     case EventType.EMV_REQUEST:
                         processInputRequest(data.ByteArray);
+                        displayUserSelections(SelectionRequestBuilder.GetTitle(data.ByteArray), SelectionRequestBuilder.GetSelectionType(data.ByteArray),
+                            SelectionRequestBuilder.GetSelectionList(data.ByteArray), SelectionRequestBuilder.GetTimeout(data.ByteArray));
                         break;
                     case EventType.USER_EVENT:
                         onUserEvent(UserEventBuilder.GetValue(data.StringValue));
@@ -136,6 +138,7 @@ namespace DynaFlexUtility
         {
             logMsg("[Transaction Status] " + status);
             logEMVMsg(status.ToString());
+            mTransactionRunning = status != TransactionStatus.Ended;
             mFallbackManager?.processTransactionStatus(status);
             if (status == TransactionStatus.Ended)
             {
@@ -247,11 +250,19 @@ namespace DynaFlexUtility
                 logMsg("[NFC Tag " + userEvent + "] Read Command=" + command);
                 sendToNFCStatus("Reading tag...");
             }
+            else if (mTransactionRunning && EventDrivenTransaction)
+            {
+                // The card of the running transaction: it starts no second one.
+                logMsg("[USER EVENT / " + userEvent + "]");
+            }
             else
             {
                 processUserEvent(userEvent);
             }
         }
+
+        /// <summary>Between a transaction's start and its end.</summary>
+        private bool mTransactionRunning;
 
         /// <summary>Hands the reply on, then shows what a finished read or write gives.</summary>
         private void onNFCData(IData data)

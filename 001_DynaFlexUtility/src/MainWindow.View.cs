@@ -411,6 +411,7 @@ namespace DynaFlexUtility
             bind(cbPANNumLeadingChars, ComboBox.TextProperty, nameof(mPANNumLeadingChars));
             bind(cbPANNumTrailingChars, ComboBox.TextProperty, nameof(mPANNumTrailingChars));
             bind(txtCertIssuer_State, TextBox.TextProperty, nameof(mIssuerInfo_State));
+            bind(txtEMVTerminalId, TextBox.TextProperty, nameof(mTerminalId));
             bind(cbCertIssuer_C, ComboBox.SelectedItemProperty, nameof(mIssuerInfo_Country));
         }
 

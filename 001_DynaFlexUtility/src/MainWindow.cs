@@ -255,11 +255,11 @@ namespace DynaFlexUtility
                         setItemStatus(chkHw_BarCode, (hwConfig.BarCode == (int)(BarCode.BarCode_ENABLED)), "");
 
                         sItem = "";
-                        if (hwConfig.ExtEEPROM == (int)(Contactless.CONTACTLESS_PCD_PN5180))
+                        if (hwConfig.Contactless == (int)(Contactless.CONTACTLESS_PCD_PN5180))
                         {
                             sItem = "Contactess PCD-PN5180";
                         }
-                        else if (hwConfig.ExtEEPROM == (int)(Contactless.CONTACTLESS_PCD_PN5190))
+                        else if (hwConfig.Contactless == (int)(Contactless.CONTACTLESS_PCD_PN5190))
                         {
                             sItem = "Contactess PCD-PN5190";
                         }

@@ -641,7 +641,7 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                // The value comes from mTerminalId, not directly from the text box. It must be
+                // The value comes from mTerminalId, which is bound to txtEMVTerminalId. It must be
                 // exactly 8 characters, which are sent as 16 hex digits, for example "12345678"
                 // becomes "3132333435363738".
                 if (string.IsNullOrEmpty(mTerminalId) || mTerminalId.Length != 8)

@@ -2,6 +2,7 @@
 // the simulated device sends.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace MTUSDKNET
@@ -159,6 +160,31 @@ namespace MTUSDKNET
         public static string GetOperationDetail(string value) => Field(value, 1);
         public static string GetStatusDetail(string value) => Field(value, 2);
         public static string GetDeviceDetail(string value) => Field(value, 3);
+    }
+
+    /// <summary>
+    /// A selection request (EMV_REQUEST): selection type, timeout in seconds, then the title and
+    /// the choices as ASCII, each ended by 00. The answer (sendSelection) is status (00 chosen,
+    /// 01 cancelled, 02 timed out) and the chosen index.
+    /// </summary>
+    public static class SelectionRequestBuilder
+    {
+        private static string[] texts(byte[] data) => Encoding.ASCII.GetString(data, 2, data.Length - 2).Split('\0', StringSplitOptions.RemoveEmptyEntries);
+
+        public static int GetSelectionType(byte[] data) => data[0];
+        public static long GetTimeout(byte[] data) => data[1];
+        public static string GetTitle(byte[] data) => texts(data)[0];
+        public static List<string> GetSelectionList(byte[] data) => new List<string>(texts(data)[1..]);
+
+        internal static byte[] GetBytes(byte selectionType, byte timeout, string title, params string[] choices)
+        {
+            byte[] text = Encoding.ASCII.GetBytes(string.Concat(new[] { title }.Concat(choices).Select(t => t + "\0")));
+            byte[] data = new byte[text.Length + 2];
+            data[0] = selectionType;
+            data[1] = timeout;
+            text.CopyTo(data, 2);
+            return data;
+        }
     }
 
     /// <summary>Event text: the status name.</summary>

@@ -39,6 +39,7 @@ namespace MTUSDKNET
         bool startTransaction(ITransaction transaction);
         bool cancelTransaction();
         bool sendAuthorization(IData data);
+        bool sendSelection(IData data);
         bool requestPIN(PINRequest pinRequest);
         bool requestPAN(PANRequest panRequest, PINRequest pinRequest);
         bool requestSignature(byte timeout);

@@ -15,6 +15,16 @@ namespace MTUSDKNET
         private readonly Dictionary<string, byte[]> mTags = new Dictionary<string, byte[]>();
         private string mTag;
 
+        /// <summary>
+        /// Once connected, the reader reports what is held to it: the tag in DEVICE_SIM_NFC_TAG,
+        /// else the card in DEVICE_SIM_CARD.
+        /// </summary>
+        private void presentIdle()
+        {
+            if (!presentTag() && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(CARD_SETTING)))
+                userEvent(UserEvent.eInsertionSeated);
+        }
+
         /// <summary>Presents the tag named in the setting; false when none is set.</summary>
         private bool presentTag()
         {

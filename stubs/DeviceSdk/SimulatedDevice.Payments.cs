@@ -20,6 +20,7 @@ namespace MTUSDKNET
         private readonly Dictionary<byte, byte[]> mImages = new Dictionary<byte, byte[]>();
         private CancellationTokenSource mTransactionCancel;
         private TaskCompletionSource<byte[]> mAuthorization;
+        private TaskCompletionSource<byte[]> mSelection;
 
         private bool connected => mState == ConnectionState.CONNECTED;
 
@@ -91,13 +92,29 @@ namespace MTUSDKNET
                 }
                 userEvent(methods.Contains(PaymentMethod.EMV_CONTACT) ? UserEvent.eInsertionSeated : UserEvent.eContactlessPresented);
                 status(TransactionStatus.CardPresented);
+                string aid = "A0000000031010";
+                if (methods.Contains(PaymentMethod.EMV_CONTACT))
+                {
+                    // The inserted card has two applications; the holder picks one.
+                    mSelection = new TaskCompletionSource<byte[]>();
+                    raise(EventType.EMV_REQUEST, new BaseData(SelectionRequestBuilder.GetBytes(0, 30, "Select Application", "Credit", "Debit")));
+                    Task<byte[]> choice = mSelection.Task;
+                    bool answered = await Task.WhenAny(choice, Task.Delay(TimeSpan.FromSeconds(30), cancel)) == choice;
+                    if (!answered || choice.Result.Length < 2 || choice.Result[0] != 0)
+                    {
+                        status(answered && choice.Result.Length > 0 && choice.Result[0] == 1 ? TransactionStatus.Cancelled : TransactionStatus.TimedOut);
+                        status(TransactionStatus.Ended);
+                        return;
+                    }
+                    aid = choice.Result[1] == 1 ? "A0000000032010" : "A0000000031010";
+                }
                 display("PROCESSING");
                 byte[] arc = { 0x30, 0x30 };
                 if (!t.QuickChip)
                 {
                     mAuthorization = new TaskCompletionSource<byte[]>();
                     status(TransactionStatus.AuthorizationRequested);
-                    raise(EventType.AUTHORIZATION_REQUEST, new BaseData(withLength(new TLVObject("FC", MTParser.getHexString(emvTags(t, card, null))).getTLVByteArray())));
+                    raise(EventType.AUTHORIZATION_REQUEST, new BaseData(withLength(new TLVObject("FC", MTParser.getHexString(emvTags(t, card, aid, null))).getTLVByteArray())));
                     Task<byte[]> answer = mAuthorization.Task;
                     if (await Task.WhenAny(answer, Task.Delay(timeout, cancel)) != answer)
                     {
@@ -108,7 +125,7 @@ namespace MTUSDKNET
                     arc = authorizationResponseCode(answer.Result) ?? new byte[] { 0x5A, 0x33 };
                 }
                 bool approved = arc.SequenceEqual(new byte[] { 0x30, 0x30 });
-                raise(EventType.TRANSACTION_RESULT, new BaseData(withLength(new TLVObject("F9", MTParser.getHexString(emvTags(t, card, arc))).getTLVByteArray())));
+                raise(EventType.TRANSACTION_RESULT, new BaseData(withLength(new TLVObject("F9", MTParser.getHexString(emvTags(t, card, aid, arc))).getTLVByteArray())));
                 status(approved ? TransactionStatus.Approved : TransactionStatus.Declined);
                 display(approved ? "APPROVED" : "DECLINED");
                 userEvent(methods.Contains(PaymentMethod.EMV_CONTACT) ? UserEvent.eInsertionUnseated : UserEvent.eContactlessRemoved);
@@ -156,10 +173,11 @@ namespace MTUSDKNET
         }
 
         /// <summary>The EMV data of the transaction; the cryptogram is a MAC over it.</summary>
-        private byte[] emvTags(ITransaction t, string card, byte[] arc)
+        private byte[] emvTags(ITransaction t, string card, string aid, byte[] arc)
         {
             var items = new List<TLVObject>
             {
+                new TLVObject("4F", aid),
                 new TLVObject("DFDF25", MTParser.getHexString(Encoding.ASCII.GetBytes(mDeviceInfo.getSerial()))),
                 new TLVObject("9F02", bcd(t.Amount, 12)),
                 new TLVObject("9F03", bcd(t.CashBack, 12)),
@@ -202,6 +220,11 @@ namespace MTUSDKNET
             status(TransactionStatus.Cancelled);
             status(TransactionStatus.Ended);
             return true;
+        }
+
+        public bool sendSelection(IData data)
+        {
+            return connected && (mSelection?.TrySetResult(data?.ByteArray ?? new byte[0]) ?? false);
         }
 
         public bool sendAuthorization(IData data)

@@ -130,6 +130,7 @@ namespace MTUSDKNET
             mState = ConnectionState.CONNECTING;
             raise(EventType.DEVICE_REPORT, Text(ConnectionState.CONNECTING.ToString()));
             setStateWhenDelivered(ConnectionState.CONNECTED);
+            presentIdle();
             return true;
         }
 
