@@ -156,7 +156,7 @@ namespace DynaFlexUtility
         /// </summary>
         private void nameAndCaptionControls()
         {
-            foreach (FieldInfo f in GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+            foreach (FieldInfo f in GetType().GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
             {
                 if (!(f.GetValue(this) is FrameworkElement element) || ReferenceEquals(element, this))
                     continue;
@@ -169,16 +169,16 @@ namespace DynaFlexUtility
                 if (Global.HelpInfo.TryGetValue(f.Name, out string help))
                     element.ToolTip = help;
             }
-            foreach (FieldInfo f in GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(TextBox) || f.FieldType == typeof(PasswordBox)))
+            foreach (FieldInfo f in GetType().GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(TextBox) || f.FieldType == typeof(PasswordBox)))
                 ((Control)f.GetValue(this)).MinWidth = 80;
             StatusRectangle.Width = StatusRectangle.Height = 16;
             StatusRectangle.Fill = Brushes.LimeGreen;
             StatusRectangle.Opacity = 0.3;
-            foreach (FieldInfo f in GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("btnGet") || f.Name.StartsWith("btnSet")))
+            foreach (FieldInfo f in GetType().GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("btnGet") || f.Name.StartsWith("btnSet")))
             {
                 string suffix = Regex.Replace(f.Name, "^btn(Get|Set)_?", "");
-                if (mSettingNames.TryGetValue(suffix, out string setting))
-                    ((Button)f.GetValue(this)).Uid = setting;
+                if (mSettingNames.TryGetValue(suffix, out string setting) && f.GetValue(this) is Button button)
+                    button.Uid = setting;
             }
         }
 

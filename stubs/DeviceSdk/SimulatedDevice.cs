@@ -242,15 +242,8 @@ namespace MTUSDKNET
         {
             if (encryptionMode == 0)
                 return BarCodeDataBuilder.GetBytes(data);
-            byte[] ksn = new byte[10];
-            Encoding.ASCII.GetBytes(mDeviceInfo.getSerial().PadLeft(7, '0').Substring(0, 7)).CopyTo(ksn, 0);
-            int counter = Interlocked.Increment(ref mKsnCounter);
-            ksn[7] = (byte)(counter >> 16);
-            ksn[8] = (byte)(counter >> 8);
-            ksn[9] = (byte)counter;
-            using Aes aes = Aes.Create();
-            aes.Key = SHA256.HashData(ksn)[..16];
-            return BarCodeDataBuilder.GetBytes(encryptionMode, ksn, aes.EncryptCbc(data, new byte[16]));
+            byte[] ksn = nextKSN();
+            return BarCodeDataBuilder.GetBytes(encryptionMode, ksn, encrypt(ksn, data));
         }
     }
 }
