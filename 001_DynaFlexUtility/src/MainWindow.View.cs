@@ -145,7 +145,7 @@ namespace DynaFlexUtility
         /// <summary>"btnGet_ResetOccurredControl" gives "Get Reset Occurred Control".</summary>
         private static string caption(string name)
         {
-            string s = Regex.Replace(name, "^(btn|chk|lbl|label_|radio|tabItem_|tabitem|tab|txtblk|txt|cbo|cb|img|textbox)(?=[A-Z0-9_])", "");
+            string s = Regex.Replace(name, "^(btn|chk|lbl|label_|radio|tabItem_|tabItem|tabitem|tab|txtblk|txt|cbo|cb|img|textbox)(?=[A-Z0-9_])", "");
             s = Regex.Replace(s.Replace("_", " "), "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
             return Regex.Replace(s, " +", " ").Trim();
         }
