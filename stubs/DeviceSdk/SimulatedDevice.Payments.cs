@@ -74,6 +74,7 @@ namespace MTUSDKNET
             TimeSpan timeout = TimeSpan.FromSeconds(t.Timeout == 0 ? 60 : t.Timeout);
             try
             {
+                await Task.Delay(500, cancel);
                 if (methods.Contains(PaymentMethod.Nfc) && presentTag())
                     return;
                 bool chip = methods.Contains(PaymentMethod.EMV_CONTACT) || methods.Contains(PaymentMethod.EMV_CONTACTLESS);
@@ -84,7 +85,6 @@ namespace MTUSDKNET
                     status(TransactionStatus.Ended);
                     return;
                 }
-                await Task.Delay(500, cancel);
                 if (!chip)
                 {
                     await swipe(t, card, cancel);
