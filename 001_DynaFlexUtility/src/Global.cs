@@ -83,7 +83,7 @@ public static class Global
         { "btnHelp_SignatureCaptureControl", "When the device captures a signature." },
         { "btnHelp_SigInBatch", "Whether the signature goes into the batch data." },
         { "btnHelp_SigTimingWindow", "When in the transaction the signature is asked for." },
-        { "btnGenerateEMVConfigFromExcel", "Export the selected configuration items as binary, XML or JSON files." }
+        { "btnGenerateEMVConfigFromExcel", "Convert a configuration workbook into the list of device files and properties." }
     };
 
     /// <summary>
