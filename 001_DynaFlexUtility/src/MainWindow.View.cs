@@ -283,7 +283,7 @@ namespace DynaFlexUtility
             cbBLE_ConnInterval.Items.Add(uidItem("Maximum", "BLE Connection Interval Max"));
             cbBLE_AdvertisingInterval.Items.Add(uidItem("Minimum", "BLE Advertising Interval Min"));
             cbBLE_AdvertisingInterval.Items.Add(uidItem("Maximum", "BLE Advertising Interval Max"));
-            fill(cboTransactionType, new Dictionary<string, string> { { "Purchase", "00" }, { "Cash", "01" }, { "Purchase with Cashback", "09" }, { "Refund", "20" } }, null);
+            fill(cboTransactionType, new Dictionary<string, string> { { "Purchase", "00" }, { "Cash", "01" }, { "Purchase with Cashback", "09" }, { "Refund", "20" } }, "");
             foreach (string currency in Global.CurrencyCode.Keys)
                 cboCurrency.Items.Add(currency);
             cboCurrency.SelectedIndex = 0;
@@ -315,7 +315,7 @@ namespace DynaFlexUtility
             files["XML"] = "XML";
             files["JSON"] = "JSON";
             fill(cbGetFileId, files);
-            fill(cboVASMode, Enum.GetValues<VASMode>().Select(m => new KeyValuePair<string, VASMode>(m.ToString(), m)), null);
+            fill(cboVASMode, Enum.GetValues<VASMode>().Select(m => new KeyValuePair<string, VASMode>(m.ToString(), m)), "");
             fill(cbPropType, new Dictionary<string, Dictionary<string, string>>
             {
                 { "Device Settings", Global.OID_DeviceSettings }, { "Device Info", mDeviceInfoDict }, { "EMV Info", mDeviceInfoDict_EMV }
@@ -324,7 +324,7 @@ namespace DynaFlexUtility
             {
                 { "United States", "US" }, { "Canada", "CA" }, { "Mexico", "MX" }, { "United Kingdom", "GB" }, { "Germany", "DE" }, { "France", "FR" },
                 { "Japan", "JP" }, { "Australia", "AU" }
-            }, null);
+            }, "");
             fill(cbShowQRCode_ErrorCorrection, new Dictionary<string, int> { { "L (7%)", 0 }, { "M (15%)", 1 }, { "Q (25%)", 2 }, { "H (30%)", 3 } });
             fill(cbShowBarCode_MaskPattern, new[] { new KeyValuePair<string, int>("Auto", 0xFF) }
                 .Concat(Enumerable.Range(0, 8).Select(i => new KeyValuePair<string, int>(i.ToString(), i))));
