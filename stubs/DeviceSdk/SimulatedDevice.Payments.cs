@@ -534,7 +534,7 @@ namespace MTUSDKNET
         {
             Task.Run(async () =>
             {
-                if (!connected || data == null || data.Length == 0)
+                if (!connected || data == null)
                 {
                     callback?.OnResult(StatusCode.FAILURE, null);
                     return;
