@@ -149,8 +149,9 @@ namespace DynaFlexUtility
         }
 
         /// <summary>
-        /// Lists the devices the SDK finds, and a WebSocket entry whose address is typed in.
-        /// Runs on a worker thread; the list is shown on the UI thread.
+        /// Lists the devices the SDK finds, and a WebSocket entry whose address is typed in; the
+        /// device controls wait, disabled, for a connection. Runs on a worker thread; the list is
+        /// shown on the UI thread.
         /// </summary>
         private void scanDevices()
         {
@@ -167,6 +168,7 @@ namespace DynaFlexUtility
                     foreach (IDevice device in devices)
                         DeviceAddressCB.Items.Add(device.Name);
                     DeviceAddressCB.SelectedIndex = 0;
+                    changeItems(false);
                 });
             });
         }
