@@ -152,7 +152,8 @@ namespace DynaFlexUtility
 
         /// <summary>
         /// Each control field gets its name (registered, so FindName finds it) and, when it has
-        /// none, a caption; help elements get their help as tooltip, so ToolTipOpening fires.
+        /// none, a caption; help elements get their help as tooltip, so ToolTipOpening fires; a
+        /// setting's Get/Set buttons get the setting's name as Uid.
         /// </summary>
         private void nameAndCaptionControls()
         {
@@ -168,18 +169,15 @@ namespace DynaFlexUtility
                     ((ContentControl)element).Content = caption(f.Name);
                 if (Global.HelpInfo.TryGetValue(f.Name, out string help))
                     element.ToolTip = help;
+                if (element is TextBox || element is PasswordBox)
+                    ((Control)element).MinWidth = 80;
+                Match getSet = Regex.Match(f.Name, "^btn(Get|Set)_?(.+)$");
+                if (element is Button button && getSet.Success && mSettingNames.TryGetValue(getSet.Groups[2].Value, out string setting))
+                    button.Uid = setting;
             }
-            foreach (FieldInfo f in GetType().GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(TextBox) || f.FieldType == typeof(PasswordBox)))
-                ((Control)f.GetValue(this)).MinWidth = 80;
             StatusRectangle.Width = StatusRectangle.Height = 16;
             StatusRectangle.Fill = Brushes.LimeGreen;
             StatusRectangle.Opacity = 0.3;
-            foreach (FieldInfo f in GetType().GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.Name.StartsWith("btnGet") || f.Name.StartsWith("btnSet")))
-            {
-                string suffix = Regex.Replace(f.Name, "^btn(Get|Set)_?", "");
-                if (mSettingNames.TryGetValue(suffix, out string setting) && f.GetValue(this) is Button button)
-                    button.Uid = setting;
-            }
         }
 
         /// <summary>Get/Set button suffix to the name of the device setting it reads or writes.</summary>

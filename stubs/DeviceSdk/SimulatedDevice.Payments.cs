@@ -36,6 +36,7 @@ namespace MTUSDKNET
         private void status(TransactionStatus s) => raise(EventType.TRANSACTION_STATUS, Text(s.ToString()));
         private void display(string message) => raise(EventType.DISPLAY_MESSAGE, Text(message));
         private void userEvent(UserEvent e) => raise(EventType.USER_EVENT, Text(e.ToString()));
+        private void feature(DeviceFeature f, FeatureStatus s, int delayMs = 0) => raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(f, s)), delayMs);
 
         private void operation(OperationStatus s, string operation, string detail = "") =>
             raise(EventType.OPERATION_STATUS, Text(OperationStatusBuilder.GetString(s, operation, detail, Name)));
@@ -240,12 +241,12 @@ namespace MTUSDKNET
         {
             if (!connected || pinRequest == null)
                 return false;
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.ePINEntry, FeatureStatus.Active)));
+            feature(DeviceFeature.ePINEntry, FeatureStatus.Active);
             Task.Run(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min((int)pinRequest.Timeout, 5)));
                 operation(OperationStatus.WARNING, "PIN Entry", "Timed out");
-                raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.ePINEntry, FeatureStatus.Idle)));
+                feature(DeviceFeature.ePINEntry, FeatureStatus.Idle);
             });
             return true;
         }
@@ -259,7 +260,7 @@ namespace MTUSDKNET
             if (!connected || panRequest == null)
                 return false;
             string card = Environment.GetEnvironmentVariable(CARD_SETTING);
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.ePANEntry, FeatureStatus.Active)));
+            feature(DeviceFeature.ePANEntry, FeatureStatus.Active);
             Task.Run(async () =>
             {
                 if (string.IsNullOrEmpty(card))
@@ -275,7 +276,7 @@ namespace MTUSDKNET
                     if (pinRequest != null)
                         requestPIN(pinRequest);
                 }
-                raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.ePANEntry, FeatureStatus.Idle)));
+                feature(DeviceFeature.ePANEntry, FeatureStatus.Idle);
             });
             return true;
         }
@@ -285,12 +286,12 @@ namespace MTUSDKNET
         {
             if (!connected)
                 return false;
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eSignatureCapture, FeatureStatus.Active)));
+            feature(DeviceFeature.eSignatureCapture, FeatureStatus.Active);
             Task.Run(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(Math.Min((int)timeout, 5)));
                 operation(OperationStatus.WARNING, "Signature Capture", "Timed out");
-                raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eSignatureCapture, FeatureStatus.Idle)));
+                feature(DeviceFeature.eSignatureCapture, FeatureStatus.Idle);
             });
             return true;
         }
@@ -358,9 +359,9 @@ namespace MTUSDKNET
         {
             if (request?.Data == null || request.Data.Length == 0)
                 return false;
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eShowBarCode, FeatureStatus.Active)));
+            feature(DeviceFeature.eShowBarCode, FeatureStatus.Active);
             bool shown = done("Show Bar Code");
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eShowBarCode, FeatureStatus.Idle)), 1000 * Math.Min((int)timeout, 5));
+            feature(DeviceFeature.eShowBarCode, FeatureStatus.Idle, 1000 * Math.Min((int)timeout, 5));
             return shown;
         }
 

@@ -128,7 +128,7 @@ namespace MTUSDKNET
             if (mState == ConnectionState.CONNECTED)
                 return true;
             mState = ConnectionState.CONNECTING;
-            raise(EventType.DEVICE_REPORT, Text(ConnectionState.CONNECTING.ToString()));
+            raise(EventType.DEVICE_REPORT, Text(ConnectionStateBuilder.GetString(ConnectionState.CONNECTING)));
             setStateWhenDelivered(ConnectionState.CONNECTED);
             presentIdle();
             return true;
@@ -140,7 +140,7 @@ namespace MTUSDKNET
                 return true;
             stopBarCodeReader();
             mState = ConnectionState.DISCONNECTING;
-            raise(EventType.DEVICE_REPORT, Text(ConnectionState.DISCONNECTING.ToString()));
+            raise(EventType.DEVICE_REPORT, Text(ConnectionStateBuilder.GetString(ConnectionState.DISCONNECTING)));
             setStateWhenDelivered(ConnectionState.DISCONNECTED);
             return true;
         }
@@ -150,7 +150,7 @@ namespace MTUSDKNET
         {
             lock (mLock)
                 mEvents = mEvents.ContinueWith(async _ => { await Task.Delay(50); mState = state; }).Unwrap();
-            raise(EventType.DEVICE_REPORT, Text(state.ToString()));
+            raise(EventType.DEVICE_REPORT, Text(ConnectionStateBuilder.GetString(state)));
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace MTUSDKNET
                 return false;
             var scan = new CancellationTokenSource();
             Interlocked.Exchange(ref mScan, scan)?.Cancel();
-            raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eScanBarCode, FeatureStatus.Active)));
+            feature(DeviceFeature.eScanBarCode, FeatureStatus.Active);
             string seen = Environment.GetEnvironmentVariable(BARCODE_SETTING);
             Task.Run(async () =>
             {
@@ -223,7 +223,7 @@ namespace MTUSDKNET
                 catch (TaskCanceledException)
                 {
                 }
-                raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(DeviceFeature.eScanBarCode, FeatureStatus.Idle)));
+                feature(DeviceFeature.eScanBarCode, FeatureStatus.Idle);
             });
             return true;
         }
