@@ -14,6 +14,8 @@ namespace MTUSDKNET
     internal partial class SimulatedDevice
     {
         internal const string CARD_SETTING = "DEVICE_SIM_CARD";
+        /// <summary>Set, the holder swipes the card in DEVICE_SIM_CARD whenever the stripe is offered.</summary>
+        internal const string SWIPE_SETTING = "DEVICE_SIM_SWIPE";
 
         private readonly Dictionary<string, byte[]> mConfig = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, byte[]> mFiles = new Dictionary<string, byte[]>();
@@ -21,6 +23,8 @@ namespace MTUSDKNET
         private CancellationTokenSource mTransactionCancel;
         private TaskCompletionSource<byte[]> mAuthorization;
         private TaskCompletionSource<byte[]> mSelection;
+        /// <summary>The holder was told to use the chip reader and inserts the card next.</summary>
+        private bool mUseChipReader;
 
         private bool connected => mState == ConnectionState.CONNECTED;
 
@@ -38,23 +42,25 @@ namespace MTUSDKNET
         private void userEvent(UserEvent e) => raise(EventType.USER_EVENT, Text(e.ToString()));
         private void feature(DeviceFeature f, FeatureStatus s, int delayMs = 0) => raise(EventType.FEATURE_STATUS, Text(FeatureStatusBuilder.GetString(f, s)), delayMs);
 
+        /// <summary>The operation status reaches the subscribers before the call returns, as its callers read it on return.</summary>
         private void operation(OperationStatus s, string operation, string detail = "") =>
-            raise(EventType.OPERATION_STATUS, Text(OperationStatusBuilder.GetString(s, operation, detail, Name)));
+            deliver(EventType.OPERATION_STATUS, Text(OperationStatusBuilder.GetString(s, operation, detail, Name)));
 
-        /// <summary>An operation the device carries out at once: started, then done.</summary>
-        private bool done(string operationName)
+        /// <summary>An operation the device carries out at once: started, then done, or an error when it cannot.</summary>
+        private bool done(string operationName, bool possible = true)
         {
             if (!connected)
                 return false;
             operation(OperationStatus.STARTED, operationName);
-            operation(OperationStatus.END, operationName);
-            return true;
+            operation(possible ? OperationStatus.END : OperationStatus.ERROR, operationName, possible ? "" : "Not found");
+            return possible;
         }
 
         /// <summary>
         /// Runs a transaction: a chip or contactless read goes to an authorization request built
         /// from the transaction, then to the batch data; a swipe or keyed entry reads the card in
-        /// DEVICE_SIM_CARD. A tag-reading transaction waits for the NFC commands.
+        /// DEVICE_SIM_CARD, and a bar-code payment the bar code in DEVICE_SIM_BARCODE. A
+        /// tag-reading transaction waits for the NFC commands.
         /// </summary>
         public bool startTransaction(ITransaction transaction)
         {
@@ -72,6 +78,9 @@ namespace MTUSDKNET
         {
             List<PaymentMethod> methods = t.PaymentMethods;
             string card = Environment.GetEnvironmentVariable(CARD_SETTING);
+            string barcode = Environment.GetEnvironmentVariable(BARCODE_SETTING);
+            bool inserts = mUseChipReader;
+            mUseChipReader = false;
             TimeSpan timeout = TimeSpan.FromSeconds(t.Timeout == 0 ? 60 : t.Timeout);
             try
             {
@@ -79,6 +88,15 @@ namespace MTUSDKNET
                 if (methods.Contains(PaymentMethod.Nfc) && presentTag())
                     return;
                 bool chip = methods.Contains(PaymentMethod.EMV_CONTACT) || methods.Contains(PaymentMethod.EMV_CONTACTLESS);
+                bool swiped = !string.IsNullOrEmpty(card) && methods.Contains(PaymentMethod.MSR) && !inserts
+                    && !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(SWIPE_SETTING));
+                if (!chip && methods.Contains(PaymentMethod.EmvBCR) && !string.IsNullOrEmpty(barcode))
+                {
+                    userEvent(UserEvent.eBarCodeRead);
+                    raise(EventType.BAR_CODE_DATA, new BaseData(BarCodeDataBuilder.GetBytes(Encoding.UTF8.GetBytes(barcode))));
+                    status(TransactionStatus.Ended);
+                    return;
+                }
                 if (!chip && (string.IsNullOrEmpty(card) || !(methods.Contains(PaymentMethod.MSR) || methods.Contains(PaymentMethod.ManualEntry))))
                 {
                     await Task.Delay(timeout, cancel);
@@ -86,7 +104,7 @@ namespace MTUSDKNET
                     status(TransactionStatus.Ended);
                     return;
                 }
-                if (!chip)
+                if (!chip || swiped)
                 {
                     await swipe(t, card, cancel);
                     return;
@@ -148,6 +166,7 @@ namespace MTUSDKNET
             string serviceCode = parts.Length > 1 && parts[1].Length >= 7 ? parts[1].Substring(4, 3) : "";
             if ((serviceCode.StartsWith("2") || serviceCode.StartsWith("6")) && t.PaymentMethods.Contains(PaymentMethod.MSR) && !t.EMVOnly)
             {
+                mUseChipReader = true;
                 status(TransactionStatus.UseChipReader);
                 status(TransactionStatus.Ended);
                 return;
@@ -347,10 +366,10 @@ namespace MTUSDKNET
 
         public bool showImage(byte imageID)
         {
+            bool known;
             lock (mLock)
-                if (!mImages.ContainsKey(imageID))
-                    return false;
-            return done("Show Image " + imageID);
+                known = mImages.ContainsKey(imageID);
+            return done("Show Image " + imageID, known);
         }
 
         public bool showImage(ImageData imageData, byte timeout) => imageData?.Data?.Length > 0 && done("Show Image");
@@ -400,8 +419,12 @@ namespace MTUSDKNET
         {
             if (!connected)
                 return null;
+            byte[] reply;
             lock (mLock)
-                return TLVObject.parse(data).SelectMany(i => answer(i, "").getTLVByteArray()).ToArray();
+                reply = TLVObject.parse(data).SelectMany(i => answer(i, "").getTLVByteArray()).ToArray();
+            log("Get Configuration " + MTParser.getHexString(data));
+            done("Get Configuration");
+            return reply;
         }
 
         private TLVObject answer(TLVObject item, string parent)
@@ -440,6 +463,7 @@ namespace MTUSDKNET
             }
             catch (FormatException)
             {
+                log("Set Configuration refused: invalid data " + MTParser.getHexString(data), MagTek.LoggerFlags.Error);
                 operation(OperationStatus.ERROR, "Set Configuration", "Invalid data");
                 Task.Run(() => callback?.OnResult(StatusCode.FAILURE, null));
                 return 2;
@@ -447,6 +471,7 @@ namespace MTUSDKNET
             lock (mLock)
                 foreach (TLVObject item in items)
                     keep(item, "");
+            log("Set Configuration " + MTParser.getHexString(data));
             operation(OperationStatus.STARTED, "Set Configuration");
             operation(OperationStatus.END, "Set Configuration");
             Task.Run(() => callback?.OnResult(StatusCode.SUCCESS, data));
@@ -472,10 +497,12 @@ namespace MTUSDKNET
                     mFiles.TryGetValue(id, out file);
                 if (!connected || file == null)
                 {
+                    log("Get File " + id + ": no such file", MagTek.LoggerFlags.Error);
                     callback?.OnResult(StatusCode.FAILURE, null);
                     return;
                 }
                 await progress(callback);
+                log("Get File " + id + ": " + file.Length + " bytes");
                 callback?.OnResult(StatusCode.SUCCESS, file);
             });
             return 0;
@@ -490,8 +517,8 @@ namespace MTUSDKNET
         {
             string id = MTParser.getHexString(fileID);
             if (id == CSR_FILE)
-                return store(() => mFiles[id] = certificateRequest(data), data, callback);
-            return store(() => mFiles[id] = data, data, callback);
+                return store("Generate CSR " + id, () => mFiles[id] = certificateRequest(data), data, callback);
+            return store("Send File " + id, () => mFiles[id] = data, data, callback);
         }
 
         private const string CSR_FILE = "04000000";
@@ -516,27 +543,30 @@ namespace MTUSDKNET
             return Encoding.ASCII.GetBytes(csr.CreateSigningRequestPem());
         }
 
-        public int sendSecureFile(byte[] fileID, byte[] data, IConfigurationCallback callback) => store(() => mFiles[MTParser.getHexString(fileID)] = data, data, callback);
+        public int sendSecureFile(byte[] fileID, byte[] data, IConfigurationCallback callback) =>
+            store("Send Secure File " + MTParser.getHexString(fileID), () => mFiles[MTParser.getHexString(fileID)] = data, data, callback);
 
-        public int sendImage(byte imageID, byte[] data, IConfigurationCallback callback) => store(() => mImages[imageID] = data, data, callback);
+        public int sendImage(byte imageID, byte[] data, IConfigurationCallback callback) => store("Send Image " + imageID, () => mImages[imageID] = data, data, callback);
 
         public int setDisplayImage(byte imageID)
         {
+            bool known;
             lock (mLock)
-                if (!connected || !mImages.ContainsKey(imageID))
-                    return 1;
-            lock (mLock)
-                mConfig["IDLE_IMAGE"] = new[] { imageID };
-            done("Set Display Image " + imageID);
-            return 0;
+            {
+                known = connected && mImages.ContainsKey(imageID);
+                if (known)
+                    mConfig["IDLE_IMAGE"] = new[] { imageID };
+            }
+            return done("Set Display Image " + imageID, known) ? 0 : 1;
         }
 
-        private int store(Action keep, byte[] data, IConfigurationCallback callback)
+        private int store(string operationName, Action keep, byte[] data, IConfigurationCallback callback)
         {
             Task.Run(async () =>
             {
                 if (!connected || data == null)
                 {
+                    log(operationName + ": nothing received", MagTek.LoggerFlags.Error);
                     callback?.OnResult(StatusCode.FAILURE, null);
                     return;
                 }
@@ -546,15 +576,20 @@ namespace MTUSDKNET
                     lock (mLock)
                         keep();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    log(operationName + " failed: " + ex.Message, MagTek.LoggerFlags.Error);
                     callback?.OnResult(StatusCode.FAILURE, null);
                     return;
                 }
+                log(operationName + ": " + data.Length + " bytes");
                 callback?.OnResult(StatusCode.SUCCESS, null);
             });
             return 0;
         }
+
+        /// <summary>The SDK's log line for an operation the device carried out.</summary>
+        private void log(string line, MagTek.LoggerFlags flags = MagTek.LoggerFlags.Info) => MagTek.Logger.Default.Log(flags, Name + ": " + line);
 
         private static async Task progress(IConfigurationCallback callback)
         {

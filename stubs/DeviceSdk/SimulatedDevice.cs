@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,7 +25,7 @@ namespace MTUSDKNET
                 serial = "SIM00002";
             if (string.IsNullOrEmpty(name))
                 name = model + " " + connectionType + " " + address;
-            return new SimulatedDevice(deviceType, connectionType, address, model, name, serial);
+            return new SimulatedDevice(deviceType, connectionType, address, model, name, serial, certificateInfo);
         }
 
         /// <summary>The one simulated USB device; the same object on every scan.</summary>
@@ -44,14 +45,16 @@ namespace MTUSDKNET
         private readonly Dictionary<InfoType, string> mInfo = new Dictionary<InfoType, string>();
         private readonly ConnectionInfo mConnectionInfo;
         private readonly DeviceInfo mDeviceInfo;
+        private readonly CertificateInfo mCertificate;
         private ConnectionState mState = ConnectionState.DISCONNECTED;
         private Task mEvents = Task.CompletedTask;
         private CancellationTokenSource mScan;
         private int mKsnCounter;
 
-        public SimulatedDevice(DeviceType deviceType, ConnectionType connectionType, string address, string model, string name, string serial)
+        public SimulatedDevice(DeviceType deviceType, ConnectionType connectionType, string address, string model, string name, string serial, CertificateInfo certificate = null)
         {
             Name = name;
+            mCertificate = certificate;
             mConnectionInfo = new ConnectionInfo(deviceType, connectionType, address);
             mDeviceInfo = new DeviceInfo(name, model, serial);
             mInfo[InfoType.BASIC] = model + " " + serial;
@@ -68,6 +71,16 @@ namespace MTUSDKNET
             // EEPROM, processor, MSR, chip, bar code, contactless, battery, PMIC, USB, RS232,
             // Ethernet, Wi-Fi, BLE, LCD, touch, LED, buzzer and button.
             mConfig["E2.E1.E1.E1.C4"] = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 0, 1, 1, 0, 0, 1, 0, 1, 1, 1, 1, 1 };
+            // The info read by OID, as ASCII: firmware version, serial number, boot version and
+            // name under E2.E1.E1.E1.Cn, then the EMV kernel, contact and contactless level 2 and
+            // configuration versions under E2.E1.E2.E1.Cn.
+            string[] firmware = { mInfo[InfoType.FIRMWARE_VERSION], serial, mInfo[InfoType.BOOT2_VERSION], null, name };
+            string[] emv = { "SIM-EMV 1.00", "SIM-L2 CONTACT 1.00", "SIM-L2 CONTACTLESS 1.00", "SIM-CONFIG 1.00" };
+            for (int i = 0; i < firmware.Length; i++)
+                if (firmware[i] != null)
+                    mConfig["E2.E1.E1.E1.C" + (i + 1)] = Encoding.ASCII.GetBytes(firmware[i]);
+            for (int i = 0; i < emv.Length; i++)
+                mConfig["E2.E1.E2.E1.C" + (i + 1)] = Encoding.ASCII.GetBytes(emv[i]);
         }
 
         public string Name { get; }
@@ -105,13 +118,19 @@ namespace MTUSDKNET
                 {
                     if (delayMs > 0)
                         await Task.Delay(delayMs);
-                    IEventSubscriber[] subscribers;
-                    lock (mLock)
-                        subscribers = mSubscribers.ToArray();
-                    foreach (IEventSubscriber s in subscribers)
-                        s.OnEvent(eventType, data);
+                    deliver(eventType, data);
                 }).Unwrap();
             }
+        }
+
+        /// <summary>Hands an event to the subscribers at once, on the caller's thread.</summary>
+        protected void deliver(EventType eventType, IData data)
+        {
+            IEventSubscriber[] subscribers;
+            lock (mLock)
+                subscribers = mSubscribers.ToArray();
+            foreach (IEventSubscriber s in subscribers)
+                s.OnEvent(eventType, data);
         }
 
         private class TextData : IData
@@ -129,9 +148,33 @@ namespace MTUSDKNET
                 return true;
             mState = ConnectionState.CONNECTING;
             raise(EventType.DEVICE_REPORT, Text(ConnectionStateBuilder.GetString(ConnectionState.CONNECTING)));
+            if (!clientCertificateOpens())
+            {
+                setStateWhenDelivered(ConnectionState.DISCONNECTED);
+                return false;
+            }
             setStateWhenDelivered(ConnectionState.CONNECTED);
             presentIdle();
             return true;
+        }
+
+        /// <summary>A client certificate, when given, must open with its password and hold its key, as a TLS client's must.</summary>
+        private bool clientCertificateOpens()
+        {
+            if (mCertificate == null)
+                return true;
+            try
+            {
+                using X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12(mCertificate.Data, mCertificate.Password);
+                if (certificate.HasPrivateKey)
+                    return true;
+                log("Client certificate has no private key", MagTek.LoggerFlags.Error);
+            }
+            catch (CryptographicException ex)
+            {
+                log("Client certificate cannot be opened: " + ex.Message, MagTek.LoggerFlags.Error);
+            }
+            return false;
         }
 
         public bool close()
@@ -176,7 +219,7 @@ namespace MTUSDKNET
 
         /// <summary>
         /// Loads the image in steps of ten percent, then reports the result; the image's SHA-256
-        /// becomes the firmware hash.
+        /// becomes the firmware hash. Without a link or an image the load fails.
         /// </summary>
         public int updateFirmware(ushort firmwareType, byte[] data, IConfigurationCallback callback)
         {
@@ -184,7 +227,7 @@ namespace MTUSDKNET
             {
                 if (mState != ConnectionState.CONNECTED || data == null || data.Length == 0)
                 {
-                    callback?.OnResult(StatusCode.SC_NOT_AVAILABLE, null);
+                    callback?.OnResult(StatusCode.FAILURE, null);
                     return;
                 }
                 for (int progress = 0; progress <= 100; progress += 10)
@@ -195,6 +238,8 @@ namespace MTUSDKNET
                 lock (mLock)
                     mInfo[InfoType.FIRMWARE_HASH] = Convert.ToHexString(SHA256.HashData(data));
                 callback?.OnResult(StatusCode.SC_OK, null);
+                // The device restarts to run the new image, and its link drops.
+                close();
             });
             return 0;
         }
