@@ -66,7 +66,9 @@ namespace DynaFlexUtility
         {
             if (mAccess == (int)OID.ACCESS_LEVEL.READ_ONLY)
                 throw new InvalidOperationException(mName + " is read-only.");
-            byte[] data = utils.HexStringToByteArray(TLV.buildTagString(mOIDTagString, utils.removeSpaces(hex)));
+            // An odd number of hex digits is read with a leading 0 ("C" is the byte 0C).
+            string value = utils.removeSpaces(hex);
+            byte[] data = utils.HexStringToByteArray(TLV.buildTagString(mOIDTagString, value.PadLeft(value.Length + value.Length % 2, '0')));
             return configuration().setConfigInfo(mConfigType, data, mWindow);
         }
 

@@ -104,7 +104,6 @@ public static class Global
         { "Buzzer Volume", "010101010109" },
         { "Screen Orientation", "01010101010A" },
         { "Device Driven Fallback", "01010101010B" },
-        { "MSR User Timeout", "01010101010C" },
         { "Reduce Power", "01010101010D" },
         { "Reset Occurred Control", "010101010201" },
         { "Reset Occurred Notification Ack", "010101010202" },

@@ -45,6 +45,7 @@ namespace DynaFlexUtility
                 try
                 {
                     mBatchTags = new List<TagItem>();
+                    listviewTransResult_Batch.ItemsSource = null;
                     listviewTransResult_Batch.Items.Clear();
                    
                     foreach (TLV tag in tags)
@@ -111,6 +112,7 @@ namespace DynaFlexUtility
                 if (string.IsNullOrEmpty(Amount))
                 {
                     msgBox("Please enter Transaction Amount.", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
+                    mIsTransactionFinished = true;
                     return;
                 }
 
@@ -135,7 +137,7 @@ namespace DynaFlexUtility
 
 
                 mTransaction.Timeout = timeout;
-                mTransaction.TransactionType = 0;
+                mTransaction.TransactionType = Convert.ToByte(_SelectedTransactionType ?? "00", 16);
                 mTransaction.Amount = Amount.Replace("$", "");
                 mTransaction.QuickChip = QuickChip;
                 mTransaction.EMVOnly = EMVOnly;
@@ -326,12 +328,18 @@ namespace DynaFlexUtility
                     else
                     {
                         logMsg("\n\nPAYMENT METHOD NOT SUPPORTED");
+                        mIsTransactionFinished = true;
                     }
+                }
+                else
+                {
+                    mIsTransactionFinished = true;
                 }
             }
             catch (Exception ex)
             {
                 logMsg("startTransaction Error: " + ex.Message);
+                mIsTransactionFinished = true;
                 return;
             }
         }
@@ -466,9 +474,8 @@ namespace DynaFlexUtility
 
             startTransaction();
 
-            // mIsTransactionFinished is set outside this method. The loop awaits in 150 ms steps
-            // so the UI thread stays responsive, and if the flag is never set the Start button
-            // stays disabled.
+            // mIsTransactionFinished is set when the transaction ends or startTransaction refuses
+            // to start it. The loop awaits in 150 ms steps so the UI thread stays responsive.
             while (!mIsTransactionFinished)
             {
                 await Task.Delay(150);

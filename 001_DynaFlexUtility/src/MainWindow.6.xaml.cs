@@ -325,7 +325,7 @@ namespace DynaFlexUtility
                 {
                     // Clears the canvas before the request, so the previous signature is gone
                     // before a new one arrives.
-                    SignatureCanvas.Children.Clear();
+                    clearSignatureCanvas();
                     logMsg("Request Signature from Device");
                     if (!mDevice.requestSignature((byte)30)) // timeout = 30 seconds
                     {
@@ -849,15 +849,15 @@ namespace DynaFlexUtility
             }
             string sTemp = "";
             byte[] item = utils.HexStringToByteArray(txtOID.Text);
-            // The first byte is skipped. Each following byte is written in decimal with an E
-            // prefix and a trailing dot, and the last byte gets a C prefix instead. So "010A03"
-            // gives "E10.C3", and a one-byte OID gives an empty string.
+            // The first byte is skipped. Each following byte is written in hex with an E prefix
+            // and a trailing dot, and the last byte gets a C prefix instead. So "010A03" gives
+            // "EA.C3", and a one-byte OID gives an empty string.
             for (int i = 1; i < item.Length; i++)
             {
                 if (i == item.Length - 1)
-                    sTemp += String.Format("C{0}", item[i]);
+                    sTemp += String.Format("C{0:X}", item[i]);
                 else
-                    sTemp += String.Format("E{0}.", item[i]);
+                    sTemp += String.Format("E{0:X}.", item[i]);
             }
 
             // Input data present means a set; otherwise it is a get.

@@ -466,8 +466,8 @@ namespace DynaFlexUtility
                     msgBox("Please select a value for " + sName, MSG_BOX_TYPE.ERROR);
                     return;
                 }
-                // The selected text is sent as-is, matching the single hex digit the getter
-                // displays.
+                // The selected text is sent as the single hex digit the getter displays; it goes
+                // to the device as one byte.
                 await setDeviceProperty(sName, mPANNumLeadingChars);
             }
             catch(Exception ex)
@@ -507,7 +507,7 @@ namespace DynaFlexUtility
                     msgBox("Please select a value for " + sName, MSG_BOX_TYPE.ERROR);
                     return;
                 }
-                // Sent as the combo text, the same hex form the getter displays.
+                // Sent as the combo text, the same hex form the getter displays, as one byte.
                 await setDeviceProperty(sName, mPANNumTrailingChars);
             }
             catch(Exception ex)

@@ -625,6 +625,7 @@ namespace DynaFlexUtility
                 if (msgBox("- Please remove card from device.\n- Put it back and press OK to continue.", MSG_BOX_TYPE.OKCANCEL, "DynaFlex Utility") == MessageBoxResult.Cancel)
                 {
                     NFC_Append = false;
+                    mWaitForNFCReadComplete.TrySetCanceled();
                     // Restore Beep when cancel flag, and free the reader for the next read.
                     NFC_BeepEndReading = NFC_BeepEndReading_last;
                     _NFC_WAIT_USER_SELECTION = false;
@@ -814,26 +815,25 @@ namespace DynaFlexUtility
         private void writeNFC_DESFIRE(string data)
         {
 
-            // The command and field values below are passed to BuildWriteDataCommand as they
-            // stand.
-            string strCommand = "0200";
+            // The command counter that follows the read (its reply used 0100, LSB first).
+            string strCommand = "0100";
 
             string ptiStr = MTParser.getHexString(mTI);
 
             string strServiceCode = "00";
 
             string strOffset = "000000";
-            string strLength = "190000";
+            // The data's length in bytes, 3 bytes LSB first.
+            string strLength = MTParser.getHexString(BitConverter.GetBytes(data.Length / 2)).Substring(0, 6);
 
-            string strCVM = "22222222222222222222222222222222";
-            string strDataPadding = "22222222222222222280000000000000";
-            string strPlainDataToEncrypt = "A55A" + ptiStr + strCommand + "00000000000000000000";
-            // The first encrypted block is used as the IV for both later encryptions. Each of the
-            // two later encryptions is chained to encBlock and not to the other.
+            // The data is padded with 80 and zeros to whole 16-byte blocks.
+            string strDataPadding = data + "80";
+            strDataPadding = strDataPadding.PadRight((strDataPadding.Length + 31) / 32 * 32, '0');
+            // The IV input is 16 bytes: A55A, the TI, the command counter and 8 zero bytes.
+            string strPlainDataToEncrypt = "A55A" + ptiStr + strCommand + "0000000000000000";
+            // The encrypted IV input is the IV of the data, whose blocks are chained to each other.
             byte[] encBlock = DESFireLight.AESEncrypt(mENCKey, AES_IV, MTParser.getByteArrayFromHexString(strPlainDataToEncrypt));
-            string cvmEncrypted = MTParser.getHexString(DESFireLight.AESEncrypt(mENCKey, encBlock, MTParser.getByteArrayFromHexString(strCVM)));
-            string padDataEncrypted = MTParser.getHexString(DESFireLight.AESEncrypt(mENCKey, encBlock, MTParser.getByteArrayFromHexString(strDataPadding)));
-            string strEncryptedData = cvmEncrypted + padDataEncrypted;
+            string strEncryptedData = MTParser.getHexString(DESFireLight.AESEncrypt(mENCKey, encBlock, MTParser.getByteArrayFromHexString(strDataPadding)));
 
             // The state is set before the command is sent, so the reply is handled as a data
             // write.
@@ -888,6 +888,7 @@ namespace DynaFlexUtility
             if (msgBox("Write NFC Tag will overwrite all records in the card.\nPlease remove card from device.\n-Put it back and press OK to continue.", MSG_BOX_TYPE.OKCANCEL, "DynaFlex Utility") == MessageBoxResult.Cancel)
             {
                 NFC_Write = false;
+                mWaitForNFCReadComplete.TrySetCanceled();
                 // Restore Beep when reader is idle
                 NFC_BeepEndReading = NFC_BeepEndReading_last;
                 _NFC_WAIT_USER_SELECTION = false;
@@ -898,6 +899,8 @@ namespace DynaFlexUtility
             
             EventDrivenTransaction = true;
             chkNFCEventDriven.IsEnabled = true;
+            // The write flow keeps the tag's session open after the read.
+            NFCReadOnlyMode = false;
             prepareNFCWrite();
 
             await mWaitForNFCReadComplete.Task;
@@ -906,8 +909,8 @@ namespace DynaFlexUtility
             // passed.
             _NFC_WAIT_USER_SELECTION = false;
 
-            // For a DESFire card the state is switched to a DESFire write. writeNDEFMessage writes
-            // only in the READY state.
+            // For a DESFire card the state is switched to a DESFire write, which writeNFC_DESFIRE
+            // carries out below; writeNDEFMessage writes the other tags, in the READY state.
             if (mNFCCardType == NFCState.DESFIRE_DETECTED)
             {
                 mNFCState = NFCState.DESFIRE_WRITE_DATA;
@@ -925,8 +928,12 @@ namespace DynaFlexUtility
             {
                 string nfcData = MTParser.getHexString(ndefMessage) + "FE"; // Terminator
                 logMsg($"nfcData={nfcData}");
-                writeNDEFMessage(MTParser.getByteArrayFromHexString(nfcData));
+                if (mNFCCardType == NFCState.DESFIRE_DETECTED)
+                    writeNFC_DESFIRE(nfcData);
+                else
+                    writeNDEFMessage(MTParser.getByteArrayFromHexString(nfcData));
             }
+            NFCReadOnlyMode = true;
 
 
             // The result list is replaced with just the written record, because the write

@@ -280,7 +280,8 @@ namespace DynaFlexUtility
             else if ((before == NFCState.CLASSIC_1K_READ || before == NFCState.CLASSIC_4K_READ) && mNFCState != before)
             {
                 setNFCTagItems_Classic(mClassicNFCData);
-                enableNFCCardGUI(mNFCState == NFCState.CLASSIC_4K_READY);
+                // The sector panel serves both Classic sizes.
+                enableNFCCardGUI(true);
                 if (mClassicNFCData.Count > 0 && mClassicNFCData[0].Length >= 8)
                     setNFCUID(mClassicNFCData[0].Substring(0, 8));
                 readComplete();

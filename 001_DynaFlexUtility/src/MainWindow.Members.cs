@@ -25,7 +25,7 @@ namespace DynaFlexUtility
         protected VASMode mVASMode;
         protected bool mLogModeSimple;
         protected string mGetFileName;
-        private List<NFCTagItem> mNFCTagResults;
+        private List<NFCTagItem> mNFCTagResults = new List<NFCTagItem>();
         protected readonly Dictionary<bool, string> mOperationStatusValue = new Dictionary<bool, string> { { true, "SUCCEEDED" }, { false, "FAILED" } };
 
         public byte mPIN_Timeout { get; set; }

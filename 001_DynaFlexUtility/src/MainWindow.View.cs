@@ -145,7 +145,7 @@ namespace DynaFlexUtility
         /// <summary>"btnGet_ResetOccurredControl" gives "Get Reset Occurred Control".</summary>
         private static string caption(string name)
         {
-            string s = Regex.Replace(name, "^(btn|chk|lbl|label_|radio|tabItem_|tabItem|tabitem|tab|txtblk|txt|cbo|cb|img|textbox)(?=[A-Z0-9_])", "");
+            string s = Regex.Replace(name, "^(btn|chk|lbl|label_|radio|tabItem_|tabItem|tabitem|tab|txtblk|txt|cbo|cb|img|textbox|passwordBox)(?=[A-Z0-9_])", "");
             s = Regex.Replace(s.Replace("_", " "), "(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
             return Regex.Replace(s, " +", " ").Trim();
         }
@@ -192,7 +192,7 @@ namespace DynaFlexUtility
             { "BuzzerVolume", "Buzzer Volume" },
             { "ScreenOrientation", "Screen Orientation" },
             { "DevDrivenFallback", "Device Driven Fallback" },
-            { "MSRUserTimeout", "MSR User Timeout" },
+            { "MSRUserTimeout", "User Event Notification Timeout" },
             { "ReducePower", "Reduce Power" },
             { "ResetOccurredControl", "Reset Occurred Control" },
             { "ResetOccurredNotificationAck", "Reset Occurred Notification Ack" },
@@ -253,7 +253,8 @@ namespace DynaFlexUtility
             fill(cbBLE_Sleep, "Enable", "Disable");
             fill(cbDeviceDrivenFallback, "Enabled", "Disabled");
             fill(cbImageAction, "Send Image", "Set default Splash", "Show Image");
-            fill(cboTagRecordType, "Text", "URI");
+            cboTagRecordType.Items.Add(new ComboBoxItem { Content = "Text" });
+            cboTagRecordType.Items.Add(new ComboBoxItem { Content = "URI" });
             fill(cbWifi_HostProtocol, "Static", "DHCP");
             fill(cbWifi_SecurityMode, "WPA2 Personal", "WPA2 Enterprise");
             fill(cbFirmwareType, "main", "app");
@@ -281,6 +282,7 @@ namespace DynaFlexUtility
             cbBLE_ConnInterval.Items.Add(uidItem("Maximum", "BLE Connection Interval Max"));
             cbBLE_AdvertisingInterval.Items.Add(uidItem("Minimum", "BLE Advertising Interval Min"));
             cbBLE_AdvertisingInterval.Items.Add(uidItem("Maximum", "BLE Advertising Interval Max"));
+            cbBLE_ConnInterval.SelectedIndex = cbBLE_AdvertisingInterval.SelectedIndex = 0;
             fill(cboTransactionType, new Dictionary<string, string> { { "Purchase", "00" }, { "Cash", "01" }, { "Purchase with Cashback", "09" }, { "Refund", "20" } }, "");
             foreach (string currency in Global.CurrencyCode.Keys)
                 cboCurrency.Items.Add(currency);
@@ -386,6 +388,7 @@ namespace DynaFlexUtility
             bind(chkFallback, CheckBox.IsCheckedProperty, nameof(Fallback));
             bind(chkSignature, CheckBox.IsCheckedProperty, nameof(GetSignatureFromDevice));
             bind(chkEventDriven, CheckBox.IsCheckedProperty, nameof(EventDrivenTransaction));
+            bind(chkNFCBeepEndReading, CheckBox.IsCheckedProperty, nameof(NFC_BeepEndReading));
             bind(txtWifiSSID, TextBox.TextProperty, nameof(WifiSSID));
             bind(txtWifi_HostName, TextBox.TextProperty, nameof(WifiHostname));
             bind(txtDeviceStaticIP, TextBox.TextProperty, nameof(WifiDeviceIp));
@@ -457,6 +460,17 @@ namespace DynaFlexUtility
             SignatureCanvas.Width = 300;
             SignatureCanvas.Height = 120;
             SignatureCanvas.Background = Brushes.White;
+            // No sector is picked yet, as the Write check expects.
+            lblSectorNum.Content = "";
+            // The clear-text passwords start hidden behind the masked eye, as the eye buttons expect.
+            foreach (TextBox clear in new[] { textboxCertPassword, txtCertClient_Password, txtCertPrivateInfo_Password })
+                clear.Visibility = Visibility.Hidden;
+            foreach (Image eye in new[] { imgShowPassword, imgClientCert_ShowPassword, imgShowPassword_mTLS })
+                eye.Source = Global.bm_CertPwd_Masked;
+            // Help images need a size for their tooltips: the unticked boxes' icons, and the help icon.
+            foreach (Image icon in new[] { btnHelp_chkAppleVAS, btnHelp_chkManualCardEntry })
+                icon.Source = Global.dict_Bitmaps[icon.Name + "_disable"];
+            btnHelp_chkEmvNFC.Source = chkGoogleWallet_img.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/help.PNG"));
 
             var info = new WrapPanel();
             foreach (string name in new[] { "lblHwConfigVer", "chkHw_Processor", "chkHw_ExtFlash", "chkHw_ExtRAM", "chkHw_ExtEEPROM", "chkHw_SOC", "chkHw_Ethernet",

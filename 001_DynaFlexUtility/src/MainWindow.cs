@@ -822,7 +822,7 @@ namespace DynaFlexUtility
                         {
                             if (!string.IsNullOrEmpty(strItem))
                             {
-                                arrStr = strItem.Split('#');
+                                arrStr = strItem.Split('#', 2);
                                 mNFCTagResults.Add(new NFCTagItem(arrStr[0], arrStr[1]));
                             }
                         }
