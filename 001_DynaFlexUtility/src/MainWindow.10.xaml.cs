@@ -571,8 +571,8 @@ namespace DynaFlexUtility
             // so despite its name it has the ToolTipEventHandler shape. One handler serves
             // buttons, images, panels, text boxes and combo boxes alike, so it can tell them apart
             // only by its sender. WPF raises ToolTipOpening only on an element whose ToolTip is
-            // non-null, so the handler does not run for an element until a ToolTip is assigned to
-            // it.
+            // non-null; the view gives each help element its help text as ToolTip, which the
+            // handler then replaces with its own.
             chkSecureConn.ToolTipOpening += btnHelp_Click;
 
             btnOpenDevice = new Button();

@@ -702,7 +702,8 @@ namespace DynaFlexUtility
 
         /// <summary>
         /// Overwrites cfg\names-test.cmd under the assembly's wlan\batch folder. Each value is
-        /// escaped first, because it is pasted straight into a set command.
+        /// escaped first, because it is pasted straight into a set command. The mTLS password
+        /// goes with the names, for the client certificate's PKCS12 file.
         /// </summary>
         private void createCmdFile_Issuer(string CN, string Org, string State, string Country)
         {
@@ -713,7 +714,8 @@ namespace DynaFlexUtility
             string text = "set ROOTCA_SUBJ=/C=" + Country + "/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
             text += "set SUBCA_SUBJ=/C=" + Country + "/ST=" + State + "/O=" + Org + "/CN=" + CN + "\n";
             // The trust subject has only O and CN, with no C or ST part.
-            text += "set TRUST_SUBJ=/O=" + Org + "/CN=" + CN;
+            text += "set TRUST_SUBJ=/O=" + Org + "/CN=" + CN + "\n";
+            text += "set CLIENT_PASSWORD=" + escapeCmdValue(CertPassword_mTLS);
             string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             File.WriteAllText(directory + @"\\wlan" + @"\\batch" + @"\\cfg" + @"\\names-test.cmd", text);
