@@ -808,6 +808,8 @@ namespace BCRUtility
 
                     if (mBarcodeData != null)
                     {
+                        // Each scan's values replace the last scan's.
+                        cleanUpOutputPanel();
                         setImage(imgQRCode, mBmpScanBarcode);
                         mIsScanningBarcode = false;
                         logMsg("Bar Code Data=" + MTParser.getHexString(mBarcodeData.Data));
@@ -841,13 +843,12 @@ namespace BCRUtility
                                 // We need to validate the formatting of the string before we continue
                                 if (!utils.isValidUrl(strClean) || !isWebUrl(strClean))
                                 {
-                                    // Text that is not an absolute http or https link is appended
-                                    // to the search URL, for example "123" with a search URL
-                                    // ending in "q=" becomes "...q=123"; the text is not
-                                    // URL-encoded.
+                                    // Text that is not an absolute http or https link is escaped
+                                    // and appended to the search URL, for example "A&B" with a
+                                    // search URL ending in "q=" becomes "...q=A%26B".
                                     if (utils.isValidUrl(SearchUrl))
                                     {
-                                        strUrl = SearchUrl + strClean;
+                                        strUrl = SearchUrl + Uri.EscapeDataString(strClean);
                                     }
                                     else
                                     {
