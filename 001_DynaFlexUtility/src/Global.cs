@@ -173,6 +173,7 @@ public static class Global
 
     public static readonly BitmapImage bm_CertPwd_Clear = load("eye_show.png");
     public static readonly BitmapImage bm_CertPwd_Masked = load("eye_hide.png");
+    public static readonly BitmapImage bm_Help = load("help.PNG");
 
     /// <summary>Icons of the reader check boxes, by "btnHelp_" + box name, and their "_disable" forms.</summary>
     public static readonly Dictionary<string, BitmapImage> dict_Bitmaps = new Dictionary<string, BitmapImage>

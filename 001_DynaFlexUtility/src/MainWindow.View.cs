@@ -470,7 +470,7 @@ namespace DynaFlexUtility
             // Help images need a size for their tooltips: the unticked boxes' icons, and the help icon.
             foreach (Image icon in new[] { btnHelp_chkAppleVAS, btnHelp_chkManualCardEntry })
                 icon.Source = Global.dict_Bitmaps[icon.Name + "_disable"];
-            btnHelp_chkEmvNFC.Source = chkGoogleWallet_img.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/help.PNG"));
+            btnHelp_chkEmvNFC.Source = chkGoogleWallet_img.Source = Global.bm_Help;
 
             var info = new WrapPanel();
             foreach (string name in new[] { "lblHwConfigVer", "chkHw_Processor", "chkHw_ExtFlash", "chkHw_ExtRAM", "chkHw_ExtEEPROM", "chkHw_SOC", "chkHw_Ethernet",
