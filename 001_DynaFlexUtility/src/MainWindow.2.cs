@@ -51,7 +51,8 @@ namespace DynaFlexUtility
             // Reset first so an early return does not leave the previous sector number in
             // mWriteSector.
             mWriteSector = -1;
-            if (string.IsNullOrEmpty(sector))
+            // Cleanup leaves "[ ]" when no sector is picked.
+            if (string.IsNullOrWhiteSpace(sector.Trim('[', ']')))
             {
                 msgBox("Please select a valid sector.", MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
                 return;

@@ -655,6 +655,8 @@ namespace DynaFlexUtility
 
             // Restore Beep when idle reader
             NFC_BeepEndReading = NFC_BeepEndReading_last;
+            // The read button was disabled at the start of the append.
+            EnableReadNFCButton();
         }
 
         protected async void appendTagToList(NFCTagItem item)

@@ -275,6 +275,8 @@ namespace DynaFlexUtility
                 string records = nfcData == null || nfcData.Encrypted ? ""
                     : string.Concat(MTNdef.getNDEFMessages(MTParser.getHexString(nfcData.Data)).Select(parseNDEFMessage));
                 setNFCTagItems(records);
+                // The record panel serves NTAG and DESFire tags.
+                enableNFCCardGUI(false);
                 readComplete();
             }
             else if ((before == NFCState.CLASSIC_1K_READ || before == NFCState.CLASSIC_4K_READ) && mNFCState != before)
@@ -304,6 +306,7 @@ namespace DynaFlexUtility
             }
             else if (before == NFCState.DESFIRE_READ_DATA)
             {
+                enableNFCCardGUI(false);
                 readComplete();
             }
             else if (before == NFCState.DESFIRE_WRITE_DATA)

@@ -804,8 +804,8 @@ namespace DynaFlexUtility
         /// <summary>
         /// sTagRecords holds records separated by '|'. Each record is split on '#' into the two
         /// NFCTagItem arguments. For example, "A#x|B#y" yields two items. Empty records, such as
-        /// one left by a trailing '|', are skipped. A null or empty input leaves the current list
-        /// and view unchanged.
+        /// one left by a trailing '|', are skipped. A null or empty input (a tag with no records)
+        /// leaves an empty list.
         /// </summary>
         public void setNFCTagItems(string sTagRecords)
         {
@@ -813,11 +813,13 @@ namespace DynaFlexUtility
             {
                 if (listviewNFC_Results.Dispatcher.CheckAccess())
                 {
-                    if (!string.IsNullOrEmpty(sTagRecords))
+                    mNFCTagResults = new List<NFCTagItem>();
+                    if (string.IsNullOrEmpty(sTagRecords))
+                        listviewNFC_Results.ItemsSource = mNFCTagResults;
+                    else
                     {
                         string[] arrStr;
                         List<string> itemStrList = sTagRecords.Split('|').ToList<string>();
-                        mNFCTagResults = new List<NFCTagItem>();
                         foreach (string strItem in itemStrList)
                         {
                             if (!string.IsNullOrEmpty(strItem))
