@@ -284,6 +284,8 @@ namespace DynaFlexUtility
             catch (Exception ex)
             {
                 logMsg("Update Firmware failed: " + ex.Message);
+                mFileTransferMode = FileTransferMode.NONE;
+                enableAllElements(true);
             }
         }
     }

@@ -397,12 +397,12 @@ namespace DynaFlexUtility
                         data += mCustomizedSettings.TipButton1Display.ToString("X2");
                         if (string.IsNullOrEmpty(mCustomizedSettings.Tip1Value)) mCustomizedSettings.Tip1Value = "0";
                         dValue = double.Parse(mCustomizedSettings.Tip1Value);
-                        // In tip mode 2 the value is scaled by 100 before the cast, so "1.50"
-                        // becomes 150 and is sent as "00000150". In other modes "15" is sent as
-                        // "00000015". The (int) cast truncates rather than rounds.
+                        // In tip mode 2 the value is scaled by 100 and rounded to whole cents before
+                        // the cast, so "1.15" becomes 115 and is sent as "00000115". In other modes
+                        // "15" is sent as "00000015".
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
 
@@ -411,7 +411,7 @@ namespace DynaFlexUtility
                         dValue = double.Parse(mCustomizedSettings.Tip2Value);
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
 
@@ -420,7 +420,7 @@ namespace DynaFlexUtility
                         dValue = double.Parse(mCustomizedSettings.Tip3Value);
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
 
@@ -429,7 +429,7 @@ namespace DynaFlexUtility
                         dValue = double.Parse(mCustomizedSettings.Tip4Value);
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
 
@@ -438,7 +438,7 @@ namespace DynaFlexUtility
                         dValue = double.Parse(mCustomizedSettings.Tip5Value);
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
 
@@ -447,7 +447,7 @@ namespace DynaFlexUtility
                         dValue = double.Parse(mCustomizedSettings.Tip6Value);
                         if (mCustomizedSettings.TipMode == 2)
                         {
-                            dValue *= 100;
+                            dValue = Math.Round(dValue * 100);
                         }
                         data += ((int)dValue).ToString().PadLeft(8, '0');
                         setProp_TipMode(data);
@@ -458,7 +458,7 @@ namespace DynaFlexUtility
                         // as six digits, so 10.00 gives "100000" and 8.25 gives "082500". Rates of
                         // 100 or more produce more than six digits, since PadLeft never shortens.
                         if (string.IsNullOrEmpty(mCustomizedSettings.TaxSurchargeRate)) mCustomizedSettings.TaxSurchargeRate = "10.00";
-                        string sValue = ((int)(double.Parse(mCustomizedSettings.TaxSurchargeRate) * 10000)).ToString().PadLeft(6, '0');
+                        string sValue = ((int)Math.Round(double.Parse(mCustomizedSettings.TaxSurchargeRate) * 10000)).ToString().PadLeft(6, '0');
                         setProp_TaxRate(sValue);
                     }
                     dialog.Owner = null;

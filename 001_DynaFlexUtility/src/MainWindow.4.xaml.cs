@@ -234,9 +234,8 @@ namespace DynaFlexUtility
 
 
         /// <summary>
-        /// Returns false only when conversion gives no items or the file type is not Excel, XML or
-        /// JSON. Once items exist it returns true even if sending stops early on an exception,
-        /// which is only logged.
+        /// Returns false when conversion gives no items, the file type is not Excel, XML or JSON,
+        /// or sending stops early on an exception, which is logged.
         /// </summary>
         private async Task<bool> convertAndSendConfigToDevice(string sFilepath, BROWSE_FILE_FILTER filetype)
         {
@@ -306,6 +305,7 @@ namespace DynaFlexUtility
             catch (Exception ex)
             {
                 logMsg("Error: " + ex.Message);
+                return false;
             }
             return true;
         }

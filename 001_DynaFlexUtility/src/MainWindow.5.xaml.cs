@@ -40,7 +40,7 @@ namespace DynaFlexUtility
             // message.
             if (mNonDisplayDevice)
             {
-                logEMVMsg("USE CHIP READER");
+                logEMVMsg("USE MAGSTRIPE");
             }
             else
             {

@@ -125,20 +125,21 @@ namespace DynaFlexUtility
                     while (icount < 30);
 
                     // Cleared first so that a connection flag left over from before the update
-                    // cannot end the loop at once. This loop has no retry limit and calls
-                    // connectDevice about once a second until mIsConnected is true.
+                    // cannot end the loop at once. This loop calls connectDevice about once a
+                    // second until mIsConnected is true, at most 30 times.
                     mIsConnected = false;
+                    icount = 0;
                     do
                     {
                         await Task.Delay(500);
                         connectDevice(getDevice(), mIsResetting);
                         await Task.Delay(500);
-                    } while (!mIsConnected);
+                    } while (!mIsConnected && ++icount < 30);
 
-                    // mIsResetting is passed to every reconnect attempt and is cleared only once
-                    // the connection is back.
+                    // mIsResetting is passed to every reconnect attempt and is cleared once the
+                    // attempts end.
                     mIsResetting = false;
-                    logMsg("Reconnecting Device...DONE");
+                    logMsg("Reconnecting Device..." + (mIsConnected ? "DONE" : "FAILED"));
 
                     setFlashStatus("", LabelColor.BLUE);
                     DeviceAddressCB.SelectedIndex = 0;
@@ -719,9 +720,14 @@ namespace DynaFlexUtility
 
             if (!string.IsNullOrEmpty(txtDisplayMessageTimeout.Text))
             {
-                // Empty text means a timeout of 0. Non-numeric text makes Convert.ToInt32 throw
-                // FormatException.
-                iDisplayMessageTimeout = Convert.ToInt32(txtDisplayMessageTimeout.Text); 
+                // Empty text means a timeout of 0. Text that is not a number of 0-255 is refused.
+                if (!byte.TryParse(txtDisplayMessageTimeout.Text, out byte timeout))
+                {
+                    msgBox("Please enter a valid timeout (0-255).", MSG_BOX_TYPE.ERROR);
+                    txtDisplayMessageTimeout.Focus();
+                    return;
+                }
+                iDisplayMessageTimeout = timeout;
             }
             displayMessage(iMessageID, iDisplayMessageTimeout);
         }

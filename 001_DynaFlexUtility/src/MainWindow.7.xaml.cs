@@ -338,8 +338,12 @@ namespace DynaFlexUtility
                         encryptionMode);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logMsg("Scan Bar Code failed: " + ex.Message);
+                btnScanBarCode.IsEnabled = true;
+                btnScanBarCodeEncrypted.IsEnabled = true;
+                btnStopScanBarCode.IsEnabled = false;
             }
         }
         protected void scanBarCode_Stop()

@@ -264,7 +264,7 @@ namespace DynaFlexUtility
                 }
 
                 // Define the regular expression pattern
-                string pattern = @"(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})";
+                string pattern = @"^(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})$";
 
                 // Create a Regex object
                 Regex regex = new Regex(pattern);
@@ -340,7 +340,7 @@ namespace DynaFlexUtility
                 }
 
                 // Define the regular expression pattern
-                string pattern = @"(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})";
+                string pattern = @"^(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})$";
 
                 // Create a Regex object
                 Regex regex = new Regex(pattern);
@@ -414,7 +414,7 @@ namespace DynaFlexUtility
                 }
 
                 // Define the regular expression pattern
-                string pattern = @"(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})";
+                string pattern = @"^(\d{1,3})\.(\d{1,3})\.(\d{1,3})\.(\d{1,3})$";
 
                 // Create a Regex object
                 Regex regex = new Regex(pattern);
@@ -629,6 +629,7 @@ namespace DynaFlexUtility
                     // Restore Beep when cancel flag, and free the reader for the next read.
                     NFC_BeepEndReading = NFC_BeepEndReading_last;
                     _NFC_WAIT_USER_SELECTION = false;
+                    EventDrivenTransaction = true;
                     chkNFCEventDriven.IsEnabled = true;
                     EnableReadNFCButton();
                     return;
@@ -639,17 +640,21 @@ namespace DynaFlexUtility
                 prepareNFCWrite();
                 
                 // The method stays here until mWaitForNFCReadComplete is completed. The records
-                // written after this depend on the card having been read first.
-                await mWaitForNFCReadComplete.Task;
+                // written after this depend on the card having been read first; when the reader
+                // could not be armed, nothing was read and nothing is written.
+                bool read = await mWaitForNFCReadComplete.Task;
                 await Task.Delay(500);
                 _NFC_WAIT_USER_SELECTION = false;
-                // This adds the new record to the records already read, and updateAllNFCTags then
-                // rewrites the whole list as one message. Appending means rewriting every record,
-                // not writing only the new one.
-                appendTagToList(new NFCTagItem(cboTagRecordType.Text, txtNFC_RecordValue.Text));
-                // appendTagToList is not awaited, but it adds the item before its first await, so
-                // the list already holds the new record here.
-                updateAllNFCTags();
+                if (read)
+                {
+                    // This adds the new record to the records already read, and updateAllNFCTags
+                    // then rewrites the whole list as one message. Appending means rewriting every
+                    // record, not writing only the new one.
+                    appendTagToList(new NFCTagItem(cboTagRecordType.Text, txtNFC_RecordValue.Text));
+                    // appendTagToList is not awaited, but it adds the item before its first await,
+                    // so the list already holds the new record here.
+                    updateAllNFCTags();
+                }
             }
             NFC_Append = false;
 
@@ -802,14 +807,18 @@ namespace DynaFlexUtility
                     else
                     {
                         logMsg("\n\nPAYMENT METHOD NOT SUPPORTED");
+                        mWaitForNFCReadComplete?.TrySetResult(false);
                     }
                 }
-                
-
+                else
+                {
+                    mWaitForNFCReadComplete?.TrySetResult(false);
+                }
             }
             catch (Exception ex)
             {
                 logMsg($"prepareNFCWrite Error: {ex.Message}");
+                mWaitForNFCReadComplete?.TrySetResult(false);
             }
         }
 
@@ -894,6 +903,7 @@ namespace DynaFlexUtility
                 // Restore Beep when reader is idle
                 NFC_BeepEndReading = NFC_BeepEndReading_last;
                 _NFC_WAIT_USER_SELECTION = false;
+                EventDrivenTransaction = true;
                 chkNFCEventDriven.IsEnabled = true;
                 EnableReadNFCButton();
                 return;
@@ -905,11 +915,21 @@ namespace DynaFlexUtility
             NFCReadOnlyMode = false;
             prepareNFCWrite();
 
-            await mWaitForNFCReadComplete.Task;
+            bool read = await mWaitForNFCReadComplete.Task;
             await Task.Delay(500);
             // This clears the wait flag only after the read has completed and the short pause has
             // passed.
             _NFC_WAIT_USER_SELECTION = false;
+            // When the reader could not be armed, nothing was read: the flags are restored and
+            // nothing is written.
+            if (!read)
+            {
+                NFC_Write = false;
+                NFCReadOnlyMode = true;
+                NFC_BeepEndReading = NFC_BeepEndReading_last;
+                EnableReadNFCButton();
+                return;
+            }
 
             // For a DESFire card the state is switched to a DESFire write, which writeNFC_DESFIRE
             // carries out below; writeNDEFMessage writes the other tags, in the READY state.

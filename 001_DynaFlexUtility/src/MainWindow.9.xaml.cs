@@ -425,7 +425,10 @@ namespace DynaFlexUtility
                 logMsg("btnLoadDeviceCSR_Click::Ex:: " + exp.Message);
                 setItemText(lblOnboardingCertStatus, "Onborading Cert.... FAILED", LabelColor.RED);
             }
-            Logger.Default.LogReceived -= Default_LogReceived1;
+            finally
+            {
+                Logger.Default.LogReceived -= Default_LogReceived1;
+            }
         }
         private async void btnLoadDeviceCSR_Click(object sender, RoutedEventArgs e)
         {
@@ -622,7 +625,10 @@ namespace DynaFlexUtility
                 logMsg("btnLoadDeviceCSR_Click::Ex:: " + exp.Message);
                 setItemText(lblOnboardingCertStatus, "FAILED", LabelColor.RED);
             }
-            Logger.Default.LogReceived -= Default_LogReceived1;
+            finally
+            {
+                Logger.Default.LogReceived -= Default_LogReceived1;
+            }
         }
 
         private void Default_LogReceived1(LoggerFlags Flags, string Info)
@@ -645,8 +651,7 @@ namespace DynaFlexUtility
             // absent.
             File.Delete("wlan\\TLSCA\\files\\server.pem");
             File.WriteAllText("wlan\\TLSCA\\files\\serverCSR.pem", TempSCRFile);
-            // The read below relies on the script having written server.pem within the wait inside
-            // SignCSR_CLI.
+            // SignCSR_CLI returns once the script has ended, so server.pem is complete here.
             SignCSR_CLI();
             signedSCRFile = File.ReadAllText("wlan\\TLSCA\\files\\server.pem");
 
@@ -655,9 +660,8 @@ namespace DynaFlexUtility
 
 
         /// <summary>
-        /// Starts the signing script from the assembly's wlan\batch folder. After that it only
-        /// sleeps 3 s and does not wait for the process to exit. Called from a click handler, this
-        /// blocks the UI thread for that time.
+        /// Starts the signing script from the assembly's wlan\batch folder and waits for it to exit.
+        /// Called from a click handler, this blocks the UI thread for that time.
         /// </summary>
         private void SignCSR_CLI()
         {
@@ -669,7 +673,7 @@ namespace DynaFlexUtility
             proc.StartInfo.UseShellExecute = false;
             proc.StartInfo.RedirectStandardOutput = true;
             proc.Start();
-            Thread.Sleep(3000);
+            proc.WaitForExit();
         }
 
         /// <summary>
@@ -722,7 +726,7 @@ namespace DynaFlexUtility
 
         }
         /// <summary>
-        /// A true result only means the process was started, not that the script succeeded. An
+        /// A true result only means the script ran to its end, not that it succeeded. An
         /// empty path returns false without starting anything.
         /// </summary>
         private bool executeBatch(string sFilepath = "")
@@ -743,9 +747,8 @@ namespace DynaFlexUtility
                     RedirectStandardOutput = true
                 };
                 proc.Start();
-                // The 3 s sleep gives the script time to run before the next batch or step; the
-                // exit is not awaited.
-                Thread.Sleep(3000);
+                // The script has run before the next batch or step starts.
+                proc.WaitForExit();
                 bRtn = true;
             }
             catch (Exception exp)

@@ -824,8 +824,8 @@ namespace DynaFlexUtility
         public void setImageProgressBar(int iValue, StatusCode status = StatusCode.ERROR)
         {
             // The bar belongs to the UI thread, so the update is marshalled there. Invoke blocks
-            // the caller until it has run.
-            this.Dispatcher.Invoke(() =>
+            // the caller until the lambda's first await; the final state then stays for 1.5 s.
+            this.Dispatcher.Invoke(async () =>
             {
                 progressSendImage.Value = iValue;
 
@@ -835,11 +835,11 @@ namespace DynaFlexUtility
                 if (status == StatusCode.CONNECTION_ERROR || status == StatusCode.COMMAND_FAILED)
                 {
                     progressSendImage.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
-                    Task.Delay(1500);
+                    await Task.Delay(1500);
                     progressSendImage.Value = 0;
                 }
                 else if (status == StatusCode.SUCCESS) {
-                    Task.Delay(1500);
+                    await Task.Delay(1500);
                     progressSendImage.Value = 0;
                 }
             });

@@ -394,7 +394,8 @@ namespace DynaFlexUtility
                 // BitArray bits 0 to 7 map to the lowest to highest bit of bytes[0]. Bits 8 to 31
                 // stay false.
                 bit.CopyTo(bytes, 0);
-                await setDeviceProperty(sName, utils.ByteArrayToHexString(bytes));
+                if (!await setDeviceProperty(sName, utils.ByteArrayToHexString(bytes)))
+                    return;
                 MessageBoxResult msgresult = msgBox($"Successfully Set {sName}.\n\n" + "Device now needs to Restart.\nDo you want to restart Device now?", MSG_BOX_TYPE.OKCANCEL, "DynaFlex Utility");
                 if (msgresult == MessageBoxResult.Cancel)
                     return;
@@ -489,6 +490,12 @@ namespace DynaFlexUtility
                 cbEMVTrack.Focus();
                 return;
             }
+            if (cbEMVTrackEnable.SelectedIndex == -1)
+            {
+                msgBox("Please select a valid option for " + propName, MSG_BOX_TYPE.INFO, "DynaFlex Utility");
+                cbEMVTrackEnable.Focus();
+                return;
+            }
             try
             {
                 propName = propName.Replace("Track", cbEMVTrack.Text);
@@ -577,11 +584,10 @@ namespace DynaFlexUtility
 }
 
         /// <summary>
-        /// Waits for the device's answer before returning. The flag is cleared before Set so that a
-        /// flag left over from an earlier command cannot end the wait at once. Nothing in this
-        /// method sets it back to true, so the loop ends only when another path of the window does.
-        /// The result is true whenever the wait finishes; it does not carry the device status,
-        /// which is only logged from mOperationStatus.
+        /// Waits for the device's answer, at most 10 seconds, before returning. The flag is cleared
+        /// before Set so that a flag left over from an earlier command cannot end the wait at once;
+        /// OnResult sets it back to true. The result is true only when the device answered the set
+        /// with success.
         /// </summary>
         private async Task<bool> setDeviceProperty(string sPropName, string sData)
         {
@@ -596,17 +602,17 @@ namespace DynaFlexUtility
                     mGotSendFileStatus = false;
                     mOnResultStatus = StatusCode.ERROR;
                     item.Set(sData);
-                    while (mGotSendFileStatus == false)
+                    for (int i = 0; mGotSendFileStatus == false && i < 50; i++)
                     {
                         await Task.Delay(200);
                     }
-                    bRet = true;
-                    logMsg("Set [" + sPropName + "]: [" + sData + "]... " + mOperationStatusValue[mOperationStatus]);
+                    bRet = mGotSendFileStatus && mOnResultStatus == StatusCode.SUCCESS;
+                    logMsg("Set [" + sPropName + "]: [" + sData + "]... " + mOperationStatusValue[bRet]);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                logMsg("Error: Set [" + sPropName + "]: [" + sData + "]");
+                logMsg("Error: Set [" + sPropName + "]: [" + sData + "]\nError: " + ex.Message);
             }
             return bRet;
         }
