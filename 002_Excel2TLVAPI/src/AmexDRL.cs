@@ -192,7 +192,7 @@ namespace Excel2TLVAPI
                         Comment = Comment.Replace('\r', ' '); //remove carriage returns
                     }
 
-                    lngLen = long.Parse((string)row[2], NumberStyles.HexNumber);
+                    lngLen = row[2] is DBNull ? -1 : long.Parse(row[2].ToString(), NumberStyles.HexNumber);
 
                     // 0x83FFFFFF is kept as a fixed length marker; 128 and above get an "82" two
                     // byte form, e.g. 0x100 becomes "820100"; below 128 is one byte, e.g. 0x0A

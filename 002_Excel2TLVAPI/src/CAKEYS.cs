@@ -104,9 +104,8 @@ namespace Excel2TLVAPI
                     byte[] hash = sha1.ComputeHash(data, 0, data.Length);
                     string CalcSHA1 = BitConverter.ToString(hash).Replace("-", string.Empty);
 
-                    // Comparison is case sensitive against upper case hex, so a lower case
-                    // embedded checksum fails.
-                    if (!CalcSHA1.Equals(SHA1)) throw new Exception("Calculated SHA1 of content NOT EQUAL Embedded SHA1 checksum!");
+                    // The embedded checksum may be written in either case.
+                    if (!CalcSHA1.Equals(SHA1, StringComparison.OrdinalIgnoreCase)) throw new Exception("Calculated SHA1 of content NOT EQUAL Embedded SHA1 checksum!");
                     
                     bFound = true;
                 }
@@ -448,6 +447,7 @@ namespace Excel2TLVAPI
                 if (Name.ToUpper().IndexOf("CAKEY_EMPTY") >= 0)
                 {
                     bFound = true;
+                    SHA1 = CalculateChecksum();
                     break;
                 }
                 else if (Name.ToUpper().IndexOf("CAKEY") < 0)

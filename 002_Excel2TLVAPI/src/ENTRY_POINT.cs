@@ -130,7 +130,7 @@ namespace Excel2TLVAPI
                 //Get slot number to build output file name
                 int Slot;
                 // Digits are stripped from both ends of the sheet name, e.g. "ENTRYPOINT2" gives
-                // 2; a name without digits throws in int.Parse.
+                // 2; a name without digits gives slot 0, which is only logged.
                 try
                 {
                     while (!int.TryParse(Name.Substring(Name.Length - 1, 1), out _)) Name = Name.Substring(0, Name.Length - 1); //while
@@ -138,7 +138,7 @@ namespace Excel2TLVAPI
                 }
                 catch { Name = ""; } //try
 
-                Slot = int.Parse(Name);
+                int.TryParse(Name, out Slot);
 
                 WriteLog(LogType.INFO, Environment.NewLine);
                 WriteLog(LogType.INFO, "ENTRYPOINT. Slot = " + Slot);
@@ -178,9 +178,9 @@ namespace Excel2TLVAPI
                         throw new Exception("Tag does not have expected format (i.e. 0xDF7E)");
                     }
 
-                    // Every kept row, including "Other TLVs" rows, needs a hex LEN cell, e.g. "1A"
-                    // is 26 bytes.
-                    lngLen = long.Parse((string)row[2], NumberStyles.HexNumber);
+                    // The LEN cell is hex, e.g. "1A" is 26 bytes; an empty cell, as an "Other
+                    // TLVs" row may leave it, takes the value's own length.
+                    lngLen = row[2] is DBNull ? -1 : long.Parse(row[2].ToString(), NumberStyles.HexNumber);
 
                     if (lngLen == 0x83FFFFFF) //This should not happen with this type of file data
                     {

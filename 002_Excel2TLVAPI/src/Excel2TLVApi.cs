@@ -327,9 +327,11 @@ namespace Excel2TLVAPI
                 {
                     var name = rows["TABLE_NAME"].ToString();
                     // OLE DB lists worksheets with a trailing '$', or as '...$' when the name
-                    // needs quoting. Other names, such as named ranges, are skipped.
+                    // needs quoting; the quotes are dropped, as the query's brackets do the
+                    // quoting. Other names, such as named ranges, are skipped.
                     if (name.EndsWith("$") || (name.StartsWith("'") && name.EndsWith("$'")))
                     {
+                        name = name.Trim('\'');
                         allsheets.Add(name);
                         Console.WriteLine(name);
                     }
@@ -583,10 +585,11 @@ namespace Excel2TLVAPI
                         throw new Exception("Tag does not have expected format (i.e. 0xDF7E)");
                     }
 
-                    // Column 2 holds the length in hex. The value 0x83FFFFFF is passed through as
-                    // that marker. Anything above 127 uses the 82 form with two length bytes, so
-                    // 0x1F4 gives "8201F4", and anything up to 127 is one byte.
-                    iOID = Int64.Parse((string)dr[2], System.Globalization.NumberStyles.HexNumber);
+                    // Column 2 holds the length in hex; an empty cell takes the value's own length.
+                    // The value 0x83FFFFFF is passed through as that marker. Anything above 127
+                    // uses the 82 form with two length bytes, so 0x1F4 gives "8201F4", and anything
+                    // up to 127 is one byte.
+                    iOID = dr[2] is DBNull ? -1 : Int64.Parse(dr[2].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                     if (iOID == 0x83FFFFFF)
                     {

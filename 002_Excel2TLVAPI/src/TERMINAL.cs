@@ -125,8 +125,7 @@ namespace Excel2TLVAPI
             string DF0E_Length = "";
             string DF7E_V = "";        // TAG InitialValue
             string VValue = "";
-            // Declared outside the table loop, so once a "TAG" row is seen in one table, rows in
-            // later tables are taken as data without their own marker.
+            // Cleared for each table, so every tab skips its own rows before its "TAG" marker.
             bool bTagDataStarted = false;   // Become true when we start getting records containing tag data.
 
             /// For each datatable (tabname)
@@ -143,6 +142,7 @@ namespace Excel2TLVAPI
                 // Set as soon as a matching tab exists, even if it holds no tag rows, so an empty
                 // output body can still be written.
                 bHasData = true;
+                bTagDataStarted = false;
 
                 /// For each row of this tab, in this table...
                 foreach (DataRow ssheetRow in dt.Rows)
@@ -189,9 +189,9 @@ namespace Excel2TLVAPI
                         DF0E_V = DF0E_V.Replace('\r', ' ');
                     }
 
-                    // Column 2 is the length in hex and is cast to string, so a cell the table
-                    // does not hold as text throws; "1A" gives 26 bytes.
-                    DF7E_L = long.Parse((string)ssheetRow[2], NumberStyles.HexNumber);
+                    // Column 2 is the length in hex, "1A" gives 26 bytes; an empty cell takes the
+                    // value's own length.
+                    DF7E_L = ssheetRow[2] is DBNull ? -1 : long.Parse(ssheetRow[2].ToString(), NumberStyles.HexNumber);
 
                     // The length prefix built here is not passed to the TLV below, which gets only
                     // the plain length.

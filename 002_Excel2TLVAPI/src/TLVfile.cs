@@ -148,9 +148,8 @@ namespace Excel2TLVAPI
 
                     string calculatedHash = BitConverter.ToString(hash).Replace("-", String.Empty);
 
-                    // The compare is case-sensitive against the uppercase hex from BitConverter,
-                    // so a lowercase hash in the file fails.
-                    if (!calculatedHash.Equals(SHA1))
+                    // The hash in the file may be written in either case.
+                    if (!calculatedHash.Equals(SHA1, StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Calculated SHA1 of content NOT EQUAL Embedded SHA1 checksum!");
 
                     bHasData = true;
@@ -523,7 +522,7 @@ namespace Excel2TLVAPI
 
                     string calculatedHash = BitConverter.ToString(hash).Replace("-", String.Empty);
 
-                    if (!calculatedHash.Equals(SHA1))
+                    if (!calculatedHash.Equals(SHA1, StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Calculated SHA1 of content NOT EQUAL Embedded SHA1 checksum!");
 
                     bHasData = true;

@@ -127,8 +127,8 @@ namespace Excel2TLVAPI
             // Calculate Body SHA1 block
             try
             {
-                // The computed hash is uppercase hex without dashes, so the embedded SHA-1 must
-                // also be uppercase to compare equal.
+                // The computed hash is uppercase hex without dashes; the embedded SHA-1 may be
+                // written in either case.
                 using (SHA1Managed SHA1Hash = new SHA1Managed())
                 {
                     // Convert enncoded header and encoded message and store in byte array
@@ -136,7 +136,7 @@ namespace Excel2TLVAPI
                     // convert the byte array into hexadecimal string
                     string BodyChecksum = BitConverter.ToString(hash).Replace("-", String.Empty);
                     // Verify if CALCULATED SHA1 matches EMBEDDED SHA1
-                    if (!BodyChecksum.Equals(SHA1))
+                    if (!BodyChecksum.Equals(SHA1, StringComparison.OrdinalIgnoreCase))
                         throw new Exception("Calculated SHA1 of content NOT EQUAL Embedded SHA1 checksum!");
                     // Set flag to indicate that VISA DRL object was found
                     bFound = true;

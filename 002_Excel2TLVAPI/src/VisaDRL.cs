@@ -180,7 +180,7 @@ namespace Excel2TLVAPI
                     }
 
                     // Length
-                    tag = long.Parse((string)dataRow[2], System.Globalization.NumberStyles.HexNumber);
+                    tag = dataRow[2] is DBNull ? -1 : long.Parse(dataRow[2].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                     // Length encoding: up to 0x7F it is one byte ("05"), above that it is "82"
                     // plus four digits (0x100 becomes "820100"); 0x83FFFFFF is passed through as

@@ -4,6 +4,7 @@
 // empty cell as DBNull.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using ExcelDataReader;
 
@@ -98,7 +99,8 @@ namespace System.Data.OleDb
         }
 
         /// <summary>
-        /// One row per sheet, its name in TABLE_NAME as "Sheet$".
+        /// One row per sheet, its name in TABLE_NAME as "Sheet$", or quoted as "'My sheet$'" when
+        /// it holds other than letters, digits and underscores.
         /// </summary>
         public DataTable GetOleDbSchemaTable(OleDbSchemaGuid schema, object[] restrictions)
         {
@@ -107,7 +109,10 @@ namespace System.Data.OleDb
             DataTable tables = new DataTable("Tables");
             tables.Columns.Add("TABLE_NAME", typeof(string));
             foreach (DataTable sheet in mWorkbook.Tables)
-                tables.Rows.Add(sheet.TableName);
+            {
+                string name = sheet.TableName;
+                tables.Rows.Add(name.TrimEnd('$').All(c => char.IsLetterOrDigit(c) || c == '_') ? name : "'" + name + "'");
+            }
             return tables;
         }
 

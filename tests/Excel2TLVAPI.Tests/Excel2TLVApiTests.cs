@@ -91,12 +91,15 @@ namespace Excel2TLVAPI.Tests
         [Fact]
         public void Processing_GroupsEachSlotInFF33_WithOtherTLVsAppended()
         {
+            // A sheet whose name needs quoting is listed as 'Processing 2$'; an Other TLVs row may
+            // leave its length empty.
             using Workbook book = new Workbook().Sheet("Processing1", Header,
                 Row("9F1B", "00001388", "04", "b", "Floor limit"),
-                Row("", "DF01 01 AB", "04", "", "Other TLVs"));
+                Row("", "DF01 01 AB", "04", "", "Other TLVs"))
+                .Sheet("Processing 2", Header, Row("9F1B", "00000001", "04"), Row("", "DF02 01 CD", "", "", "Other TLVs"));
             var p = (PROCESSING)Convert(book.Save(), "")[1];
 
-            Assert.Equal(Signed("FF330B" + "9F1B0400001388" + "DF0101AB"), p.GetData());
+            Assert.Equal(Signed("FF330B" + "9F1B0400001388" + "DF0101AB" + "FF330B" + "9F1B0400000001" + "DF0201CD"), p.GetData());
         }
 
         [Fact]
@@ -127,6 +130,11 @@ namespace Excel2TLVAPI.Tests
             Assert.Equal("0102030405060708", key.Modulus);
             Assert.Equal("03", key.Exponent);
             Assert.Equal(System.Convert.ToHexString(SHA1.HashData(System.Convert.FromHexString("A000000003" + "92" + "0102030405060708" + "03"))), key.CheckSum);
+
+            // The empty marker writes only the checksum of an empty body.
+            using Workbook empty = new Workbook().Sheet("CAKey_Empty", Row("no keys"));
+            var none = (CAKEYS)Convert(empty.Save(), "")[3];
+            Assert.Equal(System.Convert.ToHexString(SHA1.HashData(Array.Empty<byte>())), none.GetData());
         }
 
         [Fact]
