@@ -244,7 +244,7 @@ namespace BCRUtility
 
         protected void getBasicInfo(IDevice device)
         {
-            this.Dispatcher.Invoke(() =>
+            this.Dispatcher.Invoke(async () =>
             {
                 if (device.getDeviceInfo() != null)
                 {
@@ -253,9 +253,8 @@ namespace BCRUtility
                         var deviceConfig = device.getDeviceConfiguration();
                         if (deviceConfig != null)
                         {
-                            // The delay task is not awaited, so this line does not pause; the info
-                            // request runs at once.
-                            Task.Delay(1500);
+                            // The info request follows a 1.5 s pause, which leaves the UI thread free.
+                            await Task.Delay(1500);
                             deviceConfig.getDeviceInfo(InfoType.BASIC);
                             int nIndex = device.Name.LastIndexOf(' ');
                             // Substring from the last space keeps that space; with no space,
@@ -901,9 +900,13 @@ namespace BCRUtility
         private void btnStopScanning_Click(object sender, RoutedEventArgs e)
         {
             // With a nonzero timeout the reader is not told to stop; only the loop is ended, and
-            // the running scan still waits for its timeout or data.
+            // the running scan still waits for its timeout or data. Start stays disabled until
+            // that scan ends and its handler frees the buttons, so no second scan runs beside it.
             if (ScanBarCodeTimeout > 0) {
                 msgBox($"The Scan Barcode Timeout value is {ScanBarCodeTimeout} seconds greater than 0.\nPlease wait for time out expired.");
+                mIsStopScanning = true;
+                btnStopScanning.IsEnabled = false;
+                return;
             }
             else
             {
