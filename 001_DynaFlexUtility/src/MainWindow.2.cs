@@ -370,8 +370,8 @@ namespace DynaFlexUtility
         /// <summary>
         /// Opens the customize dialog with a fresh settings object. Only on OK does it write the
         /// tip configuration and then the tax or surcharge rate. Nothing runs when this is called
-        /// off the UI thread. Exceptions are caught and dropped, so a bad number stops the
-        /// remaining writes without a message.
+        /// off the UI thread. A bad number stops the remaining writes; the error is logged and
+        /// shown.
         /// </summary>
         async void btnTipModeTaxRateConfig_Click(object sender, RoutedEventArgs e)
         {
@@ -467,7 +467,8 @@ namespace DynaFlexUtility
             }
             catch (Exception ex)
             {
-                var msg = ex.Message;
+                logMsg("Set Tip Mode / Tax Rate... FAILED\nError: " + ex.Message);
+                msgBox("Set Tip Mode / Tax Rate... FAILED\nError: " + ex.Message, MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
             }
         }
 
@@ -556,7 +557,7 @@ namespace DynaFlexUtility
 
                 // The value is sent as one byte in two hex digits, so 30 becomes "1E".
                 int value = Int16.Parse(txtTimeout.Text);
-                if (value > 255)
+                if (value < 1 || value > 255)
                 {
                     msgBox("Value for " + sName + " is out of range(1..255).", MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
                     txtTimeout.Focus();

@@ -1223,8 +1223,8 @@ namespace DynaFlexUtility
         }
         #endregion
 
-        #region protected void sendFileToDevice_Raw(byte[] dataToSend, string sFileId)
-        protected void sendFileToDevice_Raw(byte[] dataToSend, string sFileId)
+        #region protected async void sendFileToDevice_Raw(byte[] dataToSend, string sFileId)
+        protected async void sendFileToDevice_Raw(byte[] dataToSend, string sFileId)
         {
             string message = "";
 
@@ -1246,7 +1246,10 @@ namespace DynaFlexUtility
                 message = string.Format("\nSend file data to device...File ID: {0}; Size: {1}\nData: [{2}]", sFileId, dataToSend.Length, utils.ByteArrayToHexString(dataToSend));
                 logMsg(message);
 
-                sendFile(sFileId, false, dataToSend);
+                if (!await sendFile(sFileId, false, dataToSend))
+                {
+                    logMsg("Send file data to device... FAILED\nFile ID: " + sFileId);
+                }
             }
             catch (Exception ex)
             {

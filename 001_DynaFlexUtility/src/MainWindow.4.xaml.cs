@@ -1304,9 +1304,9 @@ namespace DynaFlexUtility
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    logMsg("Restart Chip Transaction failed: " + ex.Message);
                 }
             }, this);
         }

@@ -388,6 +388,9 @@ namespace DynaFlexUtility
             if (control != null)
             {
                 logMsg("Sending: " + command);
+                // Cleared first, so no earlier command's reply is shown as this one's; the reply
+                // itself is logged by OnEvent when it arrives.
+                mCommandResponse = "";
                 control.send(new BaseData(command));
                 logMsg("Response: " + mCommandResponse);
             }
@@ -494,10 +497,11 @@ namespace DynaFlexUtility
             catch (Exception ex)
             {
                 logMsg("Send File failed: " + ex.Message);
+                return false;
             }
-            // Returns false only when there is no device configuration. A null data array, or an
-            // exception that was logged, still gives true.
-            return true;
+            // Returns false when there is no device configuration, no data, or an exception that
+            // was logged.
+            return data != null;
         }
 
         private void btnDeviceInfo_Click(object sender, RoutedEventArgs e)
@@ -984,7 +988,8 @@ namespace DynaFlexUtility
                         break;
                 }
 
-                if (iValue > 254)
+                // Only a typed frequency is checked; the first and third options send 00 and FF.
+                if (!string.IsNullOrEmpty(sInput) && (iValue < 1 || iValue > 254))
                 {
                     msgBox($"Value [{iValue}] is out of range (1..254).", MSG_BOX_TYPE.ERROR);
                     txtResetOccurredControl.Focus();
@@ -997,6 +1002,7 @@ namespace DynaFlexUtility
                 byte[] iByteVal = BitConverter.GetBytes(iValue);
                 DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
                 sInput = String.Format("{0:X2}", iByteVal[0]);
+                mOperationStatus = false;
                 myValueBinding.Set(sInput);
 
                 // mOperationStatus is read after a fixed 500 ms pause following Set.

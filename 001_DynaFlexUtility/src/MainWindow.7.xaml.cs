@@ -68,10 +68,9 @@ namespace DynaFlexUtility
                 DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (configItem != null)
                 {
-                    // The status is reset to success before the set, and the log below reads it
-                    // after the delay. A status that arrives after 200 ms is not reflected in the
-                    // log line.
-                    mOperationStatus = true;
+                    // The status is cleared before the set, and the log below reads it after the
+                    // delay, so only this set's answer within 200 ms reads as success.
+                    mOperationStatus = false;
                     // Accepts only decimal 0–255. Larger or non-numeric text throws and is logged
                     // by the catch. The value is sent as two hex digits, so 200 becomes "C8".
                     byte bVolume = Byte.Parse(txtBuzzerVolumeValue.Text);
@@ -852,9 +851,9 @@ namespace DynaFlexUtility
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                logMsg("Request PIN failed: " + ex.Message);
             }
         }
         public void displayOutput_PIN(byte[] data)

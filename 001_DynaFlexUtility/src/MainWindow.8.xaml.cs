@@ -1136,8 +1136,9 @@ namespace DynaFlexUtility
                     window = null;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logMsg("Show Device UI Page failed: " + ex.Message);
             }
         }
         #endregion Event Handler for Main Window Ribbon Menu

@@ -665,7 +665,7 @@ namespace DynaFlexUtility
         /// </summary>
         private void SignCSR_CLI()
         {
-            Process proc = new System.Diagnostics.Process();
+            using Process proc = new System.Diagnostics.Process();
             string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             proc.StartInfo.FileName = directory + "\\wlan\\batch\\signServerCSR.bat";
             proc.StartInfo.WorkingDirectory = directory + "\\wlan\\batch";
@@ -738,7 +738,7 @@ namespace DynaFlexUtility
             try
             {
                 string          sDirectoryname = Path.GetDirectoryName(sFilepath);
-                Process         proc = new System.Diagnostics.Process();
+                using Process   proc = new System.Diagnostics.Process();
                 proc.StartInfo = new ProcessStartInfo()
                 {
                     FileName = sFilepath,
@@ -942,19 +942,26 @@ namespace DynaFlexUtility
 
         /// <summary>
         /// Skips an 8-byte header, parses the rest as TLV and returns the value of tag 83, which is
-        /// then looked up in TrustProtocals. A file shorter than 8 bytes makes the array allocation
-        /// throw.
+        /// then looked up in TrustProtocals. A file that cannot be read this way, such as one
+        /// shorter than 8 bytes, or that has no tag 83 gives "", which names no protocol.
         /// </summary>
         private string GetTrustProtocol(string TrusCertFileName)
         {
-            byte[] TrustCertData = File.ReadAllBytes(TrusCertFileName);
+            try
+            {
+                byte[] TrustCertData = File.ReadAllBytes(TrusCertFileName);
 
-            byte[] TrustCertData_value = new byte[TrustCertData.Length - 8];
-            Array.Copy(TrustCertData, 8, TrustCertData_value, 0, TrustCertData_value.Length);
+                byte[] TrustCertData_value = new byte[TrustCertData.Length - 8];
+                Array.Copy(TrustCertData, 8, TrustCertData_value, 0, TrustCertData_value.Length);
 
-            string TrustProtocol = TLV.getTagValue(TLV.parseTLVData(TrustCertData_value), "83");
-            return TrustProtocol;
-
+                string TrustProtocol = TLV.getTagValue(TLV.parseTLVData(TrustCertData_value), "83");
+                return TrustProtocol ?? "";
+            }
+            catch (Exception exp)
+            {
+                logMsg("GetTrustProtocol::Ex:: " + exp.Message);
+                return "";
+            }
         }
 
         public string mIssuerInfo_State { get; set; }

@@ -16,8 +16,8 @@ namespace DynaFlexUtility
         /// Returns the current device if it is already connected. Otherwise it takes the entry
         /// chosen in DeviceAddressCB. For websocket entries it builds a new device from the typed
         /// address. It returns null when validation fails, and null if nothing is selected and no
-        /// device was held. If an exception is thrown, it returns mDevice as it stands at that
-        /// point.
+        /// device was held, or when the certificate file cannot be read. If another exception is
+        /// thrown, it returns mDevice as it stands at that point.
         /// </summary>
         private MTUSDKNET.IDevice getDevice(string sLastConnectedDeviceName = "")
         {
@@ -145,6 +145,12 @@ namespace DynaFlexUtility
                         }
                     }
                 }
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is UnauthorizedAccessException)
+            {
+                // A certificate file that cannot be read connects nothing.
+                msgBox("Unable to read the PKCS12 Certificate file.\n" + ex.Message, MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
+                return null;
             }
             catch (Exception)
             {
@@ -518,9 +524,10 @@ namespace DynaFlexUtility
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                logMsg("Open Device failed: " + ex.Message);
+                msgBox("Open Device failed.\n" + ex.Message, MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
             }
         }
 

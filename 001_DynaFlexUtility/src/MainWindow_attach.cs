@@ -53,7 +53,7 @@ namespace DynaFlexUtility
                     // Int16.Parse throws on non-numeric text or values beyond its range, and the
                     // catch below logs the failure.
                     iVal = Int16.Parse(txtPreResetOccurredNotification.Text);
-                    if (iVal > 255)
+                    if (iVal < 1 || iVal > 255)
                     {
                         msgBox(string.Format("Value [{0}] is out of range (1...255).", iVal), MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
                         txtPreResetOccurredNotification.Focus();
@@ -65,6 +65,8 @@ namespace DynaFlexUtility
 
 
                 DynaFlexConfigItem deviceCmd = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
+                // Cleared first, so that only this set's answer counts as success.
+                mOperationStatus = false;
                 deviceCmd.Set(sInput);
                 // Set is not awaited. This fixed pause comes before mOperationStatus is read,
                 // logged and used to decide on the restart prompt.
@@ -147,10 +149,12 @@ namespace DynaFlexUtility
                     txtMSRUserTimeout.Focus();
                     return;
                 }
-                // One value formatted as hex with at least two digits, so 30 seconds becomes "1E".
-                string sInput = String.Format("{0:X2}", Int16.Parse(sValue));
+                // One byte formatted as two hex digits, so 30 seconds becomes "1E"; Byte.Parse
+                // refuses values outside 0-255, and the catch below logs it.
+                string sInput = String.Format("{0:X2}", Byte.Parse(sValue));
 
                 DynaFlexConfigItem deviceCmd = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
+                mOperationStatus = false;
                 deviceCmd.Set(sInput);
                 await Task.Delay(200);
                 logMsg("Set [" + sName + "] value: [" + sValue + "]... " + mOperationStatusValue[mOperationStatus]);
@@ -293,7 +297,7 @@ namespace DynaFlexUtility
                     return;
                 }
                 int iVal = Int16.Parse(txtSignatureTiming.Text);
-                if (iVal > 255)
+                if (iVal < 0 || iVal > 255)
                 {
                     msgBox("Value for " + sName + " is out of range(1..255).", MSG_BOX_TYPE.ERROR, "DynaFlex Utility");
                     txtSignatureTiming.Focus();
@@ -502,9 +506,9 @@ namespace DynaFlexUtility
                 DynaFlexConfigItem item = getConfigItem(propName);
                 if (item != null)
                 {
-                    // Forced to true so the log reports success unless something changes it during
-                    // the 300 ms pause.
-                    mOperationStatus = true;
+                    // Cleared first, so the log reports success only when the device answers the
+                    // set within the 300 ms pause.
+                    mOperationStatus = false;
                     string sInput = cbEMVTrackEnable.SelectedIndex.ToString("X2");
                     item.Set(sInput);
                     await Task.Delay(300);
@@ -618,9 +622,8 @@ namespace DynaFlexUtility
         }
 
         /// <summary>
-        /// Returns an empty string when no config item is found. An exception is returned as text
-        /// starting with "getDeviceProperty::Ex::" instead of being thrown, so callers see a
-        /// non-empty value in that case.
+        /// Returns an empty string when no config item is found or the read throws; the error is
+        /// logged.
         /// </summary>
         private string getDeviceProperty(string sPropName)
         {
@@ -637,7 +640,8 @@ namespace DynaFlexUtility
             }
             catch (Exception ex)
             {
-                sPropValue = "getDeviceProperty::Ex:: " + ex.Message;
+                logMsg("Get [" + sPropName + "]... FAILED\nError: " + ex.Message);
+                sPropValue = "";
             }
             return sPropValue;
         }
