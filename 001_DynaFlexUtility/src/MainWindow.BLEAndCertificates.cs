@@ -883,7 +883,7 @@ namespace DynaFlexUtility
         {
             // Invoke runs the update on the UI thread, so this can be called from any thread. The
             // item must be a Label, or the cast throws.
-            this.Dispatcher.Invoke((Action)(() => {
+            this.Dispatcher.Invoke(() => {
                 var itemX = (Label)item;
 
                 switch (textColor)
@@ -901,7 +901,7 @@ namespace DynaFlexUtility
                         break;
                 }
                 itemX.Content = sText;
-            }));
+            });
 
           
         }

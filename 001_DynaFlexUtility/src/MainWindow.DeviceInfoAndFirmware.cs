@@ -191,10 +191,10 @@ namespace DynaFlexUtility
 
             // Each tag's length is one byte cast from the array length, so each field must be
             // shorter than 256 bytes. A null field is still written, as its tag with length zero.
-            byte[] first = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x54, (byte)macKSNLen };
-            byte[] second = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x55, (byte)macEncryptionTypeLen };
-            byte[] third = new byte[] { (byte)0xDF, (byte)0xDF, (byte)0x25, (byte)deviceSNLen };
-            byte[] final = new byte[] { (byte)0xFA, (byte)0x06, (byte)0x70, (byte)0x04 };
+            byte[] first = new byte[] { 0xDF, 0xDF, 0x54, (byte)macKSNLen };
+            byte[] second = new byte[] { 0xDF, 0xDF, 0x55, (byte)macEncryptionTypeLen };
+            byte[] third = new byte[] { 0xDF, 0xDF, 0x25, (byte)deviceSNLen };
+            byte[] final = new byte[] { 0xFA, 0x06, 0x70, 0x04 };
 
             // Length of the F9 block before padding. It counts 2 bytes for the F9 tag and its
             // length byte, each 4-byte tag header with its value, the 4-byte FA/70 header, and the
@@ -228,7 +228,7 @@ namespace DynaFlexUtility
                 retVal[value++] = (byte)((totalLen - 2) & 0xFF);
             }
 
-            retVal[value++] = (byte)0xF9;
+            retVal[value++] = 0xF9;
             // The F9 length is a single byte holding dataLen minus 2. The fields together must
             // therefore keep it below 256.
             retVal[value++] = (byte)(dataLen - 2);
@@ -328,7 +328,7 @@ namespace DynaFlexUtility
                     // before a new one arrives.
                     clearSignatureCanvas();
                     logMsg("Request Signature from Device");
-                    if (!mDevice.requestSignature((byte)30)) // timeout = 30 seconds
+                    if (!mDevice.requestSignature(30)) // timeout = 30 seconds
                     {
                         logMsg("Request Signature Failed");
                     }                    

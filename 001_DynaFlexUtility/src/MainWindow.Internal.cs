@@ -470,7 +470,7 @@ namespace DynaFlexUtility
                 if (i < len)
                 {
                     byte[] cmd = new byte[6];
-                    cmd[0] = (byte)(0xA2);
+                    cmd[0] = 0xA2;
                     int page = block + 4;    //E.g. block=0: page=4; blocks=0:3 are invalid for NTAG213
                     // The page number is cast to a byte, so the block number must stay at or below
                     // 251.
@@ -528,7 +528,7 @@ namespace DynaFlexUtility
                     if (i < len)
                     {
                         byte[] cmd = new byte[6];
-                        cmd[0] = (byte)(0xA2);
+                        cmd[0] = 0xA2;
                         int page = block + 4;    //E.g. block=0: page=4; blocks=0:3 are invalid for NTAG213
                         cmd[1] = (byte)(page);
                         if (i < len)
@@ -582,20 +582,20 @@ namespace DynaFlexUtility
                 byte[] textBytes = new byte[valueBytes.Length + 3];
                 // The status byte 0x02 gives the length of the language code that follows, here
                 // the two bytes "en". The text starts at offset 3.
-                textBytes[0] = (byte)0x02;
-                textBytes[1] = (byte)0x65;  //'e'
-                textBytes[2] = (byte)0x6E;  //'n'
+                textBytes[0] = 0x02;
+                textBytes[1] = 0x65;  //'e'
+                textBytes[2] = 0x6E;  //'n'
                 Array.Copy(valueBytes, 0, textBytes, 3, valueBytes.Length);
-                m = new MTNdefRecord((byte)0x01, new byte[] { (byte)0x54 }, null, textBytes);
+                m = new MTNdefRecord(MTNdefRecord.Tnf_WellKnown, new byte[] { 0x54 }, null, textBytes);
             }
             else if (type == "URI")
             {
                 byte[] textBytes = new byte[valueBytes.Length + 1];
                 // The first payload byte is the URI identifier code and the value is stored after
                 // it. The value should therefore not repeat the prefix that code stands for.
-                textBytes[0] = (byte)0x04;
+                textBytes[0] = 0x04;
                 Array.Copy(valueBytes, 0, textBytes, 1, valueBytes.Length);
-                m = new MTNdefRecord((byte)0x01, new byte[] { (byte)0x55 }, null, textBytes);
+                m = new MTNdefRecord(MTNdefRecord.Tnf_WellKnown, new byte[] { 0x55 }, null, textBytes);
             }
             return m;
         }
@@ -656,11 +656,11 @@ namespace DynaFlexUtility
                 PINRequest pinRequest = new PINRequest();
                 if (mPIN_Approval == PIN_APPROVAL.None)
                 {
-                    pinRequest.PINMode = (byte)0xFF;
+                    pinRequest.PINMode = 0xFF;
                 }
                 else if (mPIN_Approval == PIN_APPROVAL.Fail)
                 {
-                    pinRequest.PINMode = (byte)0xFE;
+                    pinRequest.PINMode = 0xFE;
                 }
                 else
                 {
@@ -683,16 +683,16 @@ namespace DynaFlexUtility
             {
                 // The PAN request carries the same PIN settings as processPINData, so the two
                 // methods must be kept in step.
-                PANRequest panRequest = new PANRequest((byte)0x3C, TransactionBuilder.GetPaymentMethods(false, false, false, false));
+                PANRequest panRequest = new PANRequest(0x3C, TransactionBuilder.GetPaymentMethods(false, false, false, false));
 
                 PINRequest pinRequest = new PINRequest();
                 if (mPIN_Approval == PIN_APPROVAL.None)
                 {
-                    pinRequest.PINMode = (byte)0xFF;
+                    pinRequest.PINMode = 0xFF;
                 }
                 else if (mPIN_Approval == PIN_APPROVAL.Fail)
                 {
-                    pinRequest.PINMode = (byte)0xFE;
+                    pinRequest.PINMode = 0xFE;
                 }
                 else
                 {

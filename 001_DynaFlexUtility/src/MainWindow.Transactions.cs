@@ -40,7 +40,7 @@ namespace DynaFlexUtility
         #region Event handlers
         public void logTransactionResult_Batch(IEnumerable<TLV> tags)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 try
                 {
@@ -66,15 +66,15 @@ namespace DynaFlexUtility
                     // An exception here is swallowed and ItemsSource is not replaced.
                     return;
                 }
-            }));
+            });
         }
 
         public void logEMVMsg(string msg)
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 txtEMVMsg1.Text = msg;
-            }));
+            });
         }
         #endregion
 
@@ -168,19 +168,19 @@ namespace DynaFlexUtility
                     // modes and values below are still copied.
                     if (mCustomizedSettings.TipMode == 0)
                     {
-                        mTransaction.TipMode = (byte)0x01;
+                        mTransaction.TipMode = 0x01;
                     }
                     else if (mCustomizedSettings.TipMode == 1)
                     {
-                        mTransaction.TipMode = (byte)0x02;
+                        mTransaction.TipMode = 0x02;
                     }
                     else if (mCustomizedSettings.TipMode == 2)
                     {
-                        mTransaction.TipMode = (byte)0x11;
+                        mTransaction.TipMode = 0x11;
                     }
                     else if (mCustomizedSettings.TipMode == 3)
                     {
-                        mTransaction.TipMode = (byte)0x12;
+                        mTransaction.TipMode = 0x12;
                     }
 
                     mTransaction.Tip1DisplayMode = mCustomizedSettings.TipButton1Display;
@@ -840,7 +840,7 @@ namespace DynaFlexUtility
                 }
 
                 strbld.Remove(strbld.Length - 1, 1);      // remove extra line
-                Clipboard.SetData(DataFormats.Text, (Object)strbld.ToString());
+                Clipboard.SetData(DataFormats.Text, strbld.ToString());
             }
             catch (Exception ex)
             {
@@ -870,7 +870,7 @@ namespace DynaFlexUtility
                 }
 
                 strbld.Remove(strbld.Length - 1, 1);      // remove extra line
-                Clipboard.SetData(DataFormats.Text, (Object)strbld.ToString());
+                Clipboard.SetData(DataFormats.Text, strbld.ToString());
             }
             catch (Exception ex)
             {

@@ -164,7 +164,7 @@ namespace DynaFlexUtility
                     // text. The status byte 2 is the length of "en". For example "Hi" gives 5
                     // bytes: 02 'e' 'n' 'H' 'i'.
                     byte[] payload = new byte[binContent.Length + 3];
-                    payload[0] = (byte)2;
+                    payload[0] = 2;
                     payload[1] = (byte)'e';
                     payload[2] = (byte)'n';
                     System.Array.Copy(binContent, 0, payload, 3, binContent.Length);
@@ -173,7 +173,7 @@ namespace DynaFlexUtility
                 else if (this.Type == "URI")
                 {
                     byte[] payload = new byte[binContent.Length + 1];
-                    payload[0] = (byte)4;
+                    payload[0] = 4;
                     System.Array.Copy(binContent, 0, payload, 1, binContent.Length);
                     ndefRecord = new MTNdefRecord(MTNdefRecord.Tnf_WellKnown, new byte[] { (byte)'U' }, null, payload);
                 }

@@ -172,7 +172,7 @@ namespace DynaFlexUtility
             if (isOn)
                 chkItem.Foreground = (Brush)new BrushConverter().ConvertFrom("#D11241");
             else
-                chkItem.Foreground = (Brush)new SolidColorBrush(Colors.DimGray);
+                chkItem.Foreground = new SolidColorBrush(Colors.DimGray);
 
             chkItem.IsChecked = isOn;
             if (!string.IsNullOrEmpty(sNewText))
