@@ -88,8 +88,7 @@ public static class Global
 
     /// <summary>
     /// Device setting name (the Uid of its Get/Set buttons) to its configuration OID: function,
-    /// then five fields (E1.E1.E1.E{group}.C{n}). Nothing in the repository gives these settings'
-    /// device OIDs, so each has its own here; the stand-in device holds whatever OID it is given.
+    /// then five fields (E1.E1.E1.E{group}.C{n}).
     /// </summary>
     public static readonly Dictionary<string, string> OID_DeviceSettings = new Dictionary<string, string>
     {

@@ -884,23 +884,23 @@ namespace DynaFlexUtility
             // Invoke runs the update on the UI thread, so this can be called from any thread. The
             // item must be a Label, or the cast throws.
             this.Dispatcher.Invoke(() => {
-                var itemX = (Label)item;
+                var label = (Label)item;
 
                 switch (textColor)
                 {
                     case LabelColor.RED:
-                        itemX.Foreground = System.Windows.Media.Brushes.Red;
+                        label.Foreground = System.Windows.Media.Brushes.Red;
                         break;
                     case LabelColor.GREEN:
-                        itemX.Foreground = System.Windows.Media.Brushes.Green;
+                        label.Foreground = System.Windows.Media.Brushes.Green;
                         break;
                     case LabelColor.BLUE:
                     // Any colour without its own case is shown in blue.
                     default:
-                        itemX.Foreground = System.Windows.Media.Brushes.Blue;
+                        label.Foreground = System.Windows.Media.Brushes.Blue;
                         break;
                 }
-                itemX.Content = sText;
+                label.Content = sText;
             });
 
           

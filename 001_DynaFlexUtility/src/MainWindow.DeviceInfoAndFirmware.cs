@@ -713,14 +713,14 @@ namespace DynaFlexUtility
 
         private void btnDisplayMessage_Click(object sender, RoutedEventArgs e)
         {
-            string iMessageID = "";
+            string sMessageID = "";
             int iDisplayMessageTimeout = 0;
             if (cbMessageId.SelectedItem == null)
             {
                 msgBox("Please select a valid MessageID.", MSG_BOX_TYPE.ERROR);
                 return;
             }
-            iMessageID = cbMessageId.SelectedValue.ToString();
+            sMessageID = cbMessageId.SelectedValue.ToString();
 
             if (!string.IsNullOrEmpty(txtDisplayMessageTimeout.Text))
             {
@@ -733,7 +733,7 @@ namespace DynaFlexUtility
                 }
                 iDisplayMessageTimeout = timeout;
             }
-            displayMessage(iMessageID, iDisplayMessageTimeout);
+            displayMessage(sMessageID, iDisplayMessageTimeout);
         }
 
         private int getFirmwareType()
@@ -904,8 +904,8 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
-                byte[] bytes = utils.HexStringToByteArray(myValueBinding.Get());
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
+                byte[] bytes = utils.HexStringToByteArray(configItem.Get());
                 // An empty reply leaves bytes empty, and bytes[0] then throws into the catch
                 // below.
                 logMsg($"Get [{sName}] return value: [{bytes[0]}]... {mOperationStatusValue[mOperationStatus]}");
@@ -1000,10 +1000,10 @@ namespace DynaFlexUtility
                 // Only element 0 is sent. On little-endian Windows it is the low byte, so 3 is
                 // written as "03".
                 byte[] iByteVal = BitConverter.GetBytes(iValue);
-                DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
                 sInput = String.Format("{0:X2}", iByteVal[0]);
                 mOperationStatus = false;
-                myValueBinding.Set(sInput);
+                configItem.Set(sInput);
 
                 // mOperationStatus is read after a fixed 500 ms pause following Set.
                 await Task.Delay(500);
@@ -1033,8 +1033,8 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
-                byte[] bytes = utils.HexStringToByteArray(myValueBinding.Get());
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
+                byte[] bytes = utils.HexStringToByteArray(configItem.Get());
                 logMsg($"Get [{sName}] return value: [{bytes[0]}]... {mOperationStatusValue[mOperationStatus]}");
 
                 // The stored byte is used directly as the combo index. The set handler writes the
@@ -1061,8 +1061,8 @@ namespace DynaFlexUtility
 
                 // The selected index is itself the value written, so index 1 is sent as "01".
                 byte bInput = (byte)cbResetOccurredNotificationAck.SelectedIndex;
-                DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
-                myValueBinding.Set(String.Format("{0:X2}", bInput));
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
+                configItem.Set(String.Format("{0:X2}", bInput));
                
                 await Task.Delay(500);
                 logMsg($"Set [{sName}] value: [{bInput:X2}]... {mOperationStatusValue[mOperationStatus]}");
@@ -1088,8 +1088,8 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                DynaFlexConfigItem myValueBinding = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
-                string sOutput = myValueBinding.Get();
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(), sName, Global.OID_DeviceSettings[sName], this);
+                string sOutput = configItem.Get();
                 if(string.IsNullOrEmpty(sOutput))
                 {
                     // An empty reply is read as 0, which selects the first option.

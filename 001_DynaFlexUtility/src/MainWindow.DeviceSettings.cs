@@ -64,10 +64,10 @@ namespace DynaFlexUtility
                 }
 
 
-                DynaFlexConfigItem deviceCmd = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
                 // Cleared first, so that only this set's answer counts as success.
                 mOperationStatus = false;
-                deviceCmd.Set(sInput);
+                configItem.Set(sInput);
                 // Set is not awaited. This fixed pause comes before mOperationStatus is read,
                 // logged and used to decide on the restart prompt.
                 await Task.Delay(500);
@@ -116,8 +116,8 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem deviceCmd = getConfigItem(sName);
-                string sPropValue = deviceCmd.Get();
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                string sPropValue = configItem.Get();
 
                 // The raw hex is shown first. If it is non-empty it is replaced by the decimal
                 // value of its first byte, so "1E" shows as 30.
@@ -153,9 +153,9 @@ namespace DynaFlexUtility
                 // refuses values outside 0-255, and the catch below logs it.
                 string sInput = String.Format("{0:X2}", Byte.Parse(sValue));
 
-                DynaFlexConfigItem deviceCmd = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
+                DynaFlexConfigItem configItem = new DynaFlexConfigItem(getDevice(""), sName, Global.OID_DeviceSettings[sName], this);
                 mOperationStatus = false;
-                deviceCmd.Set(sInput);
+                configItem.Set(sInput);
                 await Task.Delay(200);
                 logMsg("Set [" + sName + "] value: [" + sValue + "]... " + mOperationStatusValue[mOperationStatus]);
 
@@ -180,8 +180,8 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                DynaFlexConfigItem deviceCmd = getConfigItem(sName);
-                string sPropValue = deviceCmd.Get();
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                string sPropValue = configItem.Get();
                 // An empty reply is treated as "00" and selects the first option.
                 if (string.IsNullOrEmpty(sPropValue))
                     sPropValue = "00";
@@ -202,7 +202,7 @@ namespace DynaFlexUtility
             string sName = ((System.Windows.Controls.Button)sender).Uid;
             try
             {
-                DynaFlexConfigItem deviceCmd = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (cbSignatureCaptureControl.SelectedIndex == -1)
                 {
                     msgBox("Please select a setting for " + sName + ".", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -211,7 +211,7 @@ namespace DynaFlexUtility
                 }
                 // The selected index is the value written, so index 2 is sent as "02".
                 string sInput = String.Format("{0:X2}", Convert.ToByte(cbSignatureCaptureControl.SelectedIndex));
-                deviceCmd.Set(sInput);
+                configItem.Set(sInput);
                 await Task.Delay(300);
                 logMsg("Set [" + sName + "] value: [" + sInput + "]... " + mOperationStatusValue[mOperationStatus]);
             }

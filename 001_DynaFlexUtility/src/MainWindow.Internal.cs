@@ -509,16 +509,16 @@ namespace DynaFlexUtility
             return false;
         }
 
-        private bool writeNDEFBytes(byte[] mNDEFBytes)
+        private bool writeNDEFBytes(byte[] ndefBytes)
         {
             bool bEnd = false;
             int block = 0;
 
             // A null array returns false. An empty array sends nothing but still returns true,
             // because the loop condition fails on the first pass.
-            if (mNDEFBytes != null)
+            if (ndefBytes != null)
             {
-                int len = mNDEFBytes.Length;
+                int len = ndefBytes.Length;
                 int i = (block * 4);   //E.g. block=1: i=[4; len]; i+4 = [8; len] (8/4=2)
                 logMsg("[NFC writeNDEFBlock i=" + block + " Len=" + len + "]");
                 // All pages are sent back to back without waiting for replies. The only spacing is
@@ -533,19 +533,19 @@ namespace DynaFlexUtility
                         cmd[1] = (byte)(page);
                         if (i < len)
                         {
-                            cmd[2] = mNDEFBytes[i++];
+                            cmd[2] = ndefBytes[i++];
                         }
                         if (i < len)
                         {
-                            cmd[3] = mNDEFBytes[i++];
+                            cmd[3] = ndefBytes[i++];
                         }
                         if (i < len)
                         {
-                            cmd[4] = mNDEFBytes[i++];
+                            cmd[4] = ndefBytes[i++];
                         }
                         if (i < len)
                         {
-                            cmd[5] = mNDEFBytes[i++];
+                            cmd[5] = ndefBytes[i++];
                         }
                         string commandStr = MTParser.getHexString(cmd);
                         logMsg("[NFC Write Page=" + page + " Data=" + commandStr + "]");

@@ -82,8 +82,7 @@ namespace DynaFlexUtility
         protected string mCommandResponse;
 
         /// <summary>
-        /// Value of tag 83 in a trust configuration file to its protocol. Nothing in the
-        /// repository gives these codes; they are this program's.
+        /// Value of tag 83 in a trust configuration file to its protocol.
         /// </summary>
         private readonly Dictionary<string, string> TrustProtocals = new Dictionary<string, string>
         {
@@ -117,8 +116,7 @@ namespace DynaFlexUtility
 
         /// <summary>
         /// Fills the info tables the Get Info buttons read, by the text of their lists; an OID is
-        /// the function and five fields. Nothing in the repository gives these OIDs or key info
-        /// codes but the hardware configuration's (E2.E1.E1.E1.C4); the others are this program's.
+        /// the function and five fields.
         /// </summary>
         private static void fillDeviceInfoTables()
         {

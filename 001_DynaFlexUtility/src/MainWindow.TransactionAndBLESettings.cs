@@ -74,12 +74,12 @@ namespace DynaFlexUtility
                 // Whitespace must go before hex parsing, so data typed or pasted across several
                 // lines parses as one hex string.
                 byte[] buffer = MTParser.getByteArrayFromHexString(sectorData);
-                string mErrorCode = "";
+                string sErrorCode = "";
 
                 // Write block 
-                if (!writeClassicNFCData(mWriteSector, buffer, ref mErrorCode))
+                if (!writeClassicNFCData(mWriteSector, buffer, ref sErrorCode))
                 {
-                    logMsg(string.Format("[Classic NFC Write Sector]: [{0}]\n Error: {1}", mWriteSector, mErrorCode));
+                    logMsg(string.Format("[Classic NFC Write Sector]: [{0}]\n Error: {1}", mWriteSector, sErrorCode));
                     return;
                 }
             }
@@ -173,24 +173,24 @@ namespace DynaFlexUtility
                 string value = idString.Substring(32, idString.Length - 32);
 
                 // The sector number is one byte in two hex digits, so sector 5 gives "05".
-                string mSendMsg = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "010300FFFFFFFFFFFF" + value;
+                string sCommand = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "010300FFFFFFFFFFFF" + value;
 
-                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + mSendMsg + "]");
-                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(mSendMsg), true, false);
+                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + sCommand + "]");
+                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(sCommand), true, false);
             }
             else if (sector <= 31)
             {
-                string mSendMsg = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "000300FFFFFFFFFFFF" + idString;
-                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + mSendMsg + "]");
-                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(mSendMsg), true, false);
+                string sCommand = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "000300FFFFFFFFFFFF" + idString;
+                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + sCommand + "]");
+                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(sCommand), true, false);
             }
             else if (sector <= 39)
             {
                 // Sectors 32 to 39 differ from sectors 1 to 31 in one header field ("0F" versus
                 // "03"). Keep these ranges in line with the length checks above.
-                string mSendMsg = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "000F00FFFFFFFFFFFF" + idString;
-                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + mSendMsg + "]");
-                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(mSendMsg), true, false);
+                string sCommand = "A0" + MTParser.getHexString(new byte[] { (byte)sector }) + "000F00FFFFFFFFFFFF" + idString;
+                logMsg("[Classic Write Sector (" + sector.ToString() + ") Command=" + sCommand + "]");
+                mDevice.sendClassicNFCCommand(new MTUSDKNET.BaseData(sCommand), true, false);
             }
 
             return true;
@@ -710,7 +710,7 @@ namespace DynaFlexUtility
                 // This is cleared first, so a device without a display, or a read that throws,
                 // leaves tax mode in effect with the label as it was.
                 mIsTaxAsSurcharge = false;
-                var mDeviceType = mDevice.getConnectionInfo().getConnectionType();
+                var connectionType = mDevice.getConnectionInfo().getConnectionType();
 
                 if ((mHWConfig != null) && (mHWConfig.LCD == 0))
                 {

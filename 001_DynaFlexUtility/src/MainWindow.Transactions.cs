@@ -28,7 +28,6 @@ using Excel2TLVAPI.Interface;
 using System.IO.Ports;
 using System.IO;
 using Microsoft.Win32;
-using XFilePath = System.IO.Path;
 
 namespace DynaFlexUtility
 {

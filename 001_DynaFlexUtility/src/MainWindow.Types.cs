@@ -252,10 +252,10 @@ namespace DynaFlexUtility
 
             try
             {
-                IDevice mSelectedDevice = getDevice("");
-                if (mSelectedDevice != null)
+                IDevice selectedDevice = getDevice("");
+                if (selectedDevice != null)
                 {
-                    IDeviceConfiguration cfg = mSelectedDevice.getDeviceConfiguration();
+                    IDeviceConfiguration cfg = selectedDevice.getDeviceConfiguration();
 
                     if (cfg != null)
                     {

@@ -33,23 +33,23 @@ namespace DynaFlexUtility
         private async void btnSetWifi_Mode_Click(object sender, RoutedEventArgs e)
         {
             string sName = ((Button)sender).Uid;
-            int sSelectIndex = cbWifi_SecurityMode.SelectedIndex;
+            int iSelectIndex = cbWifi_SecurityMode.SelectedIndex;
 
             string sInput = "00";
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 // Only two modes are accepted. Index 0 is written as "00" and index 1 as "01".
-                if (sSelectIndex < 0 || sSelectIndex > 1)
+                if (iSelectIndex < 0 || iSelectIndex > 1)
                 {
                     msgBox("Please select valid Wireless Mode.", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
                     return;
                 }
 
-                sInput = sSelectIndex == 0 ? "00" : "01";
+                sInput = iSelectIndex == 0 ? "00" : "01";
 
-                sItem.Set(sInput);
+                configItem.Set(sInput);
                 await Task.Delay(300);
                 // The status is read after the pause, so the log shows whatever mOperationStatus
                 // holds 300 ms after Set returns.
@@ -67,10 +67,10 @@ namespace DynaFlexUtility
             string sReturnValue = "";
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
-                if (sItem != null)
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                if (configItem != null)
                 {
-                    sReturnValue = sItem.Get();
+                    sReturnValue = configItem.Get();
                     logMsg($"Get [{sName}] return value: [{sReturnValue}]... {mOperationStatusValue[mOperationStatus]}");
                     
                     // Only "00000000" maps to the first entry, and any other reply maps to the
@@ -98,11 +98,11 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
 
                 // Any text other than "Static" is written as "00000001".
                 string sInput = sSelectedValue == "Static" ? "00000000" : "00000001";
-                sItem.Set(sInput);
+                configItem.Set(sInput);
                 await Task.Delay(300);
                 logMsg($"Set [{sName}] value: [{sInput}]... {mOperationStatusValue[mOperationStatus]}");
             }
@@ -118,10 +118,10 @@ namespace DynaFlexUtility
             string sReturnValue = "";
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
-                if (sItem != null)
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                if (configItem != null)
                 {
-                    sReturnValue = sItem.Get();
+                    sReturnValue = configItem.Get();
                     logMsg($"Get [{sName}] return value: [{sReturnValue}]... {mOperationStatusValue[mOperationStatus]}");
 
                     if (!String.IsNullOrEmpty(sReturnValue))
@@ -147,7 +147,7 @@ namespace DynaFlexUtility
             
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (String.IsNullOrEmpty(sData))
                 {
                     msgBox("Wireless Hostname is invalid or emptied", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -162,7 +162,7 @@ namespace DynaFlexUtility
 
                 // The hostname is sent as ASCII hex. The length argument matches the 64-character
                 // limit checked above.
-                sItem.Set(utils.ASCIIStringToHex(sData), 64);
+                configItem.Set(utils.ASCIIStringToHex(sData), 64);
 
                 await Task.Delay(300);
                 logMsg($"Set [{sName}] value: [{sData}]... {mOperationStatusValue[mOperationStatus]}");
@@ -195,7 +195,7 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (String.IsNullOrEmpty(sData))
                 {
                     msgBox("Wireless Password is empty", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -211,7 +211,7 @@ namespace DynaFlexUtility
 
                 // The password is trimmed before the length check, so leading and trailing spaces
                 // are never written.
-                sItem.Set(utils.ASCIIStringToHex(sData), 63);
+                configItem.Set(utils.ASCIIStringToHex(sData), 63);
 
                 await Task.Delay(300);
                 // The password is masked in the log, and only the status is shown.
@@ -229,10 +229,10 @@ namespace DynaFlexUtility
             string sReturnValue = "";
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
-                if (sItem != null)
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                if (configItem != null)
                 {
-                    sReturnValue = sItem.Get();
+                    sReturnValue = configItem.Get();
                     logMsg($"Get [{sName}] return value: [{sReturnValue}]... {mOperationStatusValue[mOperationStatus]}");
                     
                     if (!String.IsNullOrEmpty(sReturnValue))
@@ -256,7 +256,7 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (String.IsNullOrEmpty(sData))
                 {
                     msgBox("Device Static IP Address is empty", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -281,7 +281,7 @@ namespace DynaFlexUtility
                     iByteArrayIP[1] = Byte.Parse(match.Groups[2].Value);
                     iByteArrayIP[2] = Byte.Parse(match.Groups[3].Value);
                     iByteArrayIP[3] = Byte.Parse(match.Groups[4].Value);
-                    sItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
+                    configItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
 
 
                     await Task.Delay(300);
@@ -305,10 +305,10 @@ namespace DynaFlexUtility
             string sReturnValue = "";
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
-                if (sItem != null)
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                if (configItem != null)
                 {
-                    sReturnValue = sItem.Get();
+                    sReturnValue = configItem.Get();
                     logMsg($"Get [{sName}] return value: [{sReturnValue}]... {mOperationStatusValue[mOperationStatus]}");
 
                     if (!String.IsNullOrEmpty(sReturnValue))
@@ -332,7 +332,7 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (String.IsNullOrEmpty(sData))
                 {
                     msgBox("Mask Address is empty", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -355,7 +355,7 @@ namespace DynaFlexUtility
                     iByteArrayIP[1] = Byte.Parse(match.Groups[2].Value);
                     iByteArrayIP[2] = Byte.Parse(match.Groups[3].Value);
                     iByteArrayIP[3] = Byte.Parse(match.Groups[4].Value);
-                    sItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
+                    configItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
 
                     await Task.Delay(300);
                     logMsg($"Set [{sName}] value: [{sData}]... {mOperationStatusValue[mOperationStatus]}");
@@ -378,10 +378,10 @@ namespace DynaFlexUtility
             string sReturnValue = "";
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
-                if (sItem != null)
+                DynaFlexConfigItem configItem = getConfigItem(sName);
+                if (configItem != null)
                 {
-                    sReturnValue = sItem.Get();
+                    sReturnValue = configItem.Get();
                     if (!String.IsNullOrEmpty(sReturnValue))
                     {
                         byte[] iByteArray = utils.HexStringToByteArray(sReturnValue);
@@ -406,7 +406,7 @@ namespace DynaFlexUtility
 
             try
             {
-                DynaFlexConfigItem sItem = getConfigItem(sName);
+                DynaFlexConfigItem configItem = getConfigItem(sName);
                 if (String.IsNullOrEmpty(sData))
                 {
                     msgBox("Gateway Address is empty", MSG_BOX_TYPE.INFO, "DynaFlex Utility");
@@ -429,7 +429,7 @@ namespace DynaFlexUtility
                     iByteArrayIP[1] = Byte.Parse(match.Groups[2].Value);
                     iByteArrayIP[2] = Byte.Parse(match.Groups[3].Value);
                     iByteArrayIP[3] = Byte.Parse(match.Groups[4].Value);
-                    sItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
+                    configItem.Set(utils.ByteArrayToHexString(iByteArrayIP));
 
                     await Task.Delay(300);
                     logMsg($"Set [{sName}] value: [{sData}]... {mOperationStatusValue[mOperationStatus]}");
