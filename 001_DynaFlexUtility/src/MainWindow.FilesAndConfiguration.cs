@@ -818,7 +818,7 @@ namespace DynaFlexUtility
                 // exception gives false.
                 if(mHWConfig != null)
                 {
-                    isLCD = (mHWConfig.LCD == 1);
+                    isLCD = (mHWConfig.LCD == (int)LCD.LCD_USED);
                 }
             }catch(Exception)
             {
@@ -836,7 +836,7 @@ namespace DynaFlexUtility
                 // false.
                 if (mHWConfig != null)
                 {
-                    isBCR = (mHWConfig.BarCode == 1);
+                    isBCR = (mHWConfig.BarCode == (int)BarCode.BarCode_ENABLED);
                 }
             }
             catch (Exception)

@@ -712,7 +712,7 @@ namespace DynaFlexUtility
                 mIsTaxAsSurcharge = false;
                 var connectionType = mDevice.getConnectionInfo().getConnectionType();
 
-                if ((mHWConfig != null) && (mHWConfig.LCD == 0))
+                if ((mHWConfig != null) && (mHWConfig.LCD == (int)LCD.LCD_NONE))
                 {
                     return;
                 }
@@ -743,7 +743,7 @@ namespace DynaFlexUtility
         {
             if (mHWConfig != null)
             {
-                if (mHWConfig.MSR == 1)
+                if (mHWConfig.MSR == (int)MSR.MSR_MSRE)
                 {
                     MSRButton.IsEnabled = true;
                     MSRButton.IsChecked = true;
@@ -754,7 +754,7 @@ namespace DynaFlexUtility
                     MSRButton.IsChecked = false;
                 }
 
-                if (mHWConfig.Chip == 1)
+                if (mHWConfig.Chip == (int)Chip.CHIP_EMVL1)
                 {
                     ContactButton.IsEnabled = true;
                     ContactButton.IsChecked = true;
@@ -765,7 +765,7 @@ namespace DynaFlexUtility
                     ContactButton.IsChecked = false;
                 }
 
-                if (mHWConfig.Contactless > 0)
+                if (mHWConfig.Contactless > (int)Contactless.CONTACTLESS_NONE)
                 {
                     ContactlessButton.IsEnabled = true;
                     ContactlessButton.IsChecked = true;
@@ -785,13 +785,13 @@ namespace DynaFlexUtility
                 // mNonDisplayDevice is reset on each call and set only when LCD is 1.
                 // chkManualCardEntry is enabled in that case and never disabled here.
                 mNonDisplayDevice = false;
-                if (mHWConfig.LCD == 1)
+                if (mHWConfig.LCD == (int)LCD.LCD_USED)
                 {
                     chkManualCardEntry.IsEnabled = true;
                     mNonDisplayDevice = true;
                 }
 
-                if (mHWConfig.BarCode == 1)
+                if (mHWConfig.BarCode == (int)BarCode.BarCode_ENABLED)
                 {
                     chkEmvBCR.IsEnabled = true;
                     chkEmvBCR.IsChecked = true;
