@@ -71,14 +71,12 @@ namespace Excel2TLVAPI
 
         public byte[] GetDataBytes()
         {
-            byte[] Body = utils.HexStringToByteArray(GetTLVFileContent());
-            return Body;
+            return utils.HexStringToByteArray(GetTLVFileContent());
         }
 
         public string GetData()
         {
-            string Body = GetTLVFileContent();
-            return Body;
+            return GetTLVFileContent();
         }
 
 
@@ -90,14 +88,13 @@ namespace Excel2TLVAPI
         {
             string Body = GetTLVFileContent();
 
-            byte[] FHTBytes = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
+            byte[] telsalioHeader = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
             string slot = "00000" + this.GetFileID() + "00";
 
-            TLV MTB = new TLV("C1", slot, -1);
+            TLV C1 = new TLV("C1", slot, -1);
             TLV CE = new TLV("CE", Body, -1);
 
-            string s = utils.ByteArrayToHexString(FHTBytes) + MTB.ToString() + CE.ToString();
-            return s;
+            return utils.ByteArrayToHexString(telsalioHeader) + C1.ToString() + CE.ToString();
         }
 
         public byte[] GetDataWithTelsaLioHeaderBytes()

@@ -194,14 +194,12 @@ namespace Excel2TLVAPI
 
         public byte[] GetDataBytes()
         {
-            byte[] Body = utils.HexStringToByteArray(GetFileContent());
-            return Body;
+            return utils.HexStringToByteArray(GetFileContent());
         }
 
         public string GetData()
         {
-            string Body = GetFileContent();
-            return Body;
+            return GetFileContent();
         }
 
 
@@ -209,14 +207,13 @@ namespace Excel2TLVAPI
         {
             string Body = GetFileContent();
 
-            byte[] FHTBytes = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
+            byte[] telsalioHeader = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
             string slot = "00000" + this.GetFileID() + "00";
 
-            TLV MTB = new TLV("C1", slot, -1);
+            TLV C1 = new TLV("C1", slot, -1);
             TLV CE = new TLV("CE", Body, -1);
 
-            string s = utils.ByteArrayToHexString(FHTBytes) + MTB.ToString() + CE.ToString();
-            return s;
+            return utils.ByteArrayToHexString(telsalioHeader) + C1.ToString() + CE.ToString();
         }
 
         public byte[] GetDataWithTelsaLioHeaderBytes()
@@ -285,16 +282,16 @@ namespace Excel2TLVAPI
             {
 
                 // Entries are cut at fixed offsets; a truncated entry makes Substring throw.
-                RID = stHex.Substring(0, (int)4 * 2 + 2); //RID=5 bytes=10 chars
-                startPos = (int)4 * 2 + 2; //init startPos
+                RID = stHex.Substring(0, 4 * 2 + 2); //RID=5 bytes=10 chars
+                startPos = 4 * 2 + 2; //init startPos
 
-                Index = stHex.Substring(startPos, (int)1 * 2);
-                startPos += (int)1 * 2;
+                Index = stHex.Substring(startPos, 1 * 2);
+                startPos += 1 * 2;
 
-                _ExponentLength = stHex.Substring(startPos, (int)1 * 2);
-                startPos += (int)1 * 2;
+                _ExponentLength = stHex.Substring(startPos, 1 * 2);
+                startPos += 1 * 2;
 
-                _ModulusLength = stHex.Substring(startPos, (int)1 * 2);
+                _ModulusLength = stHex.Substring(startPos, 1 * 2);
 
                 int ExponentLength = 0, ModulusLength = 0;
 
@@ -309,7 +306,7 @@ namespace Excel2TLVAPI
 
                 // Moves past the modulus length byte; the exponent comes before the modulus.
                 startPos += 2;
-                ExponentStr = stHex.Substring(startPos, (int)ExponentLength * 2);
+                ExponentStr = stHex.Substring(startPos, ExponentLength * 2);
 
                 try
                 {
@@ -321,8 +318,8 @@ namespace Excel2TLVAPI
                 }
 
 
-                startPos += (int)ExponentLength * 2;
-                ModulusStr = stHex.Substring(startPos, (int)ModulusLength * 2);
+                startPos += ExponentLength * 2;
+                ModulusStr = stHex.Substring(startPos, ModulusLength * 2);
 
                 // The per key checksum hashes RID, index, modulus then exponent, a different order
                 // from the stored layout.

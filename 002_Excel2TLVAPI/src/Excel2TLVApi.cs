@@ -39,8 +39,8 @@ namespace Excel2TLVAPI
             int ret = 0;        // 0-OK else error
 
             var ds = new DataSet();
-            string path = "";
-            string path2 = "";
+            string xmlPath = "";
+            string jsonPath = "";
             using (var conn = new OleDbConnection(GetExcelConnectionString(inputFile)))
 
             {
@@ -62,13 +62,13 @@ namespace Excel2TLVAPI
                 string folder = new FileInfo(inputFile).Directory.FullName;
                 if (string.IsNullOrEmpty(folder))
                 {
-                    path = "TelsaLio_EMV_data.xml";
-                    path2 = "TelsaLio_EMV_data.json";
+                    xmlPath = "TelsaLio_EMV_data.xml";
+                    jsonPath = "TelsaLio_EMV_data.json";
                 }
                 else
                 {
-                    path = Path.Combine(folder, "MagTek_EMV_data.xml");
-                    path2 = Path.Combine(folder, "MagTek_EMV_data.json");
+                    xmlPath = Path.Combine(folder, "MagTek_EMV_data.xml");
+                    jsonPath = Path.Combine(folder, "MagTek_EMV_data.json");
                 }
             }
             else
@@ -76,8 +76,8 @@ namespace Excel2TLVAPI
                 if (destinationFolder == null)
                 {
                     string executableLocation = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.FullName;
-                    path = Path.Combine(executableLocation, "MagTek_EMV_data.xml");
-                    path2 = Path.Combine(executableLocation, "MagTek_EMV_data.json");
+                    xmlPath = Path.Combine(executableLocation, "MagTek_EMV_data.xml");
+                    jsonPath = Path.Combine(executableLocation, "MagTek_EMV_data.json");
                 } else
                 {
                     // When the argument names an .xml or .json file, the other summary takes the
@@ -85,27 +85,27 @@ namespace Excel2TLVAPI
                     // class reads null as "do not write its own TLV file".
                     if (Path.GetExtension(destinationFolder).ToUpper().Contains("XML"))
                     {
-                        path = destinationFolder;
-                        path2 = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".json");
+                        xmlPath = destinationFolder;
+                        jsonPath = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".json");
                         destinationFolder = null;
                     }
                     else if (Path.GetExtension(destinationFolder).ToUpper().Contains("JSON"))
                     {
-                        path2 = destinationFolder;
-                        path = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".xml");
+                        jsonPath = destinationFolder;
+                        xmlPath = Path.Combine(Path.GetDirectoryName(destinationFolder), Path.GetFileNameWithoutExtension(destinationFolder) + ".xml");
                         destinationFolder = null;
                     }
                     else
                     {
-                        path = Path.Combine(destinationFolder, "MagTek_EMV_data.xml");
-                        path2 = Path.Combine(destinationFolder, "MagTek_EMV_data.json");
+                        xmlPath = Path.Combine(destinationFolder, "MagTek_EMV_data.xml");
+                        jsonPath = Path.Combine(destinationFolder, "MagTek_EMV_data.json");
                     }
                 }
             }
-            logger.Info("XmlPath = " + path);
-            SendLog?.Invoke(this, new LogData(LogType.Info, "XmlPath = " + path));
-            logger.Info("JsonPath = " + path2);
-            SendLog?.Invoke(this, new LogData(LogType.Info, "JsonPath = " + path2));
+            logger.Info("XmlPath = " + xmlPath);
+            SendLog?.Invoke(this, new LogData(LogType.Info, "XmlPath = " + xmlPath));
+            logger.Info("JsonPath = " + jsonPath);
+            SendLog?.Invoke(this, new LogData(LogType.Info, "JsonPath = " + jsonPath));
 
             tlvObjects = new List<object>();
             // Every object reads the same DataSet and picks its own sheets by name. The order here
@@ -202,7 +202,7 @@ namespace Excel2TLVAPI
             }
 
             // Save and write the XML to disk
-            xmlDoc.Save(path);
+            xmlDoc.Save(xmlPath);
 
             logger.Info("XML doc created successfully");
 
@@ -221,7 +221,7 @@ namespace Excel2TLVAPI
                 // is null.
                 jd.Add(new JsonData(p.OID.OID_Formated, p.Tag, cProp.HasData(), null, p.Value));
             }
-            using (StreamWriter file = File.CreateText(path2))
+            using (StreamWriter file = File.CreateText(jsonPath))
             {
                 JsonSerializer jsonserializer = new JsonSerializer();
                 jsonserializer.Serialize(file, jd);
@@ -475,13 +475,11 @@ namespace Excel2TLVAPI
         }
         public byte[] GetDataBytes()
         {
-            byte[] ret = utils.HexStringToByteArray(GetTLVFileContent());   // without TelsaLio header
-            return ret;
+            return utils.HexStringToByteArray(GetTLVFileContent());   // without TelsaLio header
         }
         public string GetData()
         {
-            string hex = GetTLVFileContent();       // without TelsaLio header
-            return hex;
+            return GetTLVFileContent();       // without TelsaLio header
         }
         public string GetDataWithTelsaLioHeader()
         {
@@ -494,8 +492,7 @@ namespace Excel2TLVAPI
             TLV c1 = new TLV("C1", value, -1);                         // To be consistent with the Keypad encryption
             TLV ce = new TLV("CE", hex, -1);                           // To be consistent with the Keypad encryption
 
-            string finalData = utils.ByteArrayToHexString(telsalioHeader) + c1.ToString() + ce.ToString();
-            return finalData;
+            return utils.ByteArrayToHexString(telsalioHeader) + c1.ToString() + ce.ToString();
         }
         public byte[] GetDataWithTelsaLioHeaderBytes()
         {
@@ -505,9 +502,9 @@ namespace Excel2TLVAPI
         public void RunAndGenerateOutputFile(DataSet ds)
         {
             // Recorremos la sheet que nos interesa
-            string TAG; string DATA, sData = "";
+            string TAG; string DATA, Comment = "";
             string LEN;
-            long iOID;
+            long lngLen;
             foreach (DataTable dt in ds.Tables)
             {
                 string name = dt.ToString();      // Terminal$
@@ -556,20 +553,20 @@ namespace Excel2TLVAPI
                 foreach (DataRow dr in dt.Rows)
                 {
                     isOtherTLV = false;
-                    sData = "";
+                    Comment = "";
                     TAG = dr[0].ToString().Trim();
                     DATA = dr[1].ToString();
 
                     if (dr[4].ToString().Length > 0)
                     {
-                        sData = dr[4].ToString();
-                        sData = sData.Replace('\n', ' ');
-                        sData = sData.Replace('\r', ' ');
+                        Comment = dr[4].ToString();
+                        Comment = Comment.Replace('\n', ' ');
+                        Comment = Comment.Replace('\r', ' ');
                     }
 
                     // A row with no tag still counts when its description mentions "Other TLVs".
                     // Its DATA column is taken as TLVs that are already encoded.
-                    if ((string.IsNullOrEmpty(TAG) && !string.IsNullOrEmpty(DATA) && (sData.ToUpper().Contains("OTHER TLVS"))))
+                    if ((string.IsNullOrEmpty(TAG) && !string.IsNullOrEmpty(DATA) && (Comment.ToUpper().Contains("OTHER TLVS"))))
                         isOtherTLV = true;
 
                     if (string.IsNullOrEmpty(TAG) && !isOtherTLV) continue;
@@ -589,21 +586,21 @@ namespace Excel2TLVAPI
                     // The value 0x83FFFFFF is passed through as that marker. Anything above 127
                     // uses the 82 form with two length bytes, so 0x1F4 gives "8201F4", and anything
                     // up to 127 is one byte.
-                    iOID = dr[2] is DBNull ? -1 : Int64.Parse(dr[2].ToString(), System.Globalization.NumberStyles.HexNumber);
+                    lngLen = dr[2] is DBNull ? -1 : Int64.Parse(dr[2].ToString(), System.Globalization.NumberStyles.HexNumber);
 
-                    if (iOID == 0x83FFFFFF)
+                    if (lngLen == 0x83FFFFFF)
                     {
                         LEN = "83FFFFFF";
                     }
-                    else if (iOID > 127)
+                    else if (lngLen > 127)
                     {
                         // X4 gives at least four digits, so lengths above 0xFFFF would produce
                         // more than two length bytes after 82.
-                        LEN = "82" + ((long)iOID).ToString("X4").PadLeft(4, '0');
+                        LEN = "82" + lngLen.ToString("X4").PadLeft(4, '0');
                     }
                     else
                     {
-                        LEN = ((long)iOID).ToString("X2").PadLeft(2, '0');
+                        LEN = lngLen.ToString("X2").PadLeft(2, '0');
                     }
 
                     // Eliminamos los espacios en en data
@@ -613,7 +610,7 @@ namespace Excel2TLVAPI
                     data = System.Text.RegularExpressions.Regex.Replace(data, @"\s+", "");
 
                     // Simply add it to the list for output file generation at the end
-                    TLV t = new TLV(TAG, data, (int)iOID);
+                    TLV t = new TLV(TAG, data, (int)lngLen);
                     AddTLVItem(t);
                 }// END FOREACH
                 // Each slot ends with an empty FF33 item, which separates one slot from the next

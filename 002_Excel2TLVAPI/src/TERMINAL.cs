@@ -64,9 +64,7 @@ namespace Excel2TLVAPI
         /// <returns></returns>
         public byte[] GetDataBytes()
         {
-            byte[] d = utils.HexStringToByteArray(GetTLVFileContent());
-
-            return d;
+            return utils.HexStringToByteArray(GetTLVFileContent());
         }
 
         /// <summary>
@@ -75,9 +73,7 @@ namespace Excel2TLVAPI
         /// <returns></returns>
         public string GetData()
         {
-            string d = GetTLVFileContent();
-
-            return d;
+            return GetTLVFileContent();
         }
 
         /// <summary>
@@ -91,14 +87,12 @@ namespace Excel2TLVAPI
             string s = GetTLVFileContent();
 
             // Insert MGTKAP10 we need to output as hex
-            byte[] a = new byte[8] { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
+            byte[] telsalioHeader = new byte[8] { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
             string ID = "00000" + GetFileID() + "00";
             // Length -1 lets TLV work out the length from the value instead of taking a fixed one.
             TLV iAPTerminalFileIDTLV = new TLV("C1", ID, -1);
             TLV APTerminalFileIDCommandTLV = new TLV("CE", s, -1);
-            string AA = utils.ByteArrayToHexString(a) + iAPTerminalFileIDTLV.ToString() + APTerminalFileIDCommandTLV.ToString();
-
-            return AA;
+            return utils.ByteArrayToHexString(telsalioHeader) + iAPTerminalFileIDTLV.ToString() + APTerminalFileIDCommandTLV.ToString();
         }
 
         /// <summary>
@@ -107,10 +101,7 @@ namespace Excel2TLVAPI
         /// <returns></returns>
         public byte[] GetDataWithTelsaLioHeaderBytes()
         {
-            string aa = GetDataWithTelsaLioHeader();
-            byte[] d = utils.HexStringToByteArray(aa);
-
-            return d;
+            return utils.HexStringToByteArray(GetDataWithTelsaLioHeader());
         }
 
         /// <summary>
@@ -120,11 +111,11 @@ namespace Excel2TLVAPI
         /// </summary>
         public void RunAndGenerateOutputFile(DataSet ds)
         {
-            string DF0E_V = "";    // Tag description
-            long DF7E_L = 0;       // Length in bytes.
-            string DF0E_Length = "";
-            string DF7E_V = "";        // TAG InitialValue
-            string VValue = "";
+            string Comment = "";    // Tag description
+            long lngLen = 0;       // Length in bytes.
+            string Len = "";
+            string strValue = "";        // TAG InitialValue
+            string Value = "";
             // Cleared for each table, so every tab skips its own rows before its "TAG" marker.
             bool bTagDataStarted = false;   // Become true when we start getting records containing tag data.
 
@@ -145,22 +136,22 @@ namespace Excel2TLVAPI
                 bTagDataStarted = false;
 
                 /// For each row of this tab, in this table...
-                foreach (DataRow ssheetRow in dt.Rows)
+                foreach (DataRow row in dt.Rows)
                 {
-                    string C_tagid = ssheetRow[0].ToString().Trim();      // TAG COLUMN
+                    string strTag = row[0].ToString().Trim();      // TAG COLUMN
 
                     /// Skip if no valid data, empty row.
-                    if (string.IsNullOrEmpty(C_tagid))
+                    if (string.IsNullOrEmpty(strTag))
                     {
                         continue;
                     }
 
                     /// Skip row until we find Tag keyword or bTagDataStarted==true
-                    if (C_tagid.ToUpper() != "TAG" && !bTagDataStarted)
+                    if (strTag.ToUpper() != "TAG" && !bTagDataStarted)
                     {
                         continue;
                     }
-                    else if (C_tagid.ToUpper() == "TAG")
+                    else if (strTag.ToUpper() == "TAG")
                     {
                         bTagDataStarted = true; // Mark that we've seen the desired valid data.
                         continue;
@@ -171,8 +162,8 @@ namespace Excel2TLVAPI
                     try
                     {
                         /// Will remove leading 0x of Tag...
-                        if (C_tagid.Substring(0, 2).ToUpper() == "0X")
-                            C_tagid = C_tagid.Substring(2);
+                        if (strTag.Substring(0, 2).ToUpper() == "0X")
+                            strTag = strTag.Substring(2);
                     }
                     catch
                     {
@@ -182,43 +173,43 @@ namespace Excel2TLVAPI
 
                     // Column 4 holds the description; when blank, the previous row's text is kept.
                     // It is only stored here and not put into the TLV.
-                    if(ssheetRow[4].ToString().Length>0)
+                    if(row[4].ToString().Length>0)
                     {
-                        DF0E_V = ssheetRow[4].ToString();
-                        DF0E_V = DF0E_V.Replace('\n', ' ');        // Remove CR, LF
-                        DF0E_V = DF0E_V.Replace('\r', ' ');
+                        Comment = row[4].ToString();
+                        Comment = Comment.Replace('\n', ' ');        // Remove CR, LF
+                        Comment = Comment.Replace('\r', ' ');
                     }
 
                     // Column 2 is the length in hex, "1A" gives 26 bytes; an empty cell takes the
                     // value's own length.
-                    DF7E_L = ssheetRow[2] is DBNull ? -1 : long.Parse(ssheetRow[2].ToString(), NumberStyles.HexNumber);
+                    lngLen = row[2] is DBNull ? -1 : long.Parse(row[2].ToString(), NumberStyles.HexNumber);
 
                     // The length prefix built here is not passed to the TLV below, which gets only
                     // the plain length.
-                    if (DF7E_L == 0x83FFFFFF)      // value is max...
+                    if (lngLen == 0x83FFFFFF)      // value is max...
                     {
-                        DF0E_Length = "83FFFFFF";
+                        Len = "83FFFFFF";
                     }
-                    else if (DF7E_L > 127)
+                    else if (lngLen > 127)
                     {
                         // Lengths over 127 use the 82 form with two length bytes: 0x0200 gives
                         // "820200".
-                        DF0E_Length = "82" + DF7E_L.ToString("X4").PadLeft(4, '0');
+                        Len = "82" + lngLen.ToString("X4").PadLeft(4, '0');
                     }
                     else
                     {
                         // Short form for 0..127: 0x1A gives "1A".
-                        DF0E_Length = DF7E_L.ToString("X2").PadLeft(2, '0');
+                        Len = lngLen.ToString("X2").PadLeft(2, '0');
                     }
 
-                    DF7E_V = ssheetRow[1].ToString();
+                    strValue = row[1].ToString();
                     // All whitespace is dropped so values split over spaces or lines in the cell
                     // form one hex string.
-                    VValue = System.Text.RegularExpressions.Regex.Replace(DF7E_V, @"\s+", "");       // Remove spaces.
+                    Value = System.Text.RegularExpressions.Regex.Replace(strValue, @"\s+", "");       // Remove spaces.
 
                     // A zero length makes AddTLVItem drop the row.
-                    TLV tlv7E = new TLV(C_tagid, VValue, (int)DF7E_L);
-                    AddTLVItem(tlv7E);      // Add to TLVfile
+                    TLV tlv = new TLV(strTag, Value, (int)lngLen);
+                    AddTLVItem(tlv);      // Add to TLVfile
                 }
             }
             /// After processing all records, write output.

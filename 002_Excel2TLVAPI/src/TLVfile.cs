@@ -622,11 +622,11 @@ namespace Excel2TLVAPI
                 // FF33 closes the group: the collected items plus any stored OtherTLVs become the
                 // FF33 value.
                 string FF33_V = TLV.tlvListToStringFlat(TempTLVList);
-                TLV DF7C_tlv = new TLV("FF33", FF33_V + OtherTLVs, -1);
+                TLV FF33_tlv = new TLV("FF33", FF33_V + OtherTLVs, -1);
 
-                TLVList.Add(DF7C_tlv);
+                TLVList.Add(FF33_tlv);
 
-                WriteLog(LogType.Info, string.Format("AddTLVItem: Tag (Delimiter) = {0}, Len = {1:X}, Value = {2}", DF7C_tlv.Tag, DF7C_tlv.Len, DF7C_tlv.Value));
+                WriteLog(LogType.Info, string.Format("AddTLVItem: Tag (Delimiter) = {0}, Len = {1:X}, Value = {2}", FF33_tlv.Tag, FF33_tlv.Len, FF33_tlv.Value));
 
                 TempTLVList.Clear();        // reset tempTLV container
                 OtherTLVs = "";

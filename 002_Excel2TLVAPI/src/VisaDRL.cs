@@ -53,15 +53,13 @@ namespace Excel2TLVAPI
         // Return entire data content in byte array ready to be flashed
         public byte[] GetDataBytes()
         {
-            byte[] buffer = utils.HexStringToByteArray(GetTLVFileContent());
-            return buffer;
+            return utils.HexStringToByteArray(GetTLVFileContent());
         }
 
         // Return entire data content
         public string GetData()
         {
-            String newStr = GetTLVFileContent();
-            return newStr;
+            return GetTLVFileContent();
         }
         /// <summary>
         /// Produces the device form the string constructor accepts: header, then C1 with the tag
@@ -71,16 +69,14 @@ namespace Excel2TLVAPI
         {
             String newStr = GetTLVFileContent();
             // Append the telsalio header and tag list as well
-            Byte[] mHeader = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
+            Byte[] telsalioHeader = { 0x4D, 0x47, 0x54, 0x4B, 0x41, 0x50, 0x31, 0x30 };
             // With file ID 4 this gives "00000400".
             String taglist = "00000" + GetFileID() + "00";
             TLV tlvTagList = new TLV("C1", taglist);
             TLV tlvConsH = new TLV("CE", newStr);
-            String finalstring = utils.ByteArrayToHexString(mHeader)
+            return utils.ByteArrayToHexString(telsalioHeader)
                                 + tlvTagList.ToString()
                                 + tlvConsH.ToString();
-
-            return finalstring;
         }
         public Byte[] GetDataWithTelsaLioHeaderBytes()
         {
@@ -94,8 +90,7 @@ namespace Excel2TLVAPI
         {
             String Description = "";
             String Value = "";
-            Int64 tag = 0;
-            String StrTag;
+            Int64 lngLen = 0;
             String StrLength;
 
             // iterate to each table within $ds
@@ -149,12 +144,12 @@ namespace Excel2TLVAPI
                     // Get tag and note that if it starts with 0x then we need to remove
                     // the 0x. The expected device data is FFFF instead of 0xFFFF.
                     // Tag
-                    String StrStk = dataRow[0].ToString().Trim();
-                    if (String.IsNullOrEmpty(StrStk))
+                    String StrTag = dataRow[0].ToString().Trim();
+                    if (String.IsNullOrEmpty(StrTag))
                         continue;
 
                     //  Skip #1 row which is the column descriptor
-                    if (StrStk.ToUpper() == "TAG")
+                    if (StrTag.ToUpper() == "TAG")
                         continue;
 
                     // Handle the hex prefix tag format prefix, i.e. 0xAABB vs. AABB
@@ -162,8 +157,8 @@ namespace Excel2TLVAPI
                     {
                         // Tags shorter than two characters cause Substring to throw, which is
                         // reported as a format error.
-                        if (StrStk.Substring(0, 2).ToUpper() == "0X")
-                            StrStk = StrStk.Substring(2);
+                        if (StrTag.Substring(0, 2).ToUpper() == "0X")
+                            StrTag = StrTag.Substring(2);
                     }
                     catch
                     {
@@ -180,33 +175,32 @@ namespace Excel2TLVAPI
                     }
 
                     // Length
-                    tag = dataRow[2] is DBNull ? -1 : long.Parse(dataRow[2].ToString(), System.Globalization.NumberStyles.HexNumber);
+                    lngLen = dataRow[2] is DBNull ? -1 : long.Parse(dataRow[2].ToString(), System.Globalization.NumberStyles.HexNumber);
 
                     // Length encoding: up to 0x7F it is one byte ("05"), above that it is "82"
                     // plus four digits (0x100 becomes "820100"); 0x83FFFFFF is passed through as
                     // it is.
-                    if (tag == 0x83FFFFFF)
+                    if (lngLen == 0x83FFFFFF)
                     {
-                        StrTag = ("83FFFFFF"); // This means it contains value 'FFFFFF'
+                        StrLength = ("83FFFFFF"); // This means it contains value 'FFFFFF'
                     }
-                    else if (tag > 0x7F)
+                    else if (lngLen > 0x7F)
                     {
-                        StrTag = "82" + tag.ToString("X4").PadLeft(4, '0'); //0000
+                        StrLength = "82" + lngLen.ToString("X4").PadLeft(4, '0'); //0000
                     }
                     else
                     {
-                        StrTag = (tag.ToString("X2").PadLeft(2, '0')); //00
+                        StrLength = (lngLen.ToString("X2").PadLeft(2, '0')); //00
                     }                
                     // The encoded length is computed but only the raw numeric length is handed to
                     // the TLV constructor.
-                    StrLength = StrTag;
 
                     // Value
                     Value = dataRow[1].ToString();
                     // Remove all spaces
                     String newValue = Regex.Replace(Value, @"\s+", "");
                     // Create a new TLV object
-                    TLV newTLV = new TLV(StrStk, newValue, (int)tag);
+                    TLV newTLV = new TLV(StrTag, newValue, (int)lngLen);
                     // Add the object to the list
                     AddTLVItem(newTLV);
 
