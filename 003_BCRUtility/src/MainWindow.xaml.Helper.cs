@@ -70,38 +70,38 @@ namespace BCRUtility
         /// </summary>
         private MessageBoxResult msgBox(string sMsg, MSG_BOX_TYPE msgType = MSG_BOX_TYPE.INFO, string sCaption = "DynaFlex Utility")
         {
-            MessageBoxResult sRet = MessageBoxResult.OK;
+            MessageBoxResult result = MessageBoxResult.OK;
 
             MessageBoxHelper.PrepToCenterMessageBoxOnForm(this);
             switch (msgType)
             {
                 case MSG_BOX_TYPE.WARNING:
                     {
-                        sRet = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                        result = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OK, MessageBoxImage.Warning);
                         break;
                     }
                 case MSG_BOX_TYPE.ERROR:
                     {
-                        sRet = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OK, MessageBoxImage.Error);
+                        result = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OK, MessageBoxImage.Error);
                         break;
                     }
                 case MSG_BOX_TYPE.OKCANCEL:
                     {
-                        sRet = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OKCancel, MessageBoxImage.Question);
+                        result = MessageBox.Show(sMsg, sCaption, MessageBoxButton.OKCancel, MessageBoxImage.Question);
                         break;
                     }
                 case MSG_BOX_TYPE.YESNO:
                     {
-                        sRet = MessageBox.Show(sMsg, sCaption, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                        result = MessageBox.Show(sMsg, sCaption, MessageBoxButton.YesNo, MessageBoxImage.Question);
                         break;
                     }
                 default:
                     {
-                        sRet = MessageBox.Show(sMsg, sCaption);
+                        result = MessageBox.Show(sMsg, sCaption);
                         break;
                     }
             }
-            return sRet;
+            return result;
         }
     }
 }

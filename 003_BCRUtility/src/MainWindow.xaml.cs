@@ -413,8 +413,7 @@ namespace BCRUtility
         /// </summary>
         public void OnEvent(EventType eventType, IData data)
         {
-            string title = "";
-            string payload = "";
+            string deviceDetail = "";
             try
             {
                 switch (eventType)
@@ -520,7 +519,7 @@ namespace BCRUtility
                             var operationStatus = OperationStatusBuilder.GetStatusCode(data.StringValue);
                             var operationDetail = OperationStatusBuilder.GetOperationDetail(data.StringValue);
                             var statusDetail = OperationStatusBuilder.GetStatusDetail(data.StringValue);
-                            payload = OperationStatusBuilder.GetDeviceDetail(data.StringValue);
+                            deviceDetail = OperationStatusBuilder.GetDeviceDetail(data.StringValue);
                             if (operationStatus == OperationStatus.STARTED)
                             {
                                 logMsg("[OPERATION STARTED: " + operationDetail + "]");
@@ -529,11 +528,11 @@ namespace BCRUtility
                             {
                                 logMsg("[Operation Status]: OPERATION WARNING: " + operationDetail + "]\n"
                                     + "[Operation Detail]: " + statusDetail + "\n"
-                                    + "[Device Detail]: " + payload);
+                                    + "[Device Detail]: " + deviceDetail);
                             }
                             else if (operationStatus == OperationStatus.ERROR)
                             {
-                                logMsg(utils.getOperationMessage(operationDetail, payload, statusDetail));
+                                logMsg(utils.getOperationMessage(operationDetail, deviceDetail, statusDetail));
                             }
                             else if (operationStatus == OperationStatus.END)
                             {
