@@ -59,7 +59,7 @@ namespace ApolloFWloader
         private string Version = "V101";
 
         private const string LOG_FILE = "DynaFlexFWUpdateLog.txt";
-        private bool mLogToFileeEnabled;
+        private bool mLogToFileEnabled;
         private StreamWriter mLogger;
 
         protected List<IDevice> mDeviceList;
@@ -87,8 +87,8 @@ namespace ApolloFWloader
 
             // Read once at startup. Window_Closing and writeLog rely on mLogger being non-null
             // whenever this is true.
-            mLogToFileeEnabled = DynaFlexFWUpdate.Properties.Settings.Default.LogToFile;
-            if (mLogToFileeEnabled)
+            mLogToFileEnabled = DynaFlexFWUpdate.Properties.Settings.Default.LogToFile;
+            if (mLogToFileEnabled)
             {
                 // Set up logging
                 if (!File.Exists(LOG_FILE)) mLogger = new StreamWriter(LOG_FILE);       // Create the log file if it does not exist
@@ -329,8 +329,8 @@ namespace ApolloFWloader
                 {
                     IDeviceConfiguration devCfg = mDevice.getDeviceConfiguration();
 
-                    var sigInfo = devCfg.getDeviceInfo(InfoType.SERIAL_NUMBER);
-                    sendToDisplay("SerialNumber = " + sigInfo);
+                    var snInfo = devCfg.getDeviceInfo(InfoType.SERIAL_NUMBER);
+                    sendToDisplay("SerialNumber = " + snInfo);
                 }
             }
         }
@@ -421,8 +421,6 @@ namespace ApolloFWloader
                 bootVer = 2;
             }
 
-            var imagetype = this.InfoTypeCB.SelectedIndex;
-
             var filename = this.FileTextBox.Text;
             
             if (!string.IsNullOrEmpty(filename))
@@ -447,13 +445,13 @@ namespace ApolloFWloader
 
                         if (mDevice != null)
                         {
-                            IDeviceConfiguration m = mDevice.getDeviceConfiguration();
-                            if (m != null)
+                            IDeviceConfiguration devCfg = mDevice.getDeviceConfiguration();
+                            if (devCfg != null)
                             {
                                 // Passing this registers the window as the IConfigurationCallback.
                                 // Progress percentages reach OnProgress and the outcome reaches
                                 // OnResult, possibly from a thread other than the UI thread.
-                                m.updateFirmware(bootVer, contents, this);
+                                devCfg.updateFirmware(bootVer, contents, this);
                             }
                         }
                     }
@@ -472,7 +470,7 @@ namespace ApolloFWloader
 
         private void Window_Closing(object sender, CancelEventArgs e)
         {
-            if (mLogToFileeEnabled)
+            if (mLogToFileEnabled)
             {
                 // Runs only when logging was enabled at startup, the only case where mLogger was
                 // created.
@@ -487,7 +485,7 @@ namespace ApolloFWloader
         /// </summary>
         protected void writeLog(string data)
         {
-            if (mLogToFileeEnabled == false)
+            if (mLogToFileEnabled == false)
                 return;
 
             // Write to log
@@ -702,8 +700,7 @@ namespace ApolloFWloader
                 MessageBox.Show("Device is NOT connected. Please connect and retry!", "Upgrade Firmware", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            // Spaces are stripped before sending; for example, "01 02 0A" is sent as "010A"...
-            // more precisely, it becomes "01020A".
+            // Spaces are stripped before sending; for example, "01 02 0A" is sent as "01020A".
             var command = DataTextBox.Text.Replace(" ", "");    // remove all the space characters from the input text box
 
             sendData(command);
